@@ -1,0 +1,12 @@
+namespace Galritor.Datos.Modelo;
+
+// Estado de un contacto. Afecta a si se le puede escribir (Activo) y, si no, por qué.
+public enum EstadoContacto : byte
+{
+    Activo = 0,            // único válido para envío
+    BajaVoluntaria = 1,    // pulsó el enlace de baja (#35)
+    RebotadoDuro = 2,      // #39
+    Queja = 3,             // #39
+    EmailInvalido = 4,     // #34
+    Inactivo = 5,          // caducidad (#80)
+}

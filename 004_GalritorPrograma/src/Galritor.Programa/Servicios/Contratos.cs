@@ -1,0 +1,3 @@
+namespace Galritor.Programa.Servicios;
+
+public sealed record CampanaFrenada(int Id, string Nombre, string Motivo);
