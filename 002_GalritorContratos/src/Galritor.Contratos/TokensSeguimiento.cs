@@ -113,7 +113,7 @@ public static class TokensSeguimiento
 
     public static string Base64Url(string texto) => Base64Url(Encoding.UTF8.GetBytes(texto));
 
-    public static string Base64Url(byte[] datos)
+    public static string Base64Url(this byte[] datos)
         => Convert.ToBase64String(datos).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     public static string DesdeBase64Url(string texto)

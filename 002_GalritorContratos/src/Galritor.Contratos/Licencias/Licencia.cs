@@ -23,7 +23,7 @@ public sealed record DatosLicencia(
     /// </summary>
     public TipoLicencia PlanEfectivo(DateTimeOffset ahora)
         => Tipo == TipoLicencia.Pro
-           && Estado is EstadoLicencia.Activa or EstadoLicencia.Caducada
+           && Estado is EstadoLicencia.Activa or EstadoLicencia.EnGracia
            && ahora <= Caduca
                ? TipoLicencia.Pro
                : TipoLicencia.Gratis;
