@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Galritor.Datos.Modelo;
 
 namespace Galritor.Datos;
@@ -72,14 +73,16 @@ public sealed partial class ContextoLocal : DbContext
             e.ToTable("Contactos");
             e.Property(x => x.Email).UseCollation(SinMayusculas).HasMaxLength(320).IsRequired();
             e.HasIndex(x => x.Email).IsUnique();
-            e.Property(x => x.Idioma).HasMaxLength(2).IsRequired();
+            e.Property(x => x.Idioma).HasMaxLength(2);
             e.Property(x => x.Nombre).HasMaxLength(200);
-            e.Property(x => x.Origen).HasMaxLength(100);
-            e.Ignore(x => x.Dominio);
-            e.Property(x => x.DatosJson)
+            e.Property(x => x.OrigenDato).HasMaxLength(100);
+            e.Property(x => x.Personalizados)
                 .HasConversion(v => JsonSerializer.Serialize(v, (JsonSerializerOptions?)null),
-                               v => Diccionario(v))
-                .HasColumnName("Datos");
+                               v => Diccionario(v),
+                               new ValueComparer<Dictionary<string, string>>(
+                                   (a, b) => a!.Count == b!.Count && !a.Except(b).Any(),
+                                   v => v.Count, v => new(v, StringComparer.OrdinalIgnoreCase)))
+                .HasColumnName("Personalizados");
         });
 
         m.Entity<Lista>(e =>
