@@ -119,7 +119,7 @@ public static class ArticulosAcademy
     /// <summary>La clave de un artículo, a partir de su slug en cualquier idioma. <c>null</c> si no es uno.</summary>
     /// <remarks>Primero se busca el slug en el idioma indicado; si no está, se busca como clave y entre los
     /// slugs de todos los idiomas.</remarks>
-    public static string Clave(string slug, string idioma)
+    public static string? Clave(string slug, string idioma)
     {
         var indice = Indice(idioma);
         foreach (var (clave, slugs) in Slugs)

@@ -1,3 +1,4 @@
+using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 
 namespace Galritor.Textos;
@@ -43,7 +44,7 @@ public static class Idiomas
 
     /// <summary>Si el código es el de alguno de los nuestros, sin distinguir mayúsculas (<c>ES</c> vale);
     /// con región (<c>es-ES</c>) o vacío no vale.</summary>
-    public static bool EsSoportado(string? codigo)
+    public static bool EsSoportado([NotNullWhen(true)] string? codigo)
     {
         return codigo != null && CulturaDeFormato.ContainsKey(codigo);
     }
