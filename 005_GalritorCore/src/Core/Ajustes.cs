@@ -4,6 +4,7 @@ using Galritor.Core.Correo;
 using Galritor.Core.Seguridad;
 using Galritor.Datos;
 using Galritor.Datos.Modelo;
+using Galritor.Textos;
 
 namespace Galritor.Core;
 
@@ -42,6 +43,15 @@ public sealed class Ajustes
         if (bd.ChangeTracker.HasChanges())
             await bd.SaveChangesAsync(ct);
     }
+
+    /// <summary>Lo mismo que <see cref="GuardarAsync"/>.</summary>
+    public Task DefinirAsync(string clave, string valor, CancellationToken ct = default) =>
+        GuardarAsync(clave, valor, ct);
+
+    /// <summary>El idioma elegido para la interfaz (<see cref="ClavesAjustes.IdiomaInterfaz"/>), normalizado; el de
+    /// <see cref="TextosCore.IdiomaInterfaz"/> si no hay uno válido.</summary>
+    public async Task<string> IdiomaAsync(CancellationToken ct = default) =>
+        Idiomas.Normalizar(await TextoAsync(ClavesAjustes.IdiomaInterfaz, ct)) ?? TextosCore.IdiomaInterfaz;
 
     /// <summary>El prefijo de la instalación: lo crea y guarda si falta o no es válido.</summary>
     public async Task<string> PrefijoInstalacionAsync(CancellationToken ct = default)

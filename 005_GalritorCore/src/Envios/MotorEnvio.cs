@@ -149,7 +149,7 @@ public sealed partial class MotorEnvio(IDbContextFactory<ContextoLocal> fabrica,
 
         // Los envíos que fallaron y aún tienen intentos vuelven a la cola cuando les llega el reintento.
         await bd.Envios
-            .Where(e => e.Estado == EstadoEnvio.Reintento
+            .Where(e => e.Estado == EstadoEnvio.ErrorTemporal
                      && e.Intentos < IntentosMaximos
                      && e.ProximoIntento <= ahora)
             .ExecuteUpdateAsync(s => s.SetProperty(e => e.Estado, EstadoEnvio.Pendiente), ct);
@@ -229,6 +229,7 @@ public sealed partial class MotorEnvio(IDbContextFactory<ContextoLocal> fabrica,
         var remitente = remitentes.First(r => r.Id == envio.IdRemitente);
 
         var resultado = await EnviarUnoAsync(bd, envio, remitente, ajustes, ct);
+        if (resultado == ResultadoEntrega.Enviado) Estado.EnviadosSesion++; else Estado.ErroresSesion++;
 
         // El siguiente correo del buzón sale tras un retardo aleatorio que calcula Cadencia según su tope de hoy,
         // lo ya enviado y lo que queda de ventana. Cada buzón lleva el suyo.
@@ -485,7 +486,7 @@ LIMIT 1")
 
         await MarcarErrorAsync(bd, envio, permanente: true, respuesta, ct);
         await new GestorContactos(bd, _reloj, _plan).MarcarEmailIncorrectoAsync(envio.Email, respuesta, envio.Id,
-            EstadoContacto.Errado, ct);
+            EstadoContacto.RebotadoDuro, ct);
         NotificarDe(envio.Email, "ERROR", "Motor.RechazoDefinitivo", respuesta);
 
         if (await new FrenoSeguridad(bd, _reloj).EvaluarCampanaAsync(envio.IdCampana, ct) is not null)
@@ -498,7 +499,7 @@ LIMIT 1")
     {
         error = Recortar(error, 1000);
         var intentos = envio.Intentos + 1;
-        var estado = permanente || intentos >= IntentosMaximos ? EstadoEnvio.Error : EstadoEnvio.Reintento;
+        var estado = permanente || intentos >= IntentosMaximos ? EstadoEnvio.ErrorPermanente : EstadoEnvio.ErrorTemporal;
         var proximo = _reloj.GetUtcNow().UtcDateTime.AddMinutes(30 * intentos);
 
         await bd.Envios.Where(e => e.Id == envio.Id).ExecuteUpdateAsync(s => s
@@ -557,7 +558,7 @@ LIMIT 1")
         }
         catch (SesionMicrosoftCaducadaException ex)
         {
-            return new PruebaConexion(false, false, false, ex.Message, FalloConexion.SesionCaducada);
+            return new PruebaConexion(false, false, false, ex.Message, FalloConexion.SesionMicrosoft);
         }
     }
 

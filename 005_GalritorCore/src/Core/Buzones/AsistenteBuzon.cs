@@ -67,16 +67,16 @@ public sealed class AsistenteBuzon
                 var usuario = soloParteLocal ? email[..email.IndexOf('@', StringComparison.Ordinal)] : email;
                 return new SugerenciaBuzon(email, null, nombre.Length > 0 ? nombre : dominio,
                     smtp, imap, usuario, ProveedorPorDefecto.Dia, ProveedorPorDefecto.Hora,
-                    AutenticacionBuzon.Clave, OrigenSugerencia.Autoconfiguracion);
+                    AutenticacionBuzon.Contrasena, OrigenSugerencia.Autoconfiguracion);
             }
         }
 
         return new SugerenciaBuzon(email, null, dominio,
             Smtp: new ServidorCorreo("smtp." + dominio, 587, SeguridadConexion.StartTls),
-            Imap: new ServidorCorreo("imap." + dominio, 993, SeguridadConexion.SslTls),
+            Imap: new ServidorCorreo("imap." + dominio, 993, SeguridadConexion.SslImplicito),
             Usuario: email,
             ProveedorPorDefecto.Dia, ProveedorPorDefecto.Hora,
-            AutenticacionBuzon.Clave, OrigenSugerencia.Suposicion);
+            AutenticacionBuzon.Contrasena, OrigenSugerencia.Suposicion);
     }
 
     /// <summary>Convierte la ficha de un proveedor conocido en una sugerencia.</summary>

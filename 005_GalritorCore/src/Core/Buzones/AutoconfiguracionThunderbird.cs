@@ -79,7 +79,7 @@ public sealed class AutoconfiguracionThunderbird : IAutoconfiguracionCorreo
 
         var seguridad = ((string?)e.Element("socketType"))?.ToUpperInvariant() switch
         {
-            "SSL" => SeguridadConexion.SslTls,
+            "SSL" => SeguridadConexion.SslImplicito,
             "STARTTLS" => SeguridadConexion.StartTls,
             _ => SeguridadConexion.Ninguna
         };

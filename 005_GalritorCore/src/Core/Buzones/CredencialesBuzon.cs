@@ -25,7 +25,7 @@ public static class CredencialesBuzon
     public static async Task<string> SmtpAsync(Remitente r, IProtectorSecretos secretos,
         ITokensMicrosoft tokens, CancellationToken ct)
     {
-        return r.Autenticacion == AutenticacionBuzon.Microsoft
+        return r.Autenticacion == AutenticacionBuzon.Microsoft365
             ? await TokenAsync(r.Usuario ?? r.EmailDe, tokens, ct)
             : secretos.Desproteger(r.ContrasenaCifrada);
     }
@@ -44,7 +44,7 @@ public static class CredencialesBuzon
     /// </summary>
     public static bool UsaOAuthEnImap(Remitente r)
     {
-        return r.Autenticacion == AutenticacionBuzon.Microsoft &&
+        return r.Autenticacion == AutenticacionBuzon.Microsoft365 &&
                string.IsNullOrEmpty(r.ImapContrasenaCifrada);
     }
 

@@ -151,24 +151,32 @@ public sealed class ConsultasResultados(ContextoLocal bd, TimeProvider reloj, Se
     public async Task<List<FilaApertura>> AperturasAsync(FiltroResultados f, int maximo = 1000, CancellationToken ct = default)
     {
         plan.ExigirPro(Seguridad.FuncionPro.ResultadosAvanzados);
-        var filas = await Enviados(f).Where(e => e.NumAperturas > 0)
-            .OrderByDescending(e => e.NumAperturasHumanas).ThenByDescending(e => e.NumAperturas)
-            .ThenByDescending(e => e.FechaPrimeraApertura).Take(maximo)
-            .Select(e => new FilaApertura(e.Id, e.Email, Completo(e.Nombre, e.Apellidos), e.Empresa,
-                e.NumAperturas, e.NumAperturasHumanas, e.FechaPrimeraApertura, e.FechaUltimaApertura))
-            .ToListAsync(ct);
-        return filas;
+        var filas = await (from a in bd.Aperturas
+                           join e in Enviados(f) on a.IdEnvio equals e.Id
+                           join m in bd.Mensajes on e.IdMensaje equals m.Id
+                           join k in bd.Campanas on e.IdCampana equals k.Id
+                           join c in bd.Contactos on e.IdContacto equals c.Id into cs
+                           from c in cs.DefaultIfEmpty()
+                           orderby a.Fecha descending
+                           select new { a.Fecha, e.Email, c.Nombre, c.Apellidos, Campana = k.Nombre, m.Orden, a.EsProxy, a.Dispositivo })
+            .Take(maximo).ToListAsync(ct);
+        return filas.Select(x => new FilaApertura(x.Fecha, x.Email, Completo(x.Nombre, x.Apellidos) ?? "", x.Campana,
+            x.Orden, x.EsProxy, x.Dispositivo ?? "")).ToList();
     }
 
     public async Task<List<FilaClic>> ClicsAsync(FiltroResultados f, int maximo = 1000, CancellationToken ct = default)
     {
         plan.ExigirPro(Seguridad.FuncionPro.ResultadosAvanzados);
-        var filas = await Enviados(f).Where(e => e.NumClics > 0)
-            .OrderByDescending(e => e.NumClics).ThenByDescending(e => e.FechaPrimerClic).Take(maximo)
-            .Select(e => new FilaClic(e.Id, e.Email, Completo(e.Nombre, e.Apellidos), e.Empresa,
-                e.NumClics, e.FechaPrimerClic, e.FechaUltimoClic))
-            .ToListAsync(ct);
-        return filas;
+        var filas = await (from x in bd.Clics
+                           join e in Enviados(f) on x.IdEnvio equals e.Id
+                           join m in bd.Mensajes on e.IdMensaje equals m.Id
+                           join k in bd.Campanas on e.IdCampana equals k.Id
+                           join c in bd.Contactos on e.IdContacto equals c.Id into cs
+                           from c in cs.DefaultIfEmpty()
+                           orderby x.Fecha descending
+                           select new { x.Fecha, e.Email, c.Nombre, c.Apellidos, Campana = k.Nombre, m.Orden, x.Url })
+            .Take(maximo).ToListAsync(ct);
+        return filas.Select(x => new FilaClic(x.Fecha, x.Email, Completo(x.Nombre, x.Apellidos), x.Campana, x.Orden, x.Url)).ToList();
     }
 
     /// <summary>
@@ -193,6 +201,6 @@ public sealed class ConsultasResultados(ContextoLocal bd, TimeProvider reloj, Se
             x.Telefono, x.TotalClics, x.Aperturas, x.UltimoClic, x.UltimaRespuesta)).ToList();
     }
 
-    private static string Completo(string nombre, string apellidos) =>
+    private static string? Completo(string? nombre, string? apellidos) =>
         Contacto.NombreYApellidos(nombre, apellidos);
 }

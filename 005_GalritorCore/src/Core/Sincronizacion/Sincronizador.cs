@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using Galritor.Contratos;
 using Galritor.Contratos.Api;
 using Galritor.Core.Correo;
-using Galritor.Core.Diagnostico;
 using Galritor.Core.Licencias;
 using Galritor.Core.Plantillas;
 using Galritor.Core.Seguridad;

@@ -2,7 +2,6 @@
 // merece la pena mirar algo antes.
 using System;
 using System.Collections.Generic;
-using Galritor.Core.Comprobaciones;
 using Galritor.Textos;
 
 namespace Galritor.Core.Campanas;
@@ -25,7 +24,7 @@ public sealed record ComprobacionArranque(
 }
 
 /// <summary>Se ha intentado relanzar una campaña que ya tiene envíos.</summary>
-public sealed class CampanaConEnviosException : InvalidOperationException
+public sealed class CampanaConEnviosException(int enviados) : InvalidOperationException
 {
-    public int Enviados { get; }
+    public int Enviados { get; } = enviados;
 }

@@ -92,7 +92,7 @@ public sealed class ComprobacionesRemitente(IConsultasDns dns, TimeProvider relo
             // alguna de las direcciones del servidor.
             var evaluador = new EvaluadorSpf(dns);
             foreach (var ip in (await dns.DireccionesAsync(r.Servidor, ct)).Take(3))
-                if (await evaluador.EvaluarAsync(ip, dominio, ct) == ResultadoSpf.Coincide) { incluye = true; break; }
+                if (await evaluador.EvaluarAsync(ip, dominio, ct) == ResultadoSpf.Pass) { incluye = true; break; }
         }
         if (!incluye)
             hallazgos.Add(proveedor?.IncludeSpf is null ? "spf.servidor-sin-confirmar" : "spf.falta-proveedor");

@@ -22,7 +22,7 @@ public sealed class GestorContactos(ContextoLocal bd, TimeProvider reloj, IPlanA
         c.EmailNorm = ValidadorEmail.Normalizar(c.Email);
         c.Dominio = ValidadorEmail.DominioDe(c.Email);
         if (await EstaVetadoAsync(c.EmailNorm, ct))
-            throw new ContactoVetadoException(c.Email);
+            throw new ContactoVetadoException(Huellas.Pista(c.Email), Huellas.De(c.Email));
 
         if (c.Id == 0)
         {
@@ -125,7 +125,7 @@ public sealed class GestorContactos(ContextoLocal bd, TimeProvider reloj, IPlanA
     /// y cancela los envíos pendientes. Atómico: una única transacción para contadores, supresión y rebote.
     /// </summary>
     public async Task<ResultadoBaja> MarcarEmailIncorrectoAsync(
-        string email, string motivo, long? idEnvio = null, EstadoContacto estado = EstadoContacto.Incorrecto,
+        string email, string motivo, long? idEnvio = null, EstadoContacto estado = EstadoContacto.EmailInvalido,
         CancellationToken ct = default)
     {
         var norm = ValidadorEmail.Normalizar(email);
@@ -200,7 +200,7 @@ public sealed class GestorContactos(ContextoLocal bd, TimeProvider reloj, IPlanA
         if (acumulado >= umbral && !resultado.YaEstaba)
         {
             var motivoFinal = TextosCore.Interfaz("Rebote.BlandosAcumulados", motivo, acumulado);
-            var baja = await MarcarEmailIncorrectoAsync(norm, motivoFinal, null, EstadoContacto.Incorrecto, ct);
+            var baja = await MarcarEmailIncorrectoAsync(norm, motivoFinal, null, EstadoContacto.EmailInvalido, ct);
             resultado.EnviosCancelados = baja.EnviosCancelados;
             resultado.Superado = true;
         }

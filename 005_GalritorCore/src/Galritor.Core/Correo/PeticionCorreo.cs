@@ -1,5 +1,3 @@
-using Galritor.Core.Cuentas;
-
 namespace Galritor.Core.Correo;
 
 /// <summary>

@@ -17,7 +17,7 @@ public static class Cadencia
         var minimoPorGaran = Math.Max(1, remitente.IntervaloMinSeg);
         var porAncho = remitente.LimiteHorario > 0 ? 3600.0 / remitente.LimiteHorario : minimoPorGaran;
         // El espaciado que reparte lo que queda de la cuota del día hasta el cierre de la franja.
-        var porCuotaDelDia = minimoPorGaran;
+        double porCuotaDelDia = minimoPorGaran;
         var porLaQueQueda = limiteDeHoy - enviadosHoy;
         if (porLaQueQueda > 0 && segundosHastaElCierre > 0)
         {

@@ -233,7 +233,7 @@ public sealed class Importador(
                 f.EmailNorm = f.Email = "";
                 f.Valores.Clear();
             }
-            else if (c.Problema == ProblemaEmail.ErrataEnElDominio)
+            else if (c.Problema == ProblemaEmail.Errata_dominio)
             {
                 // Un indicador, no una regla: se marca también si es válido o si ya
                 // existe, para que la sugerencia pueda llegar a verse.
@@ -273,8 +273,8 @@ public sealed class Importador(
             foreach (var f in nuevos)
             {
                 var e = estado.GetValueOrDefault(ValidadorEmail.DominioDe(f.EmailNorm),
-                    EstadoDominio.Correcto);
-                if (e is EstadoDominio.SinCorreo or EstadoDominio.Inexistente)
+                    EstadoDominio.Contactable);
+                if (e is EstadoDominio.SinCorreo or EstadoDominio.NoExiste)
                     f.Clase = ClaseFila.DominioSinCorreo;
                 else if (e == EstadoDominio.Desconocido)
                     f.Clase = ClaseFila.DominioSinComprobar;
@@ -436,7 +436,7 @@ public sealed class Importador(
             // se acepta si se reconoce y, si no, se usa el idioma por defecto.
             Idioma = IdiomaDe(V("Idioma", 20)) ?? idiomaPorDefecto,
             Alta = ahora,
-            Estado = EstadoContacto.Nuevo,
+            Estado = EstadoContacto.Activo,
             Token = GestorContactos.NuevoToken(),
             OrigenDato = op.Origen.Trim(),
             BaseLegal = op.BaseLegal.Trim(),

@@ -16,7 +16,7 @@ public interface IPlanActual
 }
 
 /// <summary>El plan de este proceso, con un tipo fijo que puede cambiarse.</summary>
-public sealed class PlanFijo(TipoLicencia tipo = TipoLicencia.Free) : IPlanActual
+public sealed class PlanFijo(TipoLicencia tipo = TipoLicencia.Gratis) : IPlanActual
 {
     /// <inheritdoc/>
     public TipoLicencia Tipo { get; set; } = tipo;

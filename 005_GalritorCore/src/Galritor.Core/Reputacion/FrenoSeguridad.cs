@@ -80,10 +80,10 @@ public sealed class FrenoSeguridad
         int bajas = ventana.Count(e => e.Baja);
 
         if (rebotes > ventana.Count * TopeRebotes)
-            return await PausarCampanaAsync(campana, TipoFreno.TopeRebotes, rebotes, ventana.Count, ct);
+            return await PausarCampanaAsync(campana, TipoFreno.RebotesCampana, rebotes, ventana.Count, ct);
 
         if (bajas > ventana.Count * TopeBajas)
-            return await PausarCampanaAsync(campana, TipoFreno.TopeBajas, bajas, ventana.Count, ct);
+            return await PausarCampanaAsync(campana, TipoFreno.BajasCampana, bajas, ventana.Count, ct);
 
         return null;
     }
@@ -126,7 +126,7 @@ public sealed class FrenoSeguridad
         string detalle = Detalle(enviados, DiasProveedor);
 
         _bd.ProveedoresPausados.Add(new ProveedorPausado { Dominio = dominio, Desde = ahora, Motivo = detalle });
-        var aviso = new AvisoFreno { Fecha = ahora, Tipo = TipoFreno.Proveedor, Dominio = dominio, Detalle = detalle };
+        var aviso = new AvisoFreno { Fecha = ahora, Tipo = TipoFreno.ProveedorSinRespuesta, Dominio = dominio, Detalle = detalle };
         _bd.AvisosFreno.Add(aviso);
 
         await _bd.SaveChangesAsync(ct);
@@ -167,7 +167,7 @@ public sealed class FrenoSeguridad
         var aviso = new AvisoFreno
         {
             Fecha = ahora,
-            Tipo = TipoFreno.Buzon,
+            Tipo = TipoFreno.RechazoAlBuzon,
             IdRemitente = idRemitente,
             Detalle = Recortar(respuesta, 300),
         };

@@ -61,6 +61,6 @@ public sealed class LimpiezaInactivos
     /// </summary>
     public Task<int> ReactivarAsync(IReadOnlyCollection<int> ids, CancellationToken ct = default)
         => _bd.Contactos
-            .Where(c => ids.Contains(c.Id) && c.Estado == EstadoContacto.BajaPorInactividad)
+            .Where(c => ids.Contains(c.Id) && c.Estado == EstadoContacto.Inactivo)
             .ExecuteUpdateAsync(s => s.SetProperty(c => c.Estado, EstadoContacto.Activo), ct);
 }

@@ -146,7 +146,7 @@ public sealed class SincronizadorGalritor(
 			}
 
 			pagina = await api.GetAsync<PaginaEventos>(
-				$"/v1/eventos?cursor={cursor.ToString(CultureInfo.InvariantCulture)}", ct, alUsuario: true);
+				$"/v1/eventos?cursor={cursor.ToString(CultureInfo.InvariantCulture)}", ct, firmar: true);
 
 			if (pagina.Eventos.Count > 0)
 			{
@@ -193,7 +193,7 @@ public sealed class SincronizadorGalritor(
 			case TipoEvento.Apertura:
 				bd.Aperturas.Add(new Apertura
 				{
-					IdEnvio = envio.Id, Fecha = fecha, EsProxy = e.EsProxy, Dispositivo = Dispositivo(e.Dispositivo),
+					IdEnvio = envio.Id, Fecha = fecha, EsProxy = e.EsProxy, Dispositivo = Dispositivo(e.Dispositivo ?? default),
 				});
 				envio.NumAperturas++;
 				envio.PrimeraApertura ??= fecha;
@@ -375,7 +375,7 @@ public sealed class SincronizadorGalritor(
 			var ruta = string.Concat(
 				$"/v1/festivos?pais={pais}&anio={a.ToString(CultureInfo.InvariantCulture)}",
 				region.Length > 0 ? "&region=" + Uri.EscapeDataString(region) : "");
-			var festivos = await api.GetAsync<List<Festivo>>(ruta, ct, alUsuario: true);
+			var festivos = await api.GetAsync<List<Festivo>>(ruta, ct, firmar: true);
 			var inicio = new DateOnly(a, 1, 1);
 			var fin = new DateOnly(a, 12, 31);
 
@@ -409,7 +409,7 @@ public sealed class SincronizadorGalritor(
 		if (!await TocaAsync(ajustes, "Sincronizacion.Avisos", IntervaloAvisos, ct))
 			return;
 
-		var avisos = await api.GetAsync<List<AvisoGalritor>>("/v1/avisos", ct, alUsuario: true);
+		var avisos = await api.GetAsync<List<AvisoGalritor>>("/v1/avisos", ct, firmar: true);
 		await ajustes.GuardarAsync("Avisos.Galritor", JsonSerializer.Serialize(avisos, ClienteApi.Json), ct);
 		await ajustes.GuardarAsync("Sincronizacion.Avisos", Fecha(reloj.GetUtcNow().UtcDateTime), ct);
 	}
@@ -512,7 +512,7 @@ public sealed class SincronizadorGalritor(
 			}
 
 			pagina = await api.GetAsync<PaginaAltas>(
-				$"/v1/altas/pendientes?cursor={cursor.ToString(CultureInfo.InvariantCulture)}", ct, alUsuario: true);
+				$"/v1/altas/pendientes?cursor={cursor.ToString(CultureInfo.InvariantCulture)}", ct, firmar: true);
 
 			if (pagina.Altas.Count > 0)
 			{

@@ -7,13 +7,14 @@ namespace Galritor.Core.Correo;
 
 /// <summary>
 /// Resolutor que consulta a servidores DNS publicos, uno principal y otro de reserva,
-/// sin memoria caché.
+/// sin memoria caché. <paramref name="servidores"/> pone otros en su lugar (el primero, principal).
 /// </summary>
-public sealed class ResolutorDnsPublico : IResolutorDns
+public sealed class ResolutorDnsPublico(IReadOnlyList<IPEndPoint>? servidores = null) : IResolutorDns
 {
-    private readonly LookupClient[] _clientes = { Cliente("8.8.8.8"), Cliente("1.1.1.1") };
+    private readonly LookupClient[] _clientes = servidores is { Count: > 0 } ? [.. servidores.Select(Cliente)]
+        : [Cliente(new IPEndPoint(IPAddress.Parse("8.8.8.8"), 53)), Cliente(new IPEndPoint(IPAddress.Parse("1.1.1.1"), 53))];
 
-    private static LookupClient Cliente(string ip) => new(new LookupClientOptions(IPAddress.Parse(ip))
+    private static LookupClient Cliente(IPEndPoint servidor) => new(new LookupClientOptions(servidor)
     {
         Timeout = TimeSpan.FromSeconds(4),
         Retries = 1,

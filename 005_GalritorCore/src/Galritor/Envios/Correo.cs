@@ -87,7 +87,7 @@ public sealed class EntregaMailKit : IEntregaCorreo
         (MailKit.Net.Smtp.SmtpClient cliente, Remitente remitente, string contrasena,
         CancellationToken ct)
     {
-        if (remitente.Autenticacion == AutenticacionBuzon.OAuth2Microsoft)
+        if (remitente.Autenticacion == AutenticacionBuzon.Microsoft365)
         {
             await cliente.AuthenticateAsync(
                 new MailKit.Security.SaslMechanismOAuth2(remitente.Usuario ?? remitente.EmailDe, contrasena),
@@ -105,8 +105,8 @@ public sealed class EntregaMailKit : IEntregaCorreo
 
     public static MailKit.Security.SecureSocketOptions
         Seguridad(SeguridadConexion s) => s switch {
-            SeguridadConexion.Tls => MailKit.Security.SecureSocketOptions.StartTlsWhenAvailable,
-            SeguridadConexion.Ssl => MailKit.Security.SecureSocketOptions.SslOnConnect,
-            _ => MailKit.Security.SecureSocketOptions.None
+            SeguridadConexion.StartTls => MailKit.Security.SecureSocketOptions.StartTls,
+            SeguridadConexion.SslImplicito => MailKit.Security.SecureSocketOptions.SslOnConnect,
+            _ => MailKit.Security.SecureSocketOptions.StartTlsWhenAvailable
         };
 }

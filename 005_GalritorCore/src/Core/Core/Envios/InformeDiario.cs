@@ -75,17 +75,17 @@ public sealed class InformeDiario : IInformeDiario
             if (!MimeKit.MailboxAddress.TryParse(destino!.Trim(), out var para))
                 return new ResultadoInforme(false, TextosCore.En(idioma, "Error.DestinatarioInvalido"));
 
-            var credencial = await new Credenciales(secretos, tokens).PrepararAsync(remitente, ahora: reloj.GetUtcNow(), ct: ct);
+            var credencial = await Buzones.CredencialesBuzon.SmtpAsync(remitente, secretos, tokens, ct);
             if (credencial is null) return new ResultadoInforme(false, TextosCore.En(idioma, "Error.DestinatarioAusente"));
 
-            await entrega.EntregarReadOnlyAsync(remitente, [para], mensaje, credencial, ct);
+            await entrega.EnviarAsync(remitente, credencial, mensaje, ct);
 
             if (!prueba)
             {
                 await using var bd2 = await fabrica.CreateDbContextAsync(ct);
                 await new Ajustes(bd2).DefinirAsync("InformeDiarioUltimo", Dia(reloj.GetLocalNow().DateTime), ct);
             }
-            return ResultadoInforme.Correcto;
+            return new ResultadoInforme(true, mensaje.Subject);
         }
         catch (Exception e)
         {
@@ -136,7 +136,7 @@ public sealed class InformeDiario : IInformeDiario
 
             BajasHoy = await envios.CountAsync(e => e.FechaBaja >= hoyUtc && e.FechaBaja < mananaUtc, ct),
             RebotesHoy = await envios.CountAsync(e => e.Rebotado && e.FechaEnvio >= hoyUtc && e.FechaEnvio < mananaUtc, ct),
-            ErroresHoy = await envios.CountAsync(e => ((int)e.Estado == (int)EstadoEnvio.Error || (int)e.Estado == (int)EstadoEnvio.Fallido)
+            ErroresHoy = await envios.CountAsync(e => ((int)e.Estado == (int)EstadoEnvio.ErrorPermanente || (int)e.Estado == (int)EstadoEnvio.ErrorTemporal)
                 && e.ProximoIntento >= hoyUtc, ct),
             EnCola = await envios.CountAsync(e => (int)e.Estado == (int)EstadoEnvio.Pendiente, ct),
 
@@ -156,7 +156,7 @@ public sealed class InformeDiario : IInformeDiario
             .Select(x => (x.Campana, x.Enviados, x.Abiertos)));
 
         d.Devueltos.AddRange((await bd.Contactos.AsNoTracking()
-            .Where(c => ((int)c.Estado == (int)EstadoContacto.Baja || (int)c.Estado == (int)EstadoContacto.Rebotado)
+            .Where(c => ((int)c.Estado == (int)EstadoContacto.BajaVoluntaria || (int)c.Estado == (int)EstadoContacto.RebotadoDuro)
                 && c.Baja >= hoyUtc && c.Baja < mananaUtc)
             .OrderByDescending(c => c.Baja)
             .Take(MaximoDevueltos)

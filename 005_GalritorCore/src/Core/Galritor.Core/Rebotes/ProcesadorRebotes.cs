@@ -226,12 +226,12 @@ public sealed class ProcesadorRebotes
             rebote.Comprobacion = ComprobadorDominio.Explicacion(comprobacion);
             // "Sin correo" y también "servidor muerto": en cuanto no hay
             // dirección en la que recibir, el contacto está muerto.
-            if (comprobacion is EstadoDominio.SinCorreo or EstadoDominio.ServidorMuerto)
+            if (comprobacion is EstadoDominio.SinCorreo or EstadoDominio.NoExiste)
             {
                 informe.DominiosMuertos++;
                 rebote.Tipo = TipoRebote.BuzonInexistente;
             }
-            else if (comprobacion == EstadoDominio.ConCorreo)
+            else if (comprobacion == EstadoDominio.Contactable)
                 rebote.Tipo = TipoRebote.ServidorNoResponde;
         }
 
@@ -286,7 +286,7 @@ public sealed class ProcesadorRebotes
                 var r = await gestor.MarcarEmailIncorrectoAsync(rebote.Email,
                     TextosCore.Interfaz("Rebote.Recibido", motivo.Trim()),
                     rebote.IdEnvio > 0 ? rebote.IdEnvio : null,
-                    EstadoContacto.EmailIncorrecto, ct);
+                    EstadoContacto.RebotadoDuro, ct);
                 informe.ContactosMarcados++;
                 if (r.YaEstaba) informe.YaEstabanDeBaja++;
                 informe.EnviosCancelados += r.EnviosCancelados;
@@ -340,7 +340,7 @@ public sealed class ProcesadorRebotes
         if (idContacto == 0) return;
         rebote.IdContacto = idContacto;
         rebote.IdEnvio = await bd.Envios.AsNoTracking()
-            .Where(e => e.IdContacto == idContacto && e.Estado == (int)EstadoEnvio.Enviado)
+            .Where(e => e.IdContacto == idContacto && e.Estado == EstadoEnvio.Enviado)
             .OrderByDescending(e => e.FechaEnvio).ThenByDescending(e => e.Id)
             .Select(e => e.Id).FirstOrDefaultAsync(ct);
     }

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using Galritor.Contratos.Dominio.Correo;
 
 namespace Galritor.Core.Correo;
 
@@ -110,7 +109,7 @@ public sealed class ComprobadorDominio
     public static EstadoDominio Decidir(RespuestaDns mx1, RespuestaDns mx2, RespuestaDns ns, RespuestaDns ip)
     {
         // Un buzón que acepta correo es concluyente.
-        if (mx1 == RespuestaDns.Responde || mx2 == RespuestaDns.Responde)
+        if (mx1 == RespuestaDns.Registros || mx2 == RespuestaDns.Registros)
             return EstadoDominio.Contactable;
 
         // El dominio dice de forma clara que no acepta correo (MX nulo, RFC 7505).
@@ -118,7 +117,7 @@ public sealed class ComprobadorDominio
             return EstadoDominio.SinCorreo;
 
         // Sin MX, el correo puede entregarse directamente a la dirección del dominio.
-        if (ip == RespuestaDns.Responde)
+        if (ip == RespuestaDns.Registros)
             return EstadoDominio.Contactable;
 
         var dns = new[] { mx1, mx2, ns, ip };
@@ -131,12 +130,12 @@ public sealed class ComprobadorDominio
         if (ip == RespuestaDns.SinRespuesta) return EstadoDominio.Desconocido;
 
         // El dominio está delegado pero no tiene ni MX ni dirección: no recibe correo.
-        if (ns == RespuestaDns.Responde) return EstadoDominio.SinCorreo;
+        if (ns == RespuestaDns.Registros) return EstadoDominio.SinCorreo;
 
         if (dns.Contains(RespuestaDns.SinRespuesta))
             return EstadoDominio.SinCorreo;
 
-        if (dns.Contains(RespuestaDns.Desconocido))
+        if (dns.Contains(RespuestaDns.FalloServidor))
             return EstadoDominio.Desconocido;
 
         return EstadoDominio.SinCorreo;

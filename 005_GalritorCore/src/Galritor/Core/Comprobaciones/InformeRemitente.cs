@@ -21,9 +21,9 @@ public sealed record InformeRemitente(
     /// el resultado es no concluyente.</summary>
     public ResultadoComprobacion General =>
         Resultados.Where(r => !r.Informativo).Select(r => r.Resultado)
-            .DefaultIfEmpty(ResultadoComprobacion.NoConcluyente)
+            .DefaultIfEmpty(ResultadoComprobacion.Desconocido)
             .OrderBy(r => r switch
-            { ResultadoComprobacion.Error => 0, ResultadoComprobacion.Aviso => 1, ResultadoComprobacion.NoConcluyente => 2, _ => 3 })
+            { ResultadoComprobacion.Critico => 0, ResultadoComprobacion.Aviso => 1, ResultadoComprobacion.Desconocido => 2, _ => 3 })
             .First();
 
     public string ComoJson() => JsonSerializer.Serialize(this, Json);

@@ -1,7 +1,5 @@
 namespace Galritor.Core.Importacion;
 
-using Galritor.Core.Etiquetas;
-
 /// <summary>Los errores que se muestran al usuario: se nombran para poder rechazar la importación sin que
 /// suene a fallo.</summary>
 public sealed class ImportacionSinBaseLegalException : InvalidOperationException

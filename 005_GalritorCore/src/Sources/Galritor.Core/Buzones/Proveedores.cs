@@ -77,7 +77,7 @@ public static class Proveedores
         "microsoft365", "Microsoft 365",
         StartTls("smtp.office365.com"), Imap("outlook.office365.com"),
         CupoDiario: 400, CupoHora: 60,
-        Autenticacion: AutenticacionBuzon.OAuth,
+        Autenticacion: AutenticacionBuzon.Microsoft365,
         DominiosCorreo: System.Array.Empty<string>(),
         PatronesMx: ["mail.protection.outlook.com", "outlook.com"])
     {
@@ -89,7 +89,7 @@ public static class Proveedores
         "outlook", "Outlook.com",
         StartTls("smtp-mail.outlook.com"), Imap("outlook.office365.com"),
         CupoDiario: 100, CupoHora: 20,
-        Autenticacion: AutenticacionBuzon.OAuth,
+        Autenticacion: AutenticacionBuzon.Microsoft365,
         DominiosCorreo: ["outlook.com", "outlook.es", "outlook.fr", "outlook.it", "outlook.de",
                          "hotmail.com", "hotmail.es", "hotmail.fr", "hotmail.it", "hotmail.de",
                          "live.com", "live.fr", "live.it", "msn.com"],
@@ -99,7 +99,7 @@ public static class Proveedores
         "ionos", "IONOS",
         StartTls("smtp.ionos.es"), Imap("imap.ionos.es"),
         CupoDiario: 200, CupoHora: 40,
-        Autenticacion: AutenticacionBuzon.Usuario,
+        Autenticacion: AutenticacionBuzon.Contrasena,
         DominiosCorreo: System.Array.Empty<string>(),
         PatronesMx: ["ionos.es", "ionos.de", "ionos.fr", "ionos.it", "ionos.co.uk", "ionos.com",
                      "kundenserver.de", "perfora.net"])
@@ -112,7 +112,7 @@ public static class Proveedores
         "arsys", "Arsys",
         Ssl("smtp.serviciodecorreo.es"), Imap("imap.serviciodecorreo.es"),
         CupoDiario: 200, CupoHora: 40,
-        Autenticacion: AutenticacionBuzon.Usuario,
+        Autenticacion: AutenticacionBuzon.Contrasena,
         DominiosCorreo: System.Array.Empty<string>(),
         PatronesMx: ["serviciodecorreo.es", "arsmtp.com", "arsys.es"]);
 
@@ -120,7 +120,7 @@ public static class Proveedores
         "dinahosting", "Dinahosting",
         StartTls("smtp.dinahosting.com"), Imap("imap.dinahosting.com"),
         CupoDiario: 200, CupoHora: 40,
-        Autenticacion: AutenticacionBuzon.Usuario,
+        Autenticacion: AutenticacionBuzon.Contrasena,
         DominiosCorreo: System.Array.Empty<string>(),
         PatronesMx: ["dinahosting.com"]);
 
@@ -128,7 +128,7 @@ public static class Proveedores
         "hostinger", "Hostinger",
         Ssl("smtp.hostinger.com"), Imap("imap.hostinger.com"),
         CupoDiario: 200, CupoHora: 40,
-        Autenticacion: AutenticacionBuzon.Usuario,
+        Autenticacion: AutenticacionBuzon.Contrasena,
         DominiosCorreo: System.Array.Empty<string>(),
         PatronesMx: ["hostinger.com", "hostinger.es", "hostinger.fr", "hostinger.it", "hostinger.de"])
     {
@@ -140,7 +140,7 @@ public static class Proveedores
         "ovh", "OVHcloud",
         Ssl("ssl0.ovh.net"), Imap("ssl0.ovh.net"),
         CupoDiario: 200, CupoHora: 40,
-        Autenticacion: AutenticacionBuzon.Usuario,
+        Autenticacion: AutenticacionBuzon.Contrasena,
         DominiosCorreo: System.Array.Empty<string>(),
         PatronesMx: ["mail.ovh.net", "ovh.net"])
     {
@@ -152,7 +152,7 @@ public static class Proveedores
         "strato", "STRATO",
         Ssl("smtp.strato.de"), Imap("imap.strato.de"),
         CupoDiario: 200, CupoHora: 40,
-        Autenticacion: AutenticacionBuzon.Usuario,
+        Autenticacion: AutenticacionBuzon.Contrasena,
         DominiosCorreo: System.Array.Empty<string>(),
         PatronesMx: ["rzone.de", "strato.de"]);
 
@@ -160,7 +160,7 @@ public static class Proveedores
         "aruba", "Aruba",
         Ssl("smtps.aruba.it"), Imap("imaps.aruba.it"),
         CupoDiario: 200, CupoHora: 40,
-        Autenticacion: AutenticacionBuzon.Usuario,
+        Autenticacion: AutenticacionBuzon.Contrasena,
         DominiosCorreo: System.Array.Empty<string>(),
         PatronesMx: ["aruba.it"])
     {
@@ -172,7 +172,7 @@ public static class Proveedores
         "register-it", "Register.it",
         Ssl("authsmtp.securemail.pro"), Imap("imaps.securemail.pro"),
         CupoDiario: 200, CupoHora: 40,
-        Autenticacion: AutenticacionBuzon.Usuario,
+        Autenticacion: AutenticacionBuzon.Contrasena,
         DominiosCorreo: System.Array.Empty<string>(),
         PatronesMx: ["register.it", "securemail.pro"]);
 
@@ -180,7 +180,7 @@ public static class Proveedores
         "orange", "Orange",
         Ssl("smtp.orange.fr"), Imap("imap.orange.fr"),
         CupoDiario: 100, CupoHora: 20,
-        Autenticacion: AutenticacionBuzon.Usuario,
+        Autenticacion: AutenticacionBuzon.Contrasena,
         DominiosCorreo: ["orange.fr", "wanadoo.fr"],
         PatronesMx: ["orange.fr"]);
 
@@ -188,7 +188,7 @@ public static class Proveedores
         "free", "Free",
         Ssl("smtp.free.fr"), Imap("imap.free.fr"),
         CupoDiario: 100, CupoHora: 20,
-        Autenticacion: AutenticacionBuzon.Usuario,
+        Autenticacion: AutenticacionBuzon.Contrasena,
         DominiosCorreo: ["free.fr"],
         PatronesMx: ["free.fr"]);
 
@@ -196,7 +196,7 @@ public static class Proveedores
         "gmx", "GMX",
         StartTls("mail.gmx.net"), Imap("imap.gmx.net"),
         CupoDiario: 100, CupoHora: 20,
-        Autenticacion: AutenticacionBuzon.Usuario,
+        Autenticacion: AutenticacionBuzon.Contrasena,
         DominiosCorreo: ["gmx.de", "gmx.net", "gmx.at", "gmx.ch", "gmx.es", "gmx.fr", "gmx.com"],
         PatronesMx: ["gmx.net", "gmx.com"]);
 
@@ -204,7 +204,7 @@ public static class Proveedores
         "zoho", "Zoho Mail",
         Ssl("smtp.zoho.eu"), Imap("imap.zoho.eu"),
         CupoDiario: 200, CupoHora: 40,
-        Autenticacion: AutenticacionBuzon.Usuario,
+        Autenticacion: AutenticacionBuzon.Contrasena,
         DominiosCorreo: ["zohomail.eu", "zoho.eu"],
         PatronesMx: ["zoho.eu", "zoho.com", "zohomail.com"])
     {
@@ -216,7 +216,7 @@ public static class Proveedores
         "amazon-ses", "Amazon SES",
         StartTls("email-smtp.eu-west-1.amazonaws.com"), Imap: null,
         CupoDiario: 1000, CupoHora: 200,
-        Autenticacion: AutenticacionBuzon.Usuario,
+        Autenticacion: AutenticacionBuzon.Contrasena,
         DominiosCorreo: System.Array.Empty<string>(),
         PatronesMx: System.Array.Empty<string>())
     {
@@ -227,7 +227,7 @@ public static class Proveedores
         "brevo", "Brevo",
         StartTls("smtp-relay.brevo.com"), Imap: null,
         CupoDiario: 1000, CupoHora: 200,
-        Autenticacion: AutenticacionBuzon.Usuario,
+        Autenticacion: AutenticacionBuzon.Contrasena,
         DominiosCorreo: System.Array.Empty<string>(),
         PatronesMx: System.Array.Empty<string>())
     {
@@ -294,7 +294,7 @@ public static class Proveedores
     }
 
     // Los puertos habituales de cada modo de conexión: los mismos que se proponen al crear el buzón.
-    private static ServidorCorreo Ssl(string host) => new(host, 465, SeguridadConexion.Ssl);
+    private static ServidorCorreo Ssl(string host) => new(host, 465, SeguridadConexion.SslImplicito);
     private static ServidorCorreo StartTls(string host) => new(host, 587, SeguridadConexion.StartTls);
-    private static ServidorCorreo Imap(string host) => new(host, 993, SeguridadConexion.Ssl);
+    private static ServidorCorreo Imap(string host) => new(host, 993, SeguridadConexion.SslImplicito);
 }

@@ -235,11 +235,11 @@ namespace Galritor.Core.Respuestas
             string motivo = TextosCore.Interfaz("Respuestas.Motivo");
             switch (campana)
             {
-                case SalidaAlResponder.BajaEnEstaSecuencia:
+                case SalidaAlResponder.DeEstaCampana:
                     await gestor.DessuscribirAsync(envio.IdCampana, [envio.IdContacto], motivo, ct);
                     break;
 
-                case SalidaAlResponder.BajaEnTodasLasSecuencias:
+                case SalidaAlResponder.DeTodas:
                     var secuencias = await bd.Suscripciones
                         .Where(s => s.IdContacto == envio.IdContacto && s.Activa)
                         .Select(s => s.IdCampana)

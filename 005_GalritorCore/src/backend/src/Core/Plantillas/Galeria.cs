@@ -1,6 +1,3 @@
-using Galritor.Core.Textos;
-using Galritor.Datos.Enums;
-
 namespace Galritor.Core.Plantillas;
 
 public sealed record CorreoEjemplo(string Base, string Diseno, IReadOnlyList<PiezaEjemplo> Piezas)

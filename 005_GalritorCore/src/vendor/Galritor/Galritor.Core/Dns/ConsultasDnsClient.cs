@@ -136,15 +136,14 @@ public sealed class ConsultasDnsClient : IConsultasDns
 		}
 	}
 
-	public ConsultasDnsClient()
+	/// <param name="servidores">Los servidores DNS a los que preguntar; sin ellos, los del sistema.</param>
+	public ConsultasDnsClient(IReadOnlyList<IPEndPoint>? servidores = null)
 	{
-		var opciones = new LookupClientOptions
-		{
-			Timeout = TimeSpan.FromSeconds(5),
-			Retries = 1,
-			UseCache = true,
-			ThrowDnsErrors = false
-		};
+		var opciones = servidores is { Count: > 0 } ? new LookupClientOptions([.. servidores]) : new LookupClientOptions();
+		opciones.Timeout = TimeSpan.FromSeconds(5);
+		opciones.Retries = 1;
+		opciones.UseCache = true;
+		opciones.ThrowDnsErrors = false;
 		_dns = new LookupClient(opciones);
 	}
 }
