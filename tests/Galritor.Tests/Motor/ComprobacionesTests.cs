@@ -1,0 +1,77 @@
+using System.Net;
+using Galritor.Contratos.Api;
+using Galritor.Core.Comprobaciones;
+using Galritor.Core.Correo;
+using Galritor.Core.Dns;
+using Galritor.Datos.Modelo;
+
+namespace Galritor.Tests.Motor;
+
+public sealed class ComprobacionesTests
+{
+    private static readonly TimeProvider Reloj = TimeProvider.System;
+
+    /// <summary>Un DNS que contesta lo que la prueba le pone.</summary>
+    private sealed class DnsFalso : IConsultasDns
+    {
+        public Dictionary<string, string[]> Txt { get; } = [];
+        public Dictionary<string, IPAddress[]> Ip { get; } = [];
+        public Task<(EstadoDnsbl, string)> DnsblAsync(string nombre, CancellationToken ct) => throw new NotSupportedException();
+        public Task<IReadOnlyList<string>> TxtAsync(string nombre, CancellationToken ct) => Task.FromResult<IReadOnlyList<string>>(Txt.GetValueOrDefault(nombre, []));
+        public Task<IReadOnlyList<IPAddress>> DireccionesAsync(string nombre, CancellationToken ct) => Task.FromResult<IReadOnlyList<IPAddress>>(Ip.GetValueOrDefault(nombre, []));
+        public Task<IReadOnlyList<string>> MxAsync(string nombre, CancellationToken ct) => Task.FromResult<IReadOnlyList<string>>([]);
+    }
+
+    [Fact]
+    public async Task ElSpfAutorizaOFallaYSePasaDeConsultas()
+    {
+        var dns = new DnsFalso();
+        dns.Txt["galritor.test"] = ["v=spf1 ip4:192.0.2.0/24 -all"];
+        dns.Ip["smtp.galritor.test"] = [IPAddress.Parse("192.0.2.10")];
+        dns.Txt["lejos.test"] = ["v=spf1 include:i1.lejos.test -all"];
+        for (var i = 1; i <= 11; i++)
+            dns.Txt[$"i{i}.lejos.test"] = [$"v=spf1 include:i{i + 1}.lejos.test -all"];
+        var spf = new EvaluadorSpf(dns);
+        var comprobaciones = new ComprobacionesRemitente(dns, Reloj);
+        var remitente = new Remitente { EmailDe = "ventas@galritor.test", Servidor = "smtp.galritor.test" };
+
+        Assert.Equal(ResultadoSpf.Pass, await spf.EvaluarAsync(IPAddress.Parse("192.0.2.10"), "galritor.test"));
+        Assert.Equal(ResultadoSpf.Fail, await spf.EvaluarAsync(IPAddress.Parse("203.0.113.5"), "galritor.test"));
+        Assert.Equal(ResultadoSpf.PermError, await spf.EvaluarAsync(IPAddress.Parse("192.0.2.10"), "lejos.test"));
+        var bien = await comprobaciones.SpfAsync("galritor.test", remitente, null);
+        var lejos = await comprobaciones.SpfAsync("lejos.test", remitente, null);
+        Assert.Equal((ResultadoComprobacion.Cumple, 0), (bien.Resultado, bien.Hallazgos.Count));
+        Assert.Equal(ResultadoComprobacion.Critico, lejos.Resultado);
+        Assert.Contains("spf.demasiadas-consultas", lejos.Hallazgos);
+        Assert.Equal(ResultadoComprobacion.Critico, new InformeRemitente(1, "lejos.test", null, false, DateTime.UtcNow, [bien, lejos]).General);
+    }
+
+    [Fact]
+    public async Task UnDmarcSinPoliticaNiInformesPideCuarentenaYDestino()
+    {
+        var dns = new DnsFalso();
+        dns.Txt["_dmarc.galritor.test"] = ["v=DMARC1; p=none"];
+
+        var dmarc = await new ComprobacionesRemitente(dns, Reloj).DmarcAsync("correo.galritor.test");
+
+        Assert.Equal(ResultadoComprobacion.Aviso, dmarc.Resultado);
+        Assert.Equal(["dmarc.p-none", "dmarc.sin-rua"], dmarc.Hallazgos);
+        Assert.Equal("v=DMARC1; p=quarantine; rua=mailto:dmarc@galritor.test", dmarc.RegistroPropuesto);
+    }
+
+    [Fact]
+    public async Task UnDominioConMxEsContactable()
+    {
+        var dominios = new ComprobadorDominio(new ResolutorFalso(), Reloj);
+
+        Assert.Equal(EstadoDominio.Contactable, await dominios.ComprobarAsync("cliente.test"));
+        Assert.Equal(EstadoDominio.NoExiste, await dominios.ComprobarAsync("no-existe.test"));
+    }
+
+    private sealed class ResolutorFalso : IResolutorDns
+    {
+        public Task<RespuestaDns> ConsultarAsync(string dominio, TipoConsultaDns tipo, int resolutor, CancellationToken ct) =>
+            Task.FromResult(dominio == "cliente.test" ? tipo == TipoConsultaDns.Mx ? RespuestaDns.Registros : RespuestaDns.SinRegistros
+                : RespuestaDns.NoExiste);
+    }
+}
