@@ -77,6 +77,31 @@ public sealed partial class ServicioContactos(IDbContextFactory<ContextoLocal> f
 
     private Segmentos SegmentosCon(ContextoLocal bd) => new(bd, reloj);
 
+    /// <summary>Los contactos que cumplen el filtro, como consulta sin seguimiento.</summary>
+    private async Task<IQueryable<Contacto>> ConsultaAsync(ContextoLocal bd, FiltroContactos f, CancellationToken ct)
+    {
+        var q = f.IdSegmento is { } idSegmento
+            ? SegmentosCon(bd).Contactos(await SegmentosCon(bd).LeerAsync(idSegmento, ct))
+            : bd.Contactos.AsNoTracking();
+        if (!string.IsNullOrWhiteSpace(f.Texto))
+        {
+            var patron = "%" + EscaparLike(f.Texto.Trim()) + "%";
+            q = q.Where(c => EF.Functions.Like(c.Email, patron, "\\") || EF.Functions.Like(c.Nombre, patron, "\\")
+                || EF.Functions.Like(c.Apellidos, patron, "\\") || EF.Functions.Like(c.Empresa, patron, "\\"));
+        }
+        if (f.Estado is { } estado) q = q.Where(c => c.Estado == estado);
+        if (f.SoloBajasYMalas) q = q.Where(c => c.Estado != E.Activo && c.Estado != E.Inactivo);
+        if (f.IdLista is { } lista) q = q.Where(c => bd.ContactosListas.Any(x => x.IdContacto == c.Id && x.IdLista == lista));
+        if (f.IdEtiqueta is { } etiqueta) q = q.Where(c => bd.ContactosEtiquetas.Any(x => x.IdContacto == c.Id && x.IdEtiqueta == etiqueta));
+        if (f.IdCampana is { } campana)
+            q = q.Where(c => bd.Suscripciones.Any(s => s.IdContacto == c.Id && s.IdCampana == campana && s.Activa != f.Sacados));
+        return q;
+    }
+
+    /// <summary>Los nombres de los campos del correo, en todos los idiomas: un campo propio no puede llamarse así.</summary>
+    private static readonly HashSet<string> ClavesReservadas = new(Personalizacion.CamposConocidos
+        .SelectMany(c => Galritor.Textos.Idiomas.Todos.Select(i => Personalizacion.AliasEn(c, i))), StringComparer.OrdinalIgnoreCase);
+
     private static DateTime? Ultima(params DateTime?[] fechas) =>
         fechas.Where(x => x.HasValue).DefaultIfEmpty().Max();
 
@@ -173,7 +198,7 @@ public sealed partial class ServicioContactos(IDbContextFactory<ContextoLocal> f
             : new Contacto();
 
         // Un contacto rebotado al que se le cambia el email vuelve a estar activo, y eso exige hueco en el plan.
-        if (contacto.Estado == E.Rebotado && contacto.EmailNorm != norm)
+        if (contacto.Estado == E.RebotadoDuro && contacto.EmailNorm != norm)
         {
             await new GestorContactos(bd, reloj, plan).ComprobarHuecoAsync(1, ct);
             contacto.Estado = E.Activo;

@@ -45,10 +45,10 @@ public static class RegistroServicios
 
         s.TryAddSingleton<IAccesoImap, AccesoImapMailKit>();
 
-        s.TryAddSingleton<IResolutorDns, ResolutorDnsPublico>();
+        s.TryAddSingleton<IResolutorDns>(sp => new ResolutorDnsPublico(sp.GetRequiredService<OpcionesPrograma>().ServidoresDns));
         s.TryAddSingleton(sp => new ComprobadorDominio(sp.GetRequiredService<IResolutorDns>(), sp.GetRequiredService<TimeProvider>()));
-        s.TryAddSingleton<IConsultasDns, ConsultasDnsClient>();
-        s.TryAddSingleton<ITokensMicrosoft, TokensMicrosoft>();
+        s.TryAddSingleton<IConsultasDns>(sp => new ConsultasDnsClient(sp.GetRequiredService<OpcionesPrograma>().ServidoresDns));
+        s.TryAddSingleton<ITokensMicrosoft>(sp => new TokensMicrosoft(sp.GetRequiredService<OpcionesPrograma>().IdAplicacionMicrosoft));
 
         // Auto-actualización del escritorio. Si antes no se ha registrado ningún IActualizador,
         // el programa funciona sin actualizador.

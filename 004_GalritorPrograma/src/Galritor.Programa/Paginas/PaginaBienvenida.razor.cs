@@ -194,7 +194,7 @@ public partial class PaginaBienvenida: ComponentBase, IDisposable
 			.FirstOrDefault(l => l.Nombre == nombre);
 
 		return existente?.Id
-			?? await Contactos!.GuardarListaAsync(null, nombre);
+			?? await Contactos!.GuardarListaAsync(null, nombre, null);
 	}
 
 	async Task ElegirSecuenciaAsync(string id)
@@ -228,10 +228,10 @@ public partial class PaginaBienvenida: ComponentBase, IDisposable
 					Galeria.Secuencias.First(s => s.Id == _secuencia).Nombre(Preferencias!.Idioma));
 
 			int id = await Campanas!.CrearAsync(nombre, buzon, Preferencias!.Idioma,
-				new OrigenCampana(Clonada: null, Secuencia: _secuencia));
+				new OrigenCampana(Secuencia: _secuencia));
 
 			if (_lista > 0)
-				await Campanas!.ApuntarAsync(id, lista: _lista);
+				await Campanas!.ApuntarAsync(id, _lista, null, null);
 
 			await Preferencias!.TerminarPrimerArranqueAsync();
 

@@ -118,7 +118,7 @@ public partial class PaginaInicio : IDisposable
 
       if (PuedeEnviar == false)
       {
-         Notificaciones.Mostrar(T["Estado.FaltaAlgo"], Tono.Destacado);
+         Notificaciones.Mostrar(T["Estado.FaltaAlgo"], Tono.Cuidado);
          return;
       }
 
@@ -135,9 +135,9 @@ public partial class PaginaInicio : IDisposable
          int preparados = await Inicio.PrepararColaAsync();
 
          Notificaciones.Mostrar(preparados is 0 ? T["Inicio.Cola.Nada"]
-                                                : Plural(T, "Inicio.Cola.Preparados",
+                                                : T.Plural("Inicio.Cola.Preparados",
                                                          preparados),
-                                preparados is 0 ? Tono.Informacion : Tono.Exito);
+                                preparados is 0 ? Tono.Info : Tono.Bien);
          await LeerAsync();
       }
       finally { _ocupado = false; }
@@ -147,7 +147,7 @@ public partial class PaginaInicio : IDisposable
    {
       _confirmarVaciar = false;
       int borrados = await Inicio.VaciarColaAsync();
-      Notificaciones.Mostrar(Plural(T, "Inicio.Cola.Vaciados", borrados));
+      Notificaciones.Mostrar(T.Plural("Inicio.Cola.Vaciados", borrados));
       await LeerAsync();
    }
 
@@ -205,7 +205,7 @@ public partial class PaginaInicio : IDisposable
       string clave = $"Revision.{p.Requisito}.{parte}";
 
       return T[clave + "_uno"].ResourceNotFound is false
-         ? Plural(T, clave, p.Cantidad)
+         ? T.Plural(clave, p.Cantidad)
          : T[clave];
    }
 
@@ -218,9 +218,9 @@ public partial class PaginaInicio : IDisposable
 
    private static Tono TonoDe(SaludBuzon s) => s switch
    {
-      SaludBuzon.Bien => Tono.Exito,
+      SaludBuzon.Bien => Tono.Bien,
       SaludBuzon.Apagado => Tono.Peligro,
-      _ => Tono.Aviso
+      _ => Tono.Cuidado
    };
 
    private static string IconoDe(string nivel) => nivel switch

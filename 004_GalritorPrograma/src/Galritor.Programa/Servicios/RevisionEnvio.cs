@@ -5,7 +5,7 @@ using Galritor.Core.Comprobaciones;
 using Galritor.Core.Seguridad;
 using Galritor.Datos;
 using Galritor.Datos.Modelo;
-using Galritor.Programa.Marco.Secciones;
+using static Galritor.Programa.Marco.Secciones;
 using Galritor.Programa.Servicios;
 
 namespace Galritor.Programa.Servicios;
@@ -47,7 +47,7 @@ public sealed class RevisionEnvio
         var correos = await bd.Mensajes.CountAsync(m => activas.Contains(m.IdCampana) && m.Activo, ct);
         var suscriptores = await bd.Suscripciones
             .CountAsync(s => activas.Contains(s.IdCampana) && s.Activa
-                          && s.Contacto.Estado == EstadoContacto.Confirmado, ct);
+                          && s.Contacto.Estado == EstadoContacto.Activo, ct);
 
         // El plan y los excesos los decide Core.Seguridad; aquí no se vuelve a contar nada.
         var excesos = await new LimitesDelPlan(bd, _plan).ExcesosAsync(ct);
@@ -63,7 +63,7 @@ public sealed class RevisionEnvio
         {
             var informe = InformeRemitente.DesdeJson(
                 await ajustes.TextoAsync(InformeRemitente.Clave(buzon.Id), ct));
-            if (informe is null || informe.General == ResultadoComprobacion.NoCorrecto) dominioMal++;
+            if (informe is null || informe.General == ResultadoComprobacion.Critico) dominioMal++;
         }
 
         return
@@ -89,13 +89,13 @@ public sealed class RevisionEnvio
                 Requisito.Mensajes, true,
                 correos > 0,
                 Campanas.Ruta,
-                contador: correos),
+                Cantidad: correos),
 
             new PuntoRevision(
                 Requisito.Quienes, true,
                 suscriptores > 0,
                 Contactos.Ruta,
-                contador: suscriptores),
+                Cantidad: suscriptores),
 
             // Este sí es imprescindible: si se pasa de lo que permite el plan, el envío se pausa.
             new PuntoRevision(
@@ -111,22 +111,22 @@ public sealed class RevisionEnvio
 
             new PuntoRevision(
                 Requisito.Seguridad, false,
-                buzones.All(b => b.Seguridad != SeguridadConexion.SinSeguridad),
+                buzones.All(b => b.Seguridad != SeguridadConexion.Ninguna),
                 QuienEnvia.Ruta,
-                contador: buzones.Count(b => b.Seguridad == SeguridadConexion.SinSeguridad)),
+                Cantidad: buzones.Count(b => b.Seguridad == SeguridadConexion.Ninguna)),
 
             new PuntoRevision(
                 Requisito.BuzonBien, false,
                 dominioMal == 0,
                 QuienEnvia.Ruta,
-                contador: dominioMal),
+                Cantidad: dominioMal),
 
             // La supresión sólo cuenta en el plan Pro; en el gratis no es un pendiente.
             new PuntoRevision(
                 Requisito.Supresion, false,
                 !_plan.EsPro || buzones.All(b => b.TieneBuzonConfigurado),
                 QuienEnvia.Ruta,
-                contador: buzones.Count(b => !b.TieneBuzonConfigurado)),
+                Cantidad: buzones.Count(b => !b.TieneBuzonConfigurado)),
 
             new PuntoRevision(
                 Requisito.Pruebas, false,

@@ -187,6 +187,6 @@ public sealed class SinActualizador : IActualizador
 {
     public bool Instalado => false;
     public Task<string?> BuscarAsync(string canal, CancellationToken ct = default) => Task.FromResult<string?>(null);
-    public Task DescargarAsync(IProgress<int> progreso, CancellationToken ct = default) => Task.CompletedTask;
+    public Task DescargarAsync(IProgress<int>? progreso, CancellationToken ct = default) => Task.CompletedTask;
     public void InstalarYReiniciar() { }
 }

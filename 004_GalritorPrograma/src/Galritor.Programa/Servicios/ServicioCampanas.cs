@@ -563,6 +563,7 @@ public sealed class ServicioCampanas
     #endregion
 }
 
+#if false // Repiten los de ServiciosCampanas.cs, que son los que leen las páginas.
 #region Fichas
 
 public sealed record ResumenCampana(
@@ -591,3 +592,4 @@ public sealed record ResumenCorreo(
     int EnCola, Metricas Metricas);
 
 #endregion
+#endif

@@ -13,7 +13,6 @@ using Galritor.Core.Dns;
 using Galritor.Core.Envios;
 using Galritor.Core.Seguridad;
 using Galritor.Core.Sincronizacion;
-using Galritor.Core.Tokens;
 using Galritor.Datos;
 using Galritor.Datos.Modelo;
 using Galritor.Contratos.Api;
@@ -118,30 +117,30 @@ public sealed class ServicioComprobaciones(IDbContextFactory<ContextoLocal> fabr
     public async Task<IReadOnlyList<RequisitoGrandes>> RequisitosAsync(Remitente r, InformeRemitente? informe,
         InformePruebaEnvio? prueba, CancellationToken ct = default)
     {
-        ResultadoComprobacion De(TipoComprobacion tipo) => informe?.Resultados.FirstOrDefault(x => x.Tipo == tipo)?.Resultado ?? ResultadoComprobacion.Pendiente;
+        ResultadoComprobacion De(TipoComprobacion tipo) => informe?.Resultados.FirstOrDefault(x => x.Tipo == tipo)?.Resultado ?? ResultadoComprobacion.Desconocido;
         var alineacion = prueba is { Estado: EstadoPruebaEnvio.Completada }
-            ? prueba.Dmarc == ResultadoComprobacion.AtencionGrave ? ResultadoComprobacion.AtencionGrave : ResultadoComprobacion.Correcto
-            : ResultadoComprobacion.Pendiente;
+            ? prueba.Dmarc == ResultadoComprobacion.Critico ? ResultadoComprobacion.Critico : ResultadoComprobacion.Cumple
+            : ResultadoComprobacion.Desconocido;
 
         // Quejas de abuso: los envíos de los últimos 30 días frente al umbral de Google.
         var desde = reloj.GetUtcNow().UtcDateTime.AddDays(-30);
         await using var bd = await fabrica.CreateDbContextAsync(ct);
         var enviados = await bd.Envios.CountAsync(e => e.IdRemitente == r.Id && e.Estado == EstadoEnvio.Enviado && e.FechaEnvio >= desde, ct);
-        var suspendidos = await bd.Contactos.CountAsync(c => c.Estado == EstadoContacto.Suspendido && c.Baja >= desde
+        var suspendidos = await bd.Contactos.CountAsync(c => c.Estado == EstadoContacto.Queja && c.Baja >= desde
             && bd.Envios.Any(e => e.IdContacto == c.Id && e.IdRemitente == r.Id), ct);
-        var quejas = enviados == 0 ? ResultadoComprobacion.Pendiente
-            : (double)suspendidos / enviados < 0.003 ? ResultadoComprobacion.Correcto : ResultadoComprobacion.AtencionGrave;
+        var quejas = enviados == 0 ? ResultadoComprobacion.Desconocido
+            : (double)suspendidos / enviados < 0.003 ? ResultadoComprobacion.Cumple : ResultadoComprobacion.Critico;
 
         return
         [
             new RequisitoGrandes("Spf", De(TipoComprobacion.Spf)),
             new RequisitoGrandes("Dkim", De(TipoComprobacion.Dkim)),
-            new RequisitoGrandes("Dmarc", De(TipoComprobacion.Dmarc) == ResultadoComprobacion.AtencionGrave ? ResultadoComprobacion.AtencionGrave
-                : De(TipoComprobacion.Dmarc) == ResultadoComprobacion.Pendiente ? ResultadoComprobacion.Pendiente : ResultadoComprobacion.Correcto),
+            new RequisitoGrandes("Dmarc", De(TipoComprobacion.Dmarc) == ResultadoComprobacion.Critico ? ResultadoComprobacion.Critico
+                : De(TipoComprobacion.Dmarc) == ResultadoComprobacion.Desconocido ? ResultadoComprobacion.Desconocido : ResultadoComprobacion.Cumple),
             new RequisitoGrandes("Alineacion", alineacion),
-            new RequisitoGrandes("BajaUnClic", ResultadoComprobacion.Correcto),   // siempre activado en los envíos
+            new RequisitoGrandes("BajaUnClic", ResultadoComprobacion.Cumple),   // siempre activado en los envíos
             new RequisitoGrandes("Cifrado", De(TipoComprobacion.Cifrado)),
-            new RequisitoGrandes("Ptr", De(TipoComprobacion.Ptr) == ResultadoComprobacion.AtencionGrave ? ResultadoComprobacion.AtencionGrave : De(TipoComprobacion.Ptr)),
+            new RequisitoGrandes("Ptr", De(TipoComprobacion.Ptr) == ResultadoComprobacion.Critico ? ResultadoComprobacion.Critico : De(TipoComprobacion.Ptr)),
             new RequisitoGrandes("Quejas", quejas),
         ];
     }

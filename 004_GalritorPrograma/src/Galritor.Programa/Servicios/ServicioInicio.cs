@@ -53,8 +53,8 @@ public sealed class ServicioInicio
         DateTime ahora = bdi.GetUtcNow().UtcDateTime;
         DateTime hoy = System.TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(bdi.GetLocalNow().Date, DateTimeKind.Unspecified), bdi.LocalTimeZone);
 
-        int programados = await bd.Envios.CountAsync(e => e.Estado == EstadoEnvio.Programada, ct);
-        int hechos = await bd.Envios.CountAsync(e => e.Estado == EstadoEnvio.Enviada && e.FechaEnvio >= hoy, ct);
+        int programados = await bd.Envios.CountAsync(e => e.Estado == EstadoEnvio.Pendiente, ct);
+        int hechos = await bd.Envios.CountAsync(e => e.Estado == EstadoEnvio.Enviado && e.FechaEnvio >= hoy, ct);
         int abiertos = await bd.Aperturas.Where(a => a.Fecha >= hoy && !a.EsProxy).Select(a => a.IdEnvio).Distinct().CountAsync(ct);
         int clicados = await bd.Clics.Where(c => c.Fecha >= hoy).Select(c => c.IdEnvio).Distinct().CountAsync(ct);
         int bajas = await bd.Bajas.CountAsync(b => b.Fecha >= hoy, ct);
@@ -193,6 +193,6 @@ public sealed class ServicioInicio
     public async Task MarcarIncorrectaAsync(string email, string motivo, CancellationToken ct = default)
     {
         using ContextoLocal bd = await bdh.CreateDbContextAsync(ct);
-        await new GestorContactos(bd, bdi, bdj).MarcarEmailIncorrectoAsync(email, motivo, null, EstadoContacto.Incorrecto, ct);
+        await new GestorContactos(bd, bdi, bdj).MarcarEmailIncorrectoAsync(email, motivo, null, EstadoContacto.EmailInvalido, ct);
     }
 }

@@ -33,6 +33,13 @@ public sealed class ServicioLicencia
     public bool EsPro => Gestor.Tipo == TipoLicencia.Pro;
     public bool Registrada => Gestor.Registrada;
 
+    // Galritor no tiene periodo de prueba: el plan gratis no caduca y el Pro se compra.
+    public EstadoPlan Estado => new(EnPrueba: false);
+
+    // Las cuentas de Microsoft 365 y la revisión de los buzones (rebotes y respuestas) van con el plan Pro.
+    public bool PuedeUsarMicrosoft => EsPro;
+    public bool PuedeComprobarBuzones => EsPro;
+
     // Lo último que dijo el servidor, ahora o antes.
     public RespuestaEstadoLicencia? UltimoEstado { get; private set; }
     public DateTime? UltimaComprobacion { get; private set; }
@@ -161,3 +168,5 @@ public sealed class ServicioLicencia
     private static DateTime? Fecha(string s) => DateTime.TryParse(s, System.Globalization.CultureInfo.InvariantCulture,
         System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out var f) ? f : null;
 }
+
+public sealed record EstadoPlan(bool EnPrueba);

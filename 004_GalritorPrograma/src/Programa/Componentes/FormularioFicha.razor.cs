@@ -81,7 +81,7 @@ public partial class FormularioFicha : ComponentBase
         else bd.FichaEmpresa.Entry(existente).CurrentValues.SetValues(_ficha);
         await bd.SaveChangesAsync();
 
-        Notificaciones.Mostrar(T["Ficha.Guardada"], Tono.Exito);
+        Notificaciones.Mostrar(T["Ficha.Guardada"], Tono.Bien);
         await OnGuardado.InvokeAsync();
     }
 }

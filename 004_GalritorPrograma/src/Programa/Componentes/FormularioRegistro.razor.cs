@@ -102,7 +102,7 @@ public partial class FormularioRegistro : ComponentBase
         Pais           : _pais,
         Nif            : _nif,
         Comunicaciones : _comunicaciones,
-        OtroCodigo     : _enOtroPc ? _codigo : null
+        CodigoTraspaso : _enOtroPc ? _codigo : null
       ));
       // La sincronización se lanza aparte, sin esperarla.
       _ = Task.Run(() => Sincronizacion.SincronizarAsync());

@@ -100,17 +100,17 @@ public class PaginaAyuda : ComponentBase
         b.CloseComponent();
 
         if (!Licencia.Registrada)
-            Aviso(b, 6, Tono.Advertencia, T["Ayuda.Diagnostico.SinRegistro"].Value);
+            Aviso(b, 6, Tono.Cuidado, T["Ayuda.Diagnostico.SinRegistro"].Value);
         if (_enviado is long id)
-            Aviso(b, 7, Tono.Exito, T["Ayuda.Diagnostico.Enviado", id].Value);
+            Aviso(b, 7, Tono.Bien, T["Ayuda.Diagnostico.Enviado", id].Value);
         if (_error is not null)
-            Aviso(b, 8, Tono.Error, T["Ayuda.Diagnostico.Error", _error, Opciones.CorreoSoporte].Value);
+            Aviso(b, 8, Tono.Peligro, T["Ayuda.Diagnostico.Error", _error, Opciones.CorreoSoporte].Value);
 
         b.OpenElement(9, "div");
         b.AddAttribute(10, "class", "sz-fila");
         Boton(b, 11, "send", VarianteBoton.Primario, _ocupado || !Licencia.Registrada,
             EventCallback.Factory.Create<MouseEventArgs>(this, EnviarAsync), T["Ayuda.Diagnostico.Enviar"].Value);
-        Boton(b, 12, "file-down", VarianteBoton.Secundario, _ocupado,
+        Boton(b, 12, "file-down", VarianteBoton.Normal, _ocupado,
             EventCallback.Factory.Create<MouseEventArgs>(this, GuardarAsync), T["Ayuda.Diagnostico.Guardar"].Value);
         b.CloseElement();
     }
@@ -123,7 +123,7 @@ public class PaginaAyuda : ComponentBase
 
         b.OpenElement(2, "div");
         b.AddAttribute(3, "class", "sz-fila");
-        Boton(b, 4, "mail", VarianteBoton.Secundario, null,
+        Boton(b, 4, "mail", VarianteBoton.Normal, null,
             EventCallback.Factory.Create<MouseEventArgs>(this, () => Escritorio.AbrirEnlace("mailto:" + Opciones.CorreoSoporte)), T["Ayuda.Contacto.Escribir"].Value);
         Boton(b, 5, "globe", VarianteBoton.Fantasma, null,
             EventCallback.Factory.Create<MouseEventArgs>(this, () => Escritorio.AbrirEnlace(Opciones.Web(Preferencias.Idioma, ""))), T["Ayuda.Contacto.Web"].Value);

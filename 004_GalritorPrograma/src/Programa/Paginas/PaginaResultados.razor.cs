@@ -93,7 +93,7 @@ public class PaginaResultados : ComponentBase
         {
             var ruta = await Resultados.ExportarAsync(tabla, formato, Preferencias.Idioma);
             if (ruta is not null)
-                Notificaciones.Mostrar(T["Resultados.Exportado", Path.GetFileName(ruta)], Tono.Ok);
+                Notificaciones.Mostrar(T["Resultados.Exportado", Path.GetFileName(ruta)], Tono.Bien);
         }
         finally { _exportando = false; }
     }
@@ -178,7 +178,7 @@ public class PaginaResultados : ComponentBase
     {
         builder.OpenRegion(secuencia);
         builder.OpenComponent<Boton>(0);
-        builder.AddComponentParameter(1, "Variante", VarianteBoton.Secundario);
+        builder.AddComponentParameter(1, "Variante", VarianteBoton.Normal);
         builder.AddComponentParameter(2, "Icono", icono);
         builder.AddComponentParameter(3, "Deshabilitado", _exportando);
         builder.AddComponentParameter(4, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ExportarAsync(formato)));
@@ -254,12 +254,12 @@ public class PaginaResultados : ComponentBase
         builder.AddComponentParameter(10, "Etiqueta", T["Resultados.Cifra.Abren"].Value);
         builder.AddComponentParameter(11, "Valor", Pct(total.TasaApertura));
         builder.AddComponentParameter(12, "Pista", T["Resultados.Cifra.Abren.Pista", Pct(total.TasaAperturaConAutomaticas)].Value);
-        builder.AddComponentParameter(13, "Tono", TonoDe(Indicador.TasaApertura));
+        builder.AddComponentParameter(13, "Tono", TonoDe(Indicador.Apertura));
         builder.CloseComponent();
 
-        MarcadorValorado(builder, 14, "mouse-pointer-click", "Resultados.Cifra.Pulsan", total.TasaClic, Indicador.TasaClic);
-        MarcadorValorado(builder, 15, "user-minus", "Resultados.Cifra.Bajas", total.TasaBaja, Indicador.TasaBaja);
-        MarcadorValorado(builder, 16, "octagon-x", "Resultados.Cifra.Devueltos", total.TasaRebote, Indicador.TasaRebote);
+        MarcadorValorado(builder, 14, "mouse-pointer-click", "Resultados.Cifra.Pulsan", total.TasaClic, Indicador.Clic);
+        MarcadorValorado(builder, 15, "user-minus", "Resultados.Cifra.Bajas", total.TasaBaja, Indicador.Baja);
+        MarcadorValorado(builder, 16, "octagon-x", "Resultados.Cifra.Devueltos", total.TasaRebote, Indicador.Rebote);
 
         builder.OpenComponent<Marcador>(17);
         builder.AddComponentParameter(18, "Icono", "reply");
@@ -321,7 +321,7 @@ public class PaginaResultados : ComponentBase
         builder.OpenComponent<TablaResultados<TFila>>(0);
         builder.AddComponentParameter(1, "Columnas", columnas);
         builder.AddComponentParameter(2, "Filas", filas);
-        builder.AddComponentParameter(3, "Titulo", titulo);
+        builder.AddComponentParameter(3, "Etiqueta", titulo);
         builder.AddComponentParameter(4, "Vacio", vacio);
         builder.CloseComponent();
     };
@@ -498,10 +498,10 @@ public class PaginaResultados : ComponentBase
         new(T["Resultados.Col.Abren"], TipoColumna.Numero, f => m(f).AbiertosPersonas),
         new(T["Resultados.Col.PctAbren"], TipoColumna.Porcentaje, f => m(f).TasaApertura),
         new(T["Resultados.Col.Pulsan"], TipoColumna.Numero, f => m(f).ConClic),
-        new(T["Resultados.Col.PctPulsan"], TipoColumna.Porcentaje, f => m(f).TasaClic) { Clase = f => Clase(Indicador.TasaClic, m(f)) },
+        new(T["Resultados.Col.PctPulsan"], TipoColumna.Porcentaje, f => m(f).TasaClic) { Clase = f => Clase(Indicador.Clic, m(f)) },
         new(T["Resultados.Col.Bajas"], TipoColumna.Numero, f => m(f).Bajas),
-        new(T["Resultados.Col.PctBajas"], TipoColumna.Porcentaje, f => m(f).TasaBaja) { Clase = f => Clase(Indicador.TasaBaja, m(f)) },
-        new(T["Resultados.Col.Devueltos"], TipoColumna.Numero, f => m(f).Rebotes) { Clase = f => Clase(Indicador.TasaRebote, m(f)) },
+        new(T["Resultados.Col.PctBajas"], TipoColumna.Porcentaje, f => m(f).TasaBaja) { Clase = f => Clase(Indicador.Baja, m(f)) },
+        new(T["Resultados.Col.Devueltos"], TipoColumna.Numero, f => m(f).Rebotes) { Clase = f => Clase(Indicador.Rebote, m(f)) },
     ];
 
     private List<Columna<FilaCampana>> ColCampanas => [
@@ -536,7 +536,7 @@ public class PaginaResultados : ComponentBase
         new(T["Resultados.Col.Situacion"], TipoColumna.Texto, f => T["Resultados.Proveedor." + Situacion(f.Metricas)].Value) { Celda = f => builder =>
         {
             builder.OpenComponent<Pastilla>(0);
-            builder.AddComponentParameter(1, "Tono", Situacion(f.Metricas) switch { "Entras" => Tono.Ok, "Dudoso" => Tono.Aviso, _ => Tono.Discreto });
+            builder.AddComponentParameter(1, "Tono", Situacion(f.Metricas) switch { "Entras" => Tono.Bien, "Dudoso" => Tono.Cuidado, _ => Tono.Neutro });
             builder.AddAttribute(2, "ChildContent", Texto(T["Resultados.Proveedor." + Situacion(f.Metricas)].Value));
             builder.CloseComponent();
         } },
@@ -553,7 +553,7 @@ public class PaginaResultados : ComponentBase
             f => f.EsProxy ? T["Resultados.Apertura.Automatica"].Value : T["Resultados.Apertura.Persona"].Value) { Celda = f => builder =>
         {
             builder.OpenComponent<Pastilla>(0);
-            builder.AddComponentParameter(1, "Tono", f.EsProxy ? Tono.Info : Tono.Ok);
+            builder.AddComponentParameter(1, "Tono", f.EsProxy ? Tono.Info : Tono.Bien);
             builder.AddAttribute(2, "ChildContent", Texto(f.EsProxy ? T["Resultados.Apertura.Automatica"].Value : T["Resultados.Apertura.Persona"].Value));
             builder.CloseComponent();
         } },
@@ -654,7 +654,7 @@ public class PaginaResultados : ComponentBase
     private TonoMarcador TonoDe(Indicador i) => ReferenciasMercado.Valorar(i, _total!) switch
     {
         Valoracion.Bien => TonoMarcador.Bien,
-        Valoracion.Mal => TonoMarcador.Mal,
+        Valoracion.Mal => TonoMarcador.Peligro,
         _ => TonoMarcador.Neutro,
     };
 

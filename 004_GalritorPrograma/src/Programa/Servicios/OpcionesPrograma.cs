@@ -53,6 +53,12 @@ public sealed class OpcionesPrograma
         $"{UrlWeb.TrimEnd('/')}/{idioma}/{ruta.TrimStart('/')}".TrimEnd('/');
 
     /// <summary>
+    /// Los servidores DNS de las comprobaciones de dominios y remitentes. Vacío: los de siempre (los públicos
+    /// para los dominios, los del sistema para los remitentes).
+    /// </summary>
+    public IReadOnlyList<System.Net.IPEndPoint> ServidoresDns { get; set; } = [];
+
+    /// <summary>
     /// El identificador de la aplicación en el proveedor de firma: un GUID, no un secreto.
     /// </summary>
     public string IdAplicacionMicrosoft { get; set; } = "";

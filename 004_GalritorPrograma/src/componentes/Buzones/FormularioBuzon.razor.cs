@@ -81,7 +81,7 @@ public partial class FormularioBuzon : ComponentBase
 
     private void UsarContrasena()
     {
-        Modelo.Autenticacion = AutenticacionBuzon.Password;
+        Modelo.Autenticacion = AutenticacionBuzon.Contrasena;
         Modelo.Usuario ??= Modelo.EmailDe;
     }
 

@@ -8,7 +8,7 @@ namespace Galritor.Programa.Componentes.Plantillas;
 // El editor del diseño del correo. Una lista de bloques que se añaden, se ordenan y se
 // quitan, y que el que la usa decide guardar. Guardar de verdad, que es lento y puede fallar,
 // es problema de la página, que es la dueña de la plantilla no guardada.
-public class EditorBloques : ComponentBase
+public partial class EditorBloques : ComponentBase
 {
     // La fila cuyo bloque elige una imagen en el diálogo. Se recuerda la fila y la elección
     // se pone en el bloque al confirmar.
@@ -45,12 +45,12 @@ public class EditorBloques : ComponentBase
 
     public static string IconoDe(TipoBloque t) => t switch
     {
-        TipoBloque.Titulo or TipoBloque.Encabezado => "heading",
-        TipoBloque.Parrafo => "type",
+        TipoBloque.Titulo or TipoBloque.Subtitulo => "heading",
+        TipoBloque.Texto => "type",
         TipoBloque.Boton => "square",
         TipoBloque.Imagen => "image",
         TipoBloque.Separador => "minus",
-        TipoBloque.Cita => "quote",
+        TipoBloque.Destacado => "quote",
         _ => "signature",
     };
 

@@ -140,7 +140,7 @@ public partial class PanelIa
             try
             {
                 if (await JS.InvokeAsync<bool>("galritor.copiar", _prompt))
-                    Notificaciones.Mostrar(T["Ia.Copiado"], Tono.Exito);
+                    Notificaciones.Mostrar(T["Ia.Copiado"], Tono.Bien);
             }
             catch (JSException)
             {
@@ -150,7 +150,7 @@ public partial class PanelIa
         else
         {
             // Fuera del traductor se vuelve a empezar por un correo.
-            if (_tipo == TipoPrompt.Traducir) _tipo = TipoPrompt.Correo;
+            if (_tipo == TipoPrompt.Traducir) _tipo = TipoPrompt.EscribirCorreo;
 
             // El destino no puede ser el idioma del correo: el menú
             // no lo ofrece.
@@ -224,7 +224,7 @@ public partial class PanelIa
         }
 
         // Siempre se avisa.
-        Notificaciones.Mostrar(T["Ia.Copiado"], Tono.Exito);
+        Notificaciones.Mostrar(T["Ia.Copiado"], Tono.Bien);
     }
 
     private async Task UsarAsync()
@@ -263,7 +263,7 @@ public partial class PanelIa
             return;
         }
 
-        if (_tipo == TipoPrompt.Secuencia)
+        if (_tipo == TipoPrompt.SecuenciaCompleta)
         {
             await OnSecuencia.InvokeAsync(correos);
             return;

@@ -1,8 +1,6 @@
 using Microsoft.Extensions.Localization;
 using Galritor.Textos;
 using Galritor.Contratos.Api;
-using Galritor.Contratos.Entidades;
-using Galritor.Datos.Modelos;
 
 namespace Galritor.Programa.Servicios;
 

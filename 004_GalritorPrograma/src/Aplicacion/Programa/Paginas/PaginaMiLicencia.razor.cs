@@ -62,8 +62,8 @@ public class PaginaMiLicencia : ComponentBase, IDisposable
 
    private Tono TonoEstado => Estado switch
    {
-      EstadoLicencia.Activa => Tono.Exito,
-      EstadoLicencia.DesdeHace => Tono.Aviso,
+      EstadoLicencia.Activa => Tono.Bien,
+      EstadoLicencia.EnGracia => Tono.Cuidado,
       _ => Tono.Peligro
    };
 
@@ -82,7 +82,7 @@ public class PaginaMiLicencia : ComponentBase, IDisposable
          if (Licencia.Retirada)
          {
             b.OpenComponent<Aviso>(6);
-            b.AddComponentParameter(7, "Tono", Tono.Aviso);
+            b.AddComponentParameter(7, "Tono", Tono.Cuidado);
             b.AddComponentParameter(8, "Titulo", T["Licencia.Retirada.Titulo"].Value);
             b.AddAttribute(9, "ChildContent", (RenderFragment)(b2 =>
             {
@@ -109,7 +109,7 @@ public class PaginaMiLicencia : ComponentBase, IDisposable
          if (Licencia.EnOtroPc)
          {
             b.OpenComponent<Aviso>(19);
-            b.AddComponentParameter(20, "Tono", Tono.Aviso);
+            b.AddComponentParameter(20, "Tono", Tono.Cuidado);
             b.AddComponentParameter(21, "Titulo", T["Licencia.EnOtroPc.Titulo"].Value);
             b.AddAttribute(22, "ChildContent", (RenderFragment)(b2 =>
             {
@@ -189,7 +189,7 @@ public class PaginaMiLicencia : ComponentBase, IDisposable
                b2.OpenElement(73, "div");
                b2.AddAttribute(74, "class", "sz-fila esc-aviso__acciones");
                b2.OpenComponent<Boton>(75);
-               b2.AddComponentParameter(76, "Variante", VarianteBoton.Secundario);
+               b2.AddComponentParameter(76, "Variante", VarianteBoton.Normal);
                b2.AddComponentParameter(77, "Pequeno", true);
                b2.AddComponentParameter(78, "Icono", "rotate-ccw");
                b2.AddComponentParameter(79, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ComprobarAsync));
@@ -212,7 +212,7 @@ public class PaginaMiLicencia : ComponentBase, IDisposable
          if (Licencia.EsPro)
          {
             b.OpenComponent<Boton>(91);
-            b.AddComponentParameter(92, "Variante", VarianteBoton.Secundario);
+            b.AddComponentParameter(92, "Variante", VarianteBoton.Normal);
             b.AddComponentParameter(93, "Icono", "external-link");
             b.AddComponentParameter(94, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, AbrirMiCuenta));
             b.AddAttribute(95, "ChildContent", (RenderFragment)(b2 => b2.AddContent(96, T["Licencia.Gestionar"].Value)));
@@ -228,14 +228,14 @@ public class PaginaMiLicencia : ComponentBase, IDisposable
          else
          {
             b.OpenComponent<Boton>(104);
-            b.AddComponentParameter(105, "Variante", VarianteBoton.Destacado);
+            b.AddComponentParameter(105, "Variante", VarianteBoton.Accion);
             b.AddComponentParameter(106, "Icono", "external-link");
             b.AddComponentParameter(107, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, PasarAPro));
             b.AddAttribute(108, "ChildContent", (RenderFragment)(b2 => b2.AddContent(109, C["Accion.PasarAPro"].Value)));
             b.CloseComponent();
             b.AddMarkupContent(110, "\n");
             b.OpenComponent<Boton>(111);
-            b.AddComponentParameter(112, "Variante", VarianteBoton.Secundario);
+            b.AddComponentParameter(112, "Variante", VarianteBoton.Normal);
             b.AddComponentParameter(113, "Icono", "key-round");
             b.AddComponentParameter(114, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _conCodigo = !_conCodigo));
             b.AddAttribute(115, "ChildContent", (RenderFragment)(b2 => b2.AddContent(116, C["Accion.TengoUnCodigo"].Value)));
@@ -391,7 +391,7 @@ public class PaginaMiLicencia : ComponentBase, IDisposable
          b.AddComponentParameter(215, "Etiqueta", T["Licencia.Acumulado.Clics"].Value);
          b.AddComponentParameter(216, "Valor", Numero(_total.ConClic));
          b.AddComponentParameter(217, "Icono", "mouse-pointer-click");
-         b.AddComponentParameter(218, "Tono", TonoMarcador.Acento);
+         b.AddComponentParameter(218, "Tono", TonoMarcador.Destacado);
          b.CloseComponent();
          b.AddMarkupContent(219, "\n");
          b.OpenComponent<Marcador>(220);
@@ -617,19 +617,19 @@ public class PaginaMiLicencia : ComponentBase, IDisposable
       codigo.Length is <= 8 ? codigo
          : codigo[..4] + new string('•', codigo.Length - 8) + codigo[^4..];
 
-   private static string Tasa(double? t) => t is double v ? v.Porcentaje(CultureInfo.CurrentCulture, 1) : "—";
+   private static string Tasa(double? t) => t is double v ? Formato.Porcentaje(v, CultureInfo.CurrentCulture, 1) : "—";
 
    private async Task AlRegistrarseAsync()
    {
       await LeerAsync();
-      Notificaciones.Mostrar(T["Licencia.Registrada"], Tono.Exito);
+      Notificaciones.Mostrar(T["Licencia.Registrada"], Tono.Bien);
    }
 
    private async Task CopiarCodigoAsync()
    {
       try { await JS.InvokeAsync<bool>("galritor.copiar", _codigoGuardado); }
       catch (JSException) { }
-      Notificaciones.Mostrar(C["Accion.Copiado"], Tono.Exito);
+      Notificaciones.Mostrar(C["Accion.Copiado"], Tono.Bien);
    }
 
    private void AbrirMiCuenta()
@@ -665,7 +665,7 @@ public class PaginaMiLicencia : ComponentBase, IDisposable
       {
          _esperandoPago = false;
          if (Licencia.EsPro)
-            Notificaciones.Mostrar(T["Licencia.YaEsPro"], Tono.Exito);
+            Notificaciones.Mostrar(T["Licencia.YaEsPro"], Tono.Bien);
          StateHasChanged();
       });
    }
@@ -706,7 +706,7 @@ public class PaginaMiLicencia : ComponentBase, IDisposable
          _conCodigo = false;
          _codigo = "";
          await LeerAsync();
-         Notificaciones.Mostrar(Licencia.EsPro ? T["Licencia.YaEsPro"] : T["Licencia.Activada"], Tono.Exito);
+         Notificaciones.Mostrar(Licencia.EsPro ? T["Licencia.YaEsPro"] : T["Licencia.Activada"], Tono.Bien);
       }
       catch (ErrorApiException erro) when (erro.Codigo == "licencia-en-otro-pc")
       {
@@ -725,7 +725,7 @@ public class PaginaMiLicencia : ComponentBase, IDisposable
       try
       {
          await Licencia.LiberarAsync();
-         Notificaciones.Mostrar(T["Licencia.Liberada"], Tono.Exito);
+         Notificaciones.Mostrar(T["Licencia.Liberada"], Tono.Bien);
       }
       catch (Exception e) when (Galritor.Programa.Servicios.ErroresApi.EsDeLaApi(e))
       {
@@ -745,7 +745,7 @@ public class PaginaMiLicencia : ComponentBase, IDisposable
       {
          await Licencia.MoverAEstePcAsync();
          await LeerAsync();
-         Notificaciones.Mostrar(T["Licencia.EnOtroPc.Hecho"], Tono.Exito);
+         Notificaciones.Mostrar(T["Licencia.EnOtroPc.Hecho"], Tono.Bien);
       }
       catch (Exception e) when (Galritor.Programa.Servicios.ErroresApi.EsDeLaApi(e))
       {

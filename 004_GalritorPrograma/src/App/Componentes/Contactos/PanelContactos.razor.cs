@@ -224,7 +224,7 @@ public class PanelContactos : ComponentBase, IDisposable
             OpcionMas(55, AccionMasiva.DarDeBaja, "Masiva.DarDeBaja", "esc-peligro");
             b.CloseElement();
             b.CloseElement();
-            BotonAccion(b, 56, "x", VarianteBoton.Enlace, "Contactos.QuitarSeleccion", pequeno: true,
+            BotonAccion(b, 56, "x", VarianteBoton.Fantasma, "Contactos.QuitarSeleccion", pequeno: true,
                 clic: EventCallback.Factory.Create<MouseEventArgs>(this, QuitarSeleccion));
             b.CloseElement();
         }
@@ -387,7 +387,7 @@ public class PanelContactos : ComponentBase, IDisposable
                 b.AddComponentParameter(78, "Texto", T["Contactos.Vacio.Texto"].Value);
                 b.AddComponentParameter(79, "Acciones", (RenderFragment)(a =>
                 {
-                    BotonAccion(a, 0, "upload", VarianteBoton.Secundario, "Contactos.Importar", href: "contactos/importar");
+                    BotonAccion(a, 0, "upload", VarianteBoton.Normal, "Contactos.Importar", href: "contactos/importar");
                     BotonAccion(a, 1, "user-plus", VarianteBoton.Fantasma, "Contactos.Nuevo", href: "contactos/nuevo");
                 }));
                 b.CloseComponent();
@@ -465,7 +465,7 @@ public class PanelContactos : ComponentBase, IDisposable
         {
             ("Nombre", var d) => (OrdenContactos.Nombre, d),
             ("Empresa", var d) => (OrdenContactos.Empresa, d),
-            ("UltimaActividad", var d) => (OrdenContactos.UltimaActividad, d),
+            ("UltimaActividad", var d) => (OrdenContactos.Actividad, d),
             (_, var d) => (OrdenContactos.Alta, d)
         };
         var (total, pagina) = await Contactos.PaginaAsync(_filtro, campo, descendente, r.StartIndex,

@@ -73,7 +73,7 @@ public partial class AsistenteNuevoBuzon
                 Servidor = _sugerencia.Smtp.Host,
                 Puerto = _sugerencia.Smtp.Puerto,
                 Seguridad = _sugerencia.Smtp.Seguridad,
-                Usuario = _sugerencia.Autenticacion == AutenticacionBuzon.Microsoft ? null : _sugerencia.Usuario,
+                Usuario = _sugerencia.Autenticacion == AutenticacionBuzon.Microsoft365 ? null : _sugerencia.Usuario,
                 Autenticacion = _sugerencia.Autenticacion,
                 Proveedor = _sugerencia.Proveedor?.Id,
                 ImapServidor = _sugerencia.Imap?.Host,
@@ -95,7 +95,7 @@ public partial class AsistenteNuevoBuzon
         _errorNombre = string.IsNullOrWhiteSpace(_modelo.Nombre) ? T["Buzon.Error.Nombre"].Value : null;
         _errorNombreDe = string.IsNullOrWhiteSpace(_modelo.NombreDe) ? T["Buzon.Error.NombreDe"].Value : null;
         _errorServidor = string.IsNullOrWhiteSpace(_modelo.Servidor) ? T["Buzon.Error.Servidor"].Value : null;
-        _errorContrasena = _modelo.Autenticacion == AutenticacionBuzon.Microsoft
+        _errorContrasena = _modelo.Autenticacion == AutenticacionBuzon.Microsoft365
             ? (string.IsNullOrEmpty(_modelo.Usuario) ? T["Buzon.Error.SinSesion"].Value : null)
             : (string.IsNullOrEmpty(_contrasena) ? T["Buzon.Error.Contrasena"].Value : null);
         return _errorNombre is null && _errorNombreDe is null && _errorServidor is null && _errorContrasena is null;
@@ -138,7 +138,7 @@ public partial class AsistenteNuevoBuzon
 
     /// <summary>La del IMAP: la del SMTP o la elegida aparte; ninguna con la cuenta de Microsoft.</summary>
     private string? ContrasenaImap()
-        => _modelo.Autenticacion != AutenticacionBuzon.Microsoft ? (_misma ? _contrasena : _contrasenaImap) : null;
+        => _modelo.Autenticacion != AutenticacionBuzon.Microsoft365 ? (_misma ? _contrasena : _contrasenaImap) : null;
 
     private async Task GuardarAsync()
     {

@@ -95,7 +95,7 @@ public class AjustesEnvio : ComponentBase
                     lista.AddMarkupContent(22, "\n                            ");
                     lista.OpenComponent<Boton>(23);
                     lista.AddComponentParameter(24, "Pequeno", true);
-                    lista.AddComponentParameter(25, "Variante", VarianteBoton.Secundario);
+                    lista.AddComponentParameter(25, "Variante", VarianteBoton.Normal);
                     lista.AddComponentParameter(26, "Icono", "play");
                     lista.AddComponentParameter(27, "OnClick",
                         EventCallback.Factory.Create<MouseEventArgs>(this, () => ReanudarAsync(p.Dominio)));
@@ -218,7 +218,7 @@ public class AjustesEnvio : ComponentBase
                 tarjeta.OpenElement(93, "div");
                 tarjeta.AddAttribute(94, "class", "sz-fila");
                 tarjeta.OpenComponent<Boton>(95);
-                tarjeta.AddComponentParameter(96, "Variante", VarianteBoton.Secundario);
+                tarjeta.AddComponentParameter(96, "Variante", VarianteBoton.Normal);
                 tarjeta.AddComponentParameter(97, "Pequeno", true);
                 tarjeta.AddComponentParameter(98, "Icono", "send");
                 tarjeta.AddComponentParameter(99, "OnClick",
@@ -410,7 +410,7 @@ public class AjustesEnvio : ComponentBase
         {
             await _valores.GuardarAsync(Fabrica);
             var resultado = await Informe.EnviarAsync(true);
-            Notificaciones.Mostrar(resultado.Detalle, resultado.Correcto ? Tono.Ok : Tono.Error);
+            Notificaciones.Mostrar(resultado.Detalle, resultado.Correcto ? Tono.Bien : Tono.Peligro);
         }
         finally
         {

@@ -71,7 +71,7 @@ public class PanelActualizaciones : ComponentBase, IDisposable
         {
             b.OpenComponent<Boton>(24);
             b.AddComponentParameter(25, "Pequeno", true);
-            b.AddComponentParameter(26, "Variante", VarianteBoton.Secundario);
+            b.AddComponentParameter(26, "Variante", VarianteBoton.Normal);
             b.AddComponentParameter(27, "Icono", "download");
             b.AddComponentParameter(28, "Deshabilitado",
                 Actualizaciones.Estado is EstadoActualizacion.Buscando or EstadoActualizacion.Descargando);
@@ -83,7 +83,7 @@ public class PanelActualizaciones : ComponentBase, IDisposable
         }
         b.OpenComponent<Boton>(32);
         b.AddComponentParameter(33, "Pequeno", true);
-        b.AddComponentParameter(34, "Variante", VarianteBoton.Enlace);
+        b.AddComponentParameter(34, "Variante", VarianteBoton.Fantasma);
         b.AddComponentParameter(35, "Icono", "external-link");
         b.AddComponentParameter(36, "OnClick",
             EventCallback.Factory.Create<MouseEventArgs>(this,

@@ -36,7 +36,7 @@ public partial class DialogoPruebaBuzon
     if (!Visible || _destino.Length > 0)
       return;
     await using ContextoLocal bd = await Fabrica.CreateDbContextAsync();
-    _destino = await new Ajustes(bd).TextoAsync("EmailPruebas");
+    _destino = await new Galritor.Core.Ajustes(bd).TextoAsync("EmailPruebas");
   }
 
   private async Task EnviarAsync()
@@ -50,7 +50,7 @@ public partial class DialogoPruebaBuzon
     try
     {
       await using (ContextoLocal bd = await Fabrica.CreateDbContextAsync())
-        await new Ajustes(bd).GuardarAsync("EmailPruebas", _destino.Trim());
+        await new Galritor.Core.Ajustes(bd).GuardarAsync("EmailPruebas", _destino.Trim());
       VersionMensaje version = new()
       {
         Idioma = Preferencias.Idioma,

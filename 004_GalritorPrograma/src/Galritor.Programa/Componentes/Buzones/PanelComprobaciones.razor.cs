@@ -69,14 +69,14 @@ public partial class PanelComprobaciones : ComponentBase
     /// <summary>Lo que cada resultado BUENO le cuenta, no solo "Correcto": qué comprobó, con qué detalle. Porque una
     /// comprobación que acaba en verde sin decir nada no enseña a nadie dónde mirará un experto si falla.</summary>
     private static readonly Dictionary<TipoComprobacion, string[]> ArgumentosBien = new() {
-        [TipoComprobacion.Conexion]=  ["servidor"],
+        [TipoComprobacion.Cifrado]=   ["servidor"],
         [TipoComprobacion.Spf]=       ["dominio"],
         [TipoComprobacion.Dkim]=      ["selector", "bits"],
         [TipoComprobacion.Dmarc]=     ["politica"],
         [TipoComprobacion.Mx]=        ["mx"],
         [TipoComprobacion.Ptr]=       ["ptr"],
-        [TipoComprobacion.Rbl]=       ["nombre"],
-        [TipoComprobacion.Blacklist]= ["nombre"],
+        [TipoComprobacion.ReputacionIp]=["nombre"],
+        [TipoComprobacion.ReputacionDominio]=["nombre"],
     };
 
     private async Task CopiarAsync(string texto)
@@ -197,9 +197,9 @@ public partial class PanelComprobaciones : ComponentBase
 
     private static Tono TonoDe(ResultadoComprobacion r) => r switch
     {
-        ResultadoComprobacion.Bien => Tono.Correcto,
-        ResultadoComprobacion.Aviso => Tono.Aviso,
-        ResultadoComprobacion.Error => Tono.Peligro,
+        ResultadoComprobacion.Cumple => Tono.Bien,
+        ResultadoComprobacion.Aviso => Tono.Cuidado,
+        ResultadoComprobacion.Critico => Tono.Peligro,
         _ => Tono.Neutro
     };
 
@@ -209,17 +209,17 @@ public partial class PanelComprobaciones : ComponentBase
 
     private static string IconoDe(ResultadoComprobacion r) => r switch
     {
-        ResultadoComprobacion.Bien => "circle-check",
+        ResultadoComprobacion.Cumple => "circle-check",
         ResultadoComprobacion.Aviso => "triangle-alert",
-        ResultadoComprobacion.Error => "octagon-x",
+        ResultadoComprobacion.Critico => "octagon-x",
         _ => "circle"
     };
 
     private static string ClaseDe(ResultadoComprobacion r) => r switch
     {
-        ResultadoComprobacion.Bien => "esc-si",
+        ResultadoComprobacion.Cumple => "esc-si",
         ResultadoComprobacion.Aviso => "esc-cuidado",
-        ResultadoComprobacion.Error => "esc-peligro",
+        ResultadoComprobacion.Critico => "esc-peligro",
         _ => "esc-tenue"
     };
 }

@@ -101,7 +101,7 @@ public class PanelDevueltos : ComponentBase
             if (informe.Simulacion)
             {
                 __builder.OpenComponent<Aviso>(35);
-                __builder.AddComponentParameter(36, "Tono", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Tono.Aviso));
+                __builder.AddComponentParameter(36, "Tono", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Tono.Cuidado));
                 __builder.AddAttribute(37, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => { __builder2.AddContent(38, ((IStringLocalizer)T)["Devueltos.Simulacion"]); }));
                 __builder.CloseComponent();
             }
@@ -127,7 +127,7 @@ public class PanelDevueltos : ComponentBase
             __builder.AddComponentParameter(52, "Etiqueta", (object?)(string)((IStringLocalizer)T)["Devueltos.Bajas"]);
             __builder.AddComponentParameter(53, "Valor", (object?)(N(informe.ContactosMarcados)));
             __builder.AddComponentParameter(54, "Icono", "user-minus");
-            __builder.AddComponentParameter(55, "Tono", informe.ContactosMarcados > 0 ? TonoMarcador.Activo : TonoMarcador.Neutro);
+            __builder.AddComponentParameter(55, "Tono", informe.ContactosMarcados > 0 ? TonoMarcador.Destacado : TonoMarcador.Neutro);
             __builder.CloseComponent();
 
             __builder.AddMarkupContent(56, "\n                ");
@@ -148,7 +148,7 @@ public class PanelDevueltos : ComponentBase
             foreach (var aviso in informe.AvisosConfiguracion)
             {
                 __builder.OpenComponent<Aviso>(66);
-                __builder.AddComponentParameter(67, "Tono", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Tono.Advertencia));
+                __builder.AddComponentParameter(67, "Tono", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Tono.Cuidado));
                 __builder.AddAttribute(68, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => { __builder2.AddContent(69, Sz.Interfaz("Rebote.Aviso." + aviso)); }));
                 __builder.CloseComponent();
             }
@@ -156,7 +156,7 @@ public class PanelDevueltos : ComponentBase
             foreach (var (buzon, error) in informe.Bloqueos)
             {
                 __builder.OpenComponent<Aviso>(70);
-                __builder.AddComponentParameter(71, "Tono", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Tono.Error));
+                __builder.AddComponentParameter(71, "Tono", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Tono.Peligro));
                 __builder.AddComponentParameter(72, "Titulo", (object?)(string)((IStringLocalizer)T)["Devueltos.Bloqueo", buzon]);
                 __builder.AddAttribute(73, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => { __builder2.AddContent(74, error); }));
                 __builder.CloseComponent();
@@ -165,7 +165,7 @@ public class PanelDevueltos : ComponentBase
             foreach (var error in informe.Errores)
             {
                 __builder.OpenComponent<Aviso>(75);
-                __builder.AddComponentParameter(76, "Tono", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Tono.Error));
+                __builder.AddComponentParameter(76, "Tono", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Tono.Peligro));
                 __builder.AddAttribute(77, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => { __builder2.AddContent(78, error); }));
                 __builder.CloseComponent();
             }

@@ -79,7 +79,7 @@ public class ResultadoPrueba : ComponentBase
                 }
 
                 __builder2.OpenComponent<Aviso>(27);
-                __builder2.AddComponentParameter(28, "Tono", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Tono.Error));
+                __builder2.AddComponentParameter(28, "Tono", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Tono.Peligro));
                 __builder2.AddComponentParameter(29, "Titulo", (object?)(string)T["Buzon.Fallo." + Smtp.Fallo + ".Titulo"]);
                 __builder2.AddAttribute(30, "ChildContent", (RenderFragment)((__builder3) =>
                 {
@@ -87,7 +87,7 @@ public class ResultadoPrueba : ComponentBase
                     __builder3.AddContent(32, T["Buzon.Fallo." + Smtp.Fallo, Servidor, Puerto]);
                     __builder3.CloseElement();
 
-                    if (Smtp.Fallo == FalloConexion.Autenticacion && Autenticacion == AutenticacionBuzon.Microsoft)
+                    if (Smtp.Fallo == FalloConexion.Autenticacion && Autenticacion == AutenticacionBuzon.Microsoft365)
                     {
                         __builder3.OpenElement(33, "p");
                         __builder3.AddContent(34, T["Buzon.Fallo.Autenticacion.Microsoft"]);
@@ -130,7 +130,7 @@ public class ResultadoPrueba : ComponentBase
                 }
 
                 __builder2.OpenComponent<Aviso>(49);
-                __builder2.AddComponentParameter(50, "Tono", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Tono.Advertencia));
+                __builder2.AddComponentParameter(50, "Tono", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Tono.Cuidado));
                 __builder2.AddComponentParameter(51, "Titulo", (object?)(string)T["Buzon.Prueba.ImapMal"]);
                 __builder2.AddAttribute(52, "ChildContent", (RenderFragment)((__builder3) =>
                 {

@@ -242,7 +242,7 @@ public class PanelEtiquetas : ComponentBase
     {
         if (_eliminar is null) return;
         await Contactos.EliminarEtiquetaAsync(_eliminar.Id);
-        Notificaciones.Mostrar(T["Etiquetas.Eliminada", _eliminar.Nombre], UI.Componentes.Tono.Ok);
+        Notificaciones.Mostrar(T["Etiquetas.Eliminada", _eliminar.Nombre], UI.Componentes.Tono.Bien);
         _eliminar = null;
         await CargarAsync();
     }

@@ -79,10 +79,9 @@ public partial class PanelSegmentos : ComponentBase, IDisposable
     private static string? ValorInicial(TipoCondicion tipo) => tipo switch
     {
         TipoCondicion.Estado => 0.ToString(System.Globalization.CultureInfo.InvariantCulture),
-        TipoCondicion.SinAbrirDias
-            or TipoCondicion.SinClicarDias or TipoCondicion.SinCompraDias
-            or TipoCondicion.IncorporadoHaceMas or TipoCondicion.SinVentaDias => "30",
-        TipoCondicion.CorreosRebote => "1",
+        TipoCondicion.AbrioEnDias or TipoCondicion.NoAbrioEnDias or TipoCondicion.HizoClicEnDias
+            or TipoCondicion.RespondioEnDias or TipoCondicion.AltaEnDias => "30",
+        TipoCondicion.RecibioAlMenos => "1",
         _ => null
     };
 
@@ -103,7 +102,7 @@ public partial class PanelSegmentos : ComponentBase, IDisposable
 
     private void Anadir()
     {
-        _editor?.Condiciones.Add(Nueva(TipoCondicion.SinVentaDias));
+        _editor?.Condiciones.Add(Nueva(TipoCondicion.NoAbrioEnDias));
         Recontar();
     }
 
@@ -196,6 +195,6 @@ public partial class PanelSegmentos : ComponentBase, IDisposable
         public OperadorCampo Operador { get; set; }
 
         public CondicionSegmento Condicion() => new(Tipo, Valor,
-            Tipo == TipoCondicion.CampoPersonalizado ? Campo : null, Operador);
+            Tipo == TipoCondicion.Campo ? Campo : null, Operador);
     }
 }

@@ -88,7 +88,7 @@ public class DialogoImagen : ComponentBase
         if (!Licencia.Registrada)
         {
             builder.OpenComponent<Aviso>(19);
-            builder.AddComponentParameter(20, "Tono", Tono.Aviso);
+            builder.AddComponentParameter(20, "Tono", Tono.Cuidado);
             builder.AddAttribute(21, "ChildContent", (RenderFragment)(contenido =>
                 contenido.AddContent(22, T["Imagen.Error.SinRegistro"].Value)));
             builder.CloseComponent();

@@ -1,7 +1,6 @@
 using System.Linq;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Localization;
-using Galritor.Contratos.Servicios;
 
 namespace Galritor.Programa.Componentes.Plantillas;
 

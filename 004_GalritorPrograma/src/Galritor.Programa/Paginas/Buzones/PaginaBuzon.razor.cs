@@ -84,7 +84,7 @@ public partial class PaginaBuzon : ComponentBase
         return _errorNombre is null && _errorNombreDe is null && _errorServidor is null;
     }
 
-    private string? ContrasenaImap() => _edicion.Autenticacion == AutenticacionBuzon.TokenMicrosoft ? null
+    private string? ContrasenaImap() => _edicion.Autenticacion == AutenticacionBuzon.Microsoft365 ? null
         : _misma ? _contrasena : _contrasenaImap;
 
     private async Task GuardarAsync()

@@ -78,7 +78,7 @@ public class PaginaQuienEnvia : ComponentBase
                 __builder2.OpenComponent<Boton>(20);
                 __builder2.AddComponentParameter(21, "Href", "quien-envia/nuevo");
                 __builder2.AddComponentParameter(22, "Icono", "plus");
-                __builder2.AddComponentParameter(23, "Variante", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Galritor.UI.Componentes.VarianteBoton>(Galritor.UI.Componentes.VarianteBoton.Primaria));
+                __builder2.AddComponentParameter(23, "Variante", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Galritor.UI.Componentes.VarianteBoton>(Galritor.UI.Componentes.VarianteBoton.Primario));
                 __builder2.AddAttribute(24, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((RenderTreeBuilder __builder3) =>
                 {
                     __builder3.AddContent(25, (string)(T["Buzones.Anadir"]));
@@ -157,7 +157,7 @@ public class PaginaQuienEnvia : ComponentBase
                     __builder.AddContent(68, (string)(T["Buzones.Calentando", d]));
                     __builder.CloseElement();
                 }
-                if (r.Seguridad == SeguridadBuzon.Ninguna)
+                if (r.Seguridad == SeguridadConexion.Ninguna)
                 {
                     __builder.OpenElement(69, "li");
                     __builder.AddAttribute(70, "class", "esc-cuidado");
@@ -167,7 +167,7 @@ public class PaginaQuienEnvia : ComponentBase
                     __builder.AddContent(73, (string)(T["Buzones.SinCifrar"]));
                     __builder.CloseElement();
                 }
-                if (!r.TieneBuzonConfigurado && r.Autenticacion != AutenticacionBuzon.MicrosoftOAuth)
+                if (!r.TieneBuzonConfigurado && r.Autenticacion != AutenticacionBuzon.Microsoft365)
                 {
                     __builder.OpenElement(74, "li");
                     __builder.OpenComponent<Galritor.UI.Componentes.Icono>(75);
@@ -180,7 +180,7 @@ public class PaginaQuienEnvia : ComponentBase
                 if ((informe = buzon.Comprobaciones) != null)
                 {
                     __builder.OpenElement(78, "li");
-                    __builder.AddAttribute(79, "class", informe.General == ResultadoComprobacion.Fallo ? "esc-peligro" : informe.General == ResultadoComprobacion.Aviso ? "esc-cuidado" : null);
+                    __builder.AddAttribute(79, "class", informe.General == ResultadoComprobacion.Critico ? "esc-peligro" : informe.General == ResultadoComprobacion.Aviso ? "esc-cuidado" : null);
                     __builder.OpenComponent<Galritor.UI.Componentes.Icono>(80);
                     __builder.AddComponentParameter(81, "Nombre", "shield-check");
                     __builder.CloseComponent();
@@ -236,8 +236,8 @@ public class PaginaQuienEnvia : ComponentBase
     /// <summary>La pastilla del estado: éxito si está activo, neutro si está apagado y aviso en los demás casos.</summary>
     private static Tono TonoEstado(Remitente r) => Estado(r) switch
     {
-        "Activo" => Tono.Exito,
+        "Activo" => Tono.Bien,
         "Apagado" => Tono.Neutro,
-        _ => Tono.Aviso,
+        _ => Tono.Cuidado,
     };
 }

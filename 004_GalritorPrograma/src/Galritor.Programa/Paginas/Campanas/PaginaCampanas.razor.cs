@@ -47,8 +47,8 @@ public class PaginaCampanas : ComponentBase
     /// (el freno es suave, no un error).
     public static Tono TonoDe(EstadoCampana e) => e switch
     {
-        EstadoCampana.EnMarcha => Tono.Ok,
-        EstadoCampana.PausadaPorFreno => Tono.Aviso,
+        EstadoCampana.EnMarcha => Tono.Bien,
+        EstadoCampana.PausadaPorFreno => Tono.Cuidado,
         EstadoCampana.Archivada => Tono.Neutro,
         _ => Tono.Neutro,
     };
@@ -86,7 +86,7 @@ public class PaginaCampanas : ComponentBase
             {
                 PintarBoton(acciones, 0, "campanas/nueva", "plus", VarianteBoton.Primario, T["Campanas.Nueva"].Value);
                 acciones.AddMarkupContent(1, " ");
-                PintarBoton(acciones, 2, "plantillas/secuencias", "layout-template", VarianteBoton.Secundario, T["Campanas.VerSecuencias"].Value);
+                PintarBoton(acciones, 2, "plantillas/secuencias", "layout-template", VarianteBoton.Normal, T["Campanas.VerSecuencias"].Value);
             }));
             b.CloseComponent();
         }

@@ -272,7 +272,7 @@ public class PaginaNuevaCampana : ComponentBase
             if (_buzones.Count == 0)
             {
                 tarjeta.OpenComponent<Aviso>(125);
-                tarjeta.AddComponentParameter(126, "Tono", Tono.Aviso);
+                tarjeta.AddComponentParameter(126, "Tono", Tono.Cuidado);
                 tarjeta.AddAttribute(127, "ChildContent", (RenderFragment)(aviso =>
                 {
                     aviso.AddContent(128, T["NuevaCampana.SinBuzones"].Value);

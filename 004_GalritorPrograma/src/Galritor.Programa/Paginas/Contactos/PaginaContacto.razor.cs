@@ -151,7 +151,7 @@ public partial class PaginaContacto : ComponentBase
         if (_ficha is null)
         {
             constructor.OpenComponent<Boton>(239);
-            constructor.AddComponentParameter(240, "Variante", VarianteBoton.Discreto);
+            constructor.AddComponentParameter(240, "Variante", VarianteBoton.Fantasma);
             constructor.AddComponentParameter(241, "Href", "contactos");
             constructor.AddAttribute(242, "ChildContent", (RenderFragment)(boton =>
                 boton.AddContent(243, C["Accion.Cancelar"].Value)));
@@ -244,10 +244,10 @@ public partial class PaginaContacto : ComponentBase
     private static Galritor.UI.Componentes.Tono TonoEnvio(EnvioFicha e) => e switch
     {
         { Rebotado: true } => Tono.Peligro,
-        { Estado: EstadoEnvio.Enviado } => Tono.Exito,
-        { Estado: EstadoEnvio.Pendiente or EstadoEnvio.Pausado } => Tono.Info,
-        { Estado: EstadoEnvio.Error } => Tono.Peligro,
-        _ => Tono.Discreto,
+        { Estado: EstadoEnvio.Enviado } => Tono.Bien,
+        { Estado: EstadoEnvio.Pendiente or EstadoEnvio.ErrorTemporal } => Tono.Info,
+        { Estado: EstadoEnvio.ErrorPermanente } => Tono.Peligro,
+        _ => Tono.Neutro,
     };
 
     private string QueHizo(EnvioFicha e)

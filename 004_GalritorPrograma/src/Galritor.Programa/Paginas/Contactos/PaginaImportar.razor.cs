@@ -220,12 +220,12 @@ public partial class PaginaImportar : ComponentBase, IDisposable
     }
 
     int Entrarian(AnalisisImportacion a) => a.Cuantas(ClaseFila.Nueva)
-                                          + (_corregir ? a.Cuantas(ClaseFila.ErrataCorregida) : 0)
-                                          + (_dudosas ? a.Dudosas.Count(f => f.Clase != ClaseFila.ErrataCorregida || !_corregir) : 0);
+                                          + (_corregir ? a.Cuantas(ClaseFila.Errata) : 0)
+                                          + (_dudosas ? a.Dudosas.Count(f => f.Clase != ClaseFila.Errata || !_corregir) : 0);
 
-    static int NoEntran(AnalisisImportacion a) => a.Cuantas(ClaseFila.BajaEnOtraLista) + a.Cuantas(ClaseFila.Vetado)
+    static int NoEntran(AnalisisImportacion a) => a.Cuantas(ClaseFila.Suprimida) + a.Cuantas(ClaseFila.Vetada)
                                                 + a.Cuantas(ClaseFila.Invalida) + a.Cuantas(ClaseFila.Duplicada)
-                                                + a.Cuantas(ClaseFila.SinCorreo);
+                                                + a.Cuantas(ClaseFila.DominioSinCorreo);
 
     async Task ImportarAsync()
     {

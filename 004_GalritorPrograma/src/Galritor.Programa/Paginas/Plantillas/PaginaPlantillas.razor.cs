@@ -155,7 +155,7 @@ public class PaginaPlantillas : ComponentBase
         if (_sinFicha)
         {
             builder.OpenComponent<Aviso>(21);
-            builder.AddComponentParameter(22, "Tono", Tono.Advertencia);
+            builder.AddComponentParameter(22, "Tono", Tono.Cuidado);
             builder.AddComponentParameter(23, "Titulo", T["Plantillas.SinFicha.Titulo"].Value);
             builder.AddAttribute(24, "ChildContent", (RenderFragment)(b2 =>
             {
@@ -165,7 +165,7 @@ public class PaginaPlantillas : ComponentBase
                 b2.AddAttribute(28, "class", "sz-fila esc-aviso__acciones");
                 b2.OpenComponent<Boton>(29);
                 b2.AddComponentParameter(30, "Pequeno", true);
-                b2.AddComponentParameter(31, "Variante", VarianteBoton.Secundario);
+                b2.AddComponentParameter(31, "Variante", VarianteBoton.Normal);
                 b2.AddComponentParameter(32, "Href", "ajustes/empresa");
                 b2.AddComponentParameter(33, "Icono", "pencil");
                 b2.AddAttribute(34, "ChildContent", (RenderFragment)(b3 => b3.AddContent(35, T["Plantillas.SinFicha.Boton"].Value)));
@@ -255,7 +255,7 @@ public class PaginaPlantillas : ComponentBase
             if (plantilla == Galeria.CartaSencilla)
             {
                 b3.OpenComponent<Pastilla>(66);
-                b3.AddComponentParameter(67, "Tono", Tono.Marca);
+                b3.AddComponentParameter(67, "Tono", Tono.Acento);
                 b3.AddAttribute(68, "ChildContent", (RenderFragment)(b4 => b4.AddContent(69, T["Plantillas.Recomendada"].Value)));
                 b3.CloseComponent();
             }

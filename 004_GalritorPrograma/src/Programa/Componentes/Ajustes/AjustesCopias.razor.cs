@@ -124,7 +124,7 @@ public partial class AjustesCopias
         catch (Exception e) when (e is InvalidDataException or IOException or System.Text.Json.JsonException)
         {
             _fichero = null;
-            Notificaciones.Mostrar(T["Copias.Importar.NoValido"], Tono.Error);
+            Notificaciones.Mostrar(T["Copias.Importar.NoValido"], Tono.Peligro);
         }
     }
 

@@ -114,7 +114,7 @@ public class AjustesGalritor : ComponentBase, IDisposable
             if (informe.Errores.Count > 0 && !Licencia.Retirada)
             {
                 builder.OpenComponent<Aviso>(33);
-                builder.AddComponentParameter(34, "Tono", Tono.Atencion);
+                builder.AddComponentParameter(34, "Tono", Tono.Cuidado);
                 builder.AddAttribute(35, "ChildContent", (RenderFragment)(b => b.AddContent(36, T["Ajustes.Conexion.Problemas"].Value)));
                 builder.CloseComponent();
             }
@@ -123,7 +123,7 @@ public class AjustesGalritor : ComponentBase, IDisposable
         if (Licencia.Retirada)
         {
             builder.OpenComponent<Aviso>(37);
-            builder.AddComponentParameter(38, "Tono", Tono.Atencion);
+            builder.AddComponentParameter(38, "Tono", Tono.Cuidado);
             builder.AddAttribute(39, "ChildContent", (RenderFragment)PintarRetirada);
             builder.CloseComponent();
         }
@@ -131,7 +131,7 @@ public class AjustesGalritor : ComponentBase, IDisposable
         builder.OpenElement(52, "div");
         builder.AddAttribute(53, "class", "sz-fila");
         builder.OpenComponent<Boton>(54);
-        builder.AddComponentParameter(55, "Variante", VarianteBoton.Secundario);
+        builder.AddComponentParameter(55, "Variante", VarianteBoton.Normal);
         builder.AddComponentParameter(56, "Pequeno", true);
         builder.AddComponentParameter(57, "Icono", "rotate-ccw");
         builder.AddComponentParameter(58, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, SincronizarAsync));
@@ -152,7 +152,7 @@ public class AjustesGalritor : ComponentBase, IDisposable
         builder.AddAttribute(44, "class", "sz-fila esc-aviso__acciones");
         builder.OpenComponent<Boton>(45);
         builder.AddComponentParameter(46, "Pequeno", true);
-        builder.AddComponentParameter(47, "Variante", VarianteBoton.Secundario);
+        builder.AddComponentParameter(47, "Variante", VarianteBoton.Normal);
         builder.AddComponentParameter(48, "Icono", "key-round");
         builder.AddComponentParameter(49, "Href", "mi-licencia");
         builder.AddAttribute(50, "ChildContent", (RenderFragment)(b => b.AddContent(51, C["Seccion.MiLicencia"].Value)));
@@ -173,7 +173,7 @@ public class AjustesGalritor : ComponentBase, IDisposable
         foreach (var aviso in _avisos)
         {
             builder.OpenComponent<Aviso>(70);
-            builder.AddComponentParameter(71, "Tono", aviso.Nivel == NivelAviso.Importante ? Tono.Atencion : Tono.Informacion);
+            builder.AddComponentParameter(71, "Tono", aviso.Nivel == NivelAviso.Importante ? Tono.Cuidado : Tono.Info);
             builder.AddComponentParameter(72, "Titulo", aviso.Titulo);
             builder.AddAttribute(73, "ChildContent", (RenderFragment)(b => b.AddContent(74, aviso.Texto)));
             builder.CloseComponent();
@@ -245,7 +245,7 @@ public class AjustesGalritor : ComponentBase, IDisposable
             if (evento.Nivel != "INFO")
             {
                 builder.OpenComponent<Pastilla>(116);
-                builder.AddComponentParameter(117, "Tono", evento.Nivel == "ERROR" ? Tono.Peligro : Tono.Atencion);
+                builder.AddComponentParameter(117, "Tono", evento.Nivel == "ERROR" ? Tono.Peligro : Tono.Cuidado);
                 builder.AddAttribute(118, "ChildContent", (RenderFragment)(b => b.AddContent(119, T["Ajustes.Registro.Nivel." + evento.Nivel].Value)));
                 builder.CloseComponent();
             }

@@ -156,9 +156,9 @@ public partial class PanelAltas : ComponentBase
     /// <summary>Tono de la pastilla según lo que pasó con la alta.</summary>
     private static Tono TonoDe(ResultadoAlta resultado) => resultado switch
     {
-        ResultadoAlta.Creada or ResultadoAlta.Reactivada => Tono.Exito,
-        ResultadoAlta.Duplicada => Tono.Avisar,
-        ResultadoAlta.Rechazada => Tono.Error,
+        ResultadoAlta.Nuevo or ResultadoAlta.YaEstaba => Tono.Bien,
+        ResultadoAlta.YaEraContacto => Tono.Cuidado,
+        ResultadoAlta.Vetado or ResultadoAlta.NoSeLePuedeEscribir or ResultadoAlta.EmailNoValido => Tono.Peligro,
         _ => Tono.Neutro,
     };
 }

@@ -46,8 +46,8 @@ namespace Galritor.Programa.Componentes.Campanas
         /// </summary>
         public static Tono TonoSpam(decimal p) => p switch
         {
-            < 2m => Tono.Exito,
-            < 5m => Tono.Aviso,
+            < 2m => Tono.Bien,
+            < 5m => Tono.Cuidado,
             _ => Tono.Peligro,
         };
 
@@ -166,7 +166,7 @@ namespace Galritor.Programa.Componentes.Campanas
 
                     builder.OpenComponent<Boton>(59);
                     builder.AddComponentParameter(60, "Pequeno", true);
-                    builder.AddComponentParameter(61, "Variante", VarianteBoton.Secundario);
+                    builder.AddComponentParameter(61, "Variante", VarianteBoton.Normal);
                     builder.AddComponentParameter(62, "Icono", "pencil");
                     builder.AddComponentParameter(63, "Href", enlace);
                     builder.AddAttribute(64, "ChildContent", (RenderFragment)(b => b.AddContent(65, T["Correos.Editar"].Value)));
@@ -226,7 +226,7 @@ namespace Galritor.Programa.Componentes.Campanas
 
                 builder.OpenComponent<Boton>(103);
                 builder.AddComponentParameter(104, "Icono", "plus");
-                builder.AddComponentParameter(105, "Variante", VarianteBoton.Secundario);
+                builder.AddComponentParameter(105, "Variante", VarianteBoton.Normal);
                 builder.AddComponentParameter(106, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, NuevoAsync));
                 builder.AddAttribute(107, "ChildContent", (RenderFragment)(b => b.AddContent(108, T["Correos.Nuevo"].Value)));
                 builder.CloseComponent();
@@ -299,7 +299,7 @@ namespace Galritor.Programa.Componentes.Campanas
         {
             await Campanas.CopiarMensajeAsync(m.Id);
 
-            Notificaciones.Mostrar(T["Correos.Copiado"], Tono.Exito);
+            Notificaciones.Mostrar(T["Correos.Copiado"], Tono.Bien);
 
             await OnCambio.InvokeAsync();
         }
@@ -376,7 +376,7 @@ namespace Galritor.Programa.Componentes.Campanas
 
                 _eliminarConEnvios = null;
 
-                Notificaciones.Mostrar(T["Correos.Eliminado"], Tono.Exito);
+                Notificaciones.Mostrar(T["Correos.Eliminado"], Tono.Bien);
 
                 await OnCambio.InvokeAsync();
             }

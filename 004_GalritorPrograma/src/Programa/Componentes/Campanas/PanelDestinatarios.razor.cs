@@ -27,7 +27,7 @@ public partial class PanelDestinatarios
     private async Task<TablaExportable> TablaAsync()
     {
         var (_, filas) = await Contactos.PaginaAsync(new FiltroContactos { IdCampana = Ficha.Campana.Id, Sacados = _sacados },
-            OrdenContactos.PorEmail, cuenta: false, omitir: 0, tomar: int.MaxValue);
+            OrdenContactos.Email, false, 0, int.MaxValue);
         var columnas = new List<Columna<FilaContacto>>(8)
         {
             new(T["Contacto.Campo.Email"],     TipoColumna.Texto, f => f.Email),
@@ -77,7 +77,7 @@ public partial class PanelDestinatarios
         if (_desde.Length == 0) { _error = T["Recibe.Error.Desde"]; return; }
 
         int apuntados = _desde == "todos"
-            ? await Campanas.ApuntarAsync(Ficha.Campana.Id)
+            ? await Campanas.ApuntarAsync(Ficha.Campana.Id, null, null, null)
             : await Campanas.ApuntarAsync(Ficha.Campana.Id,
                   idLista: Id('l'), idSegmento: Id('s'), idEtiqueta: Id('e'));
         _apuntando = false;

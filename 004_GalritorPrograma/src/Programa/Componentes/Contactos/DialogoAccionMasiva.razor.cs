@@ -43,7 +43,7 @@ public partial class DialogoAccionMasiva : ComponentBase
 
     private static string Tipo(AccionMasiva a) => a switch
     {
-        AccionMasiva.IncluirEnLista or AccionMasiva.SacarDeLista => "Lista",
+        AccionMasiva.AnadirALista or AccionMasiva.QuitarDeLista => "Lista",
         AccionMasiva.Etiquetar or AccionMasiva.QuitarEtiqueta => "Etiqueta",
         _ => "Campana",
     };
@@ -80,7 +80,7 @@ public partial class DialogoAccionMasiva : ComponentBase
         };
         if (!NecesitaDestino(a))
         {
-            _prevision = await Contactos.PreverAsync(a, _ids);
+            _prevision = await Contactos.PreverAsync(a, _ids, null);
         }
     }
 
@@ -112,8 +112,8 @@ public partial class DialogoAccionMasiva : ComponentBase
                         return;
                     }
                     destino = a == AccionMasiva.Etiquetar
-                        ? await Contactos.GuardarEtiquetaAsync(null, _nuevoNombre)
-                        : await Contactos.GuardarListaAsync(null, _nuevoNombre);
+                        ? await Contactos.GuardarEtiquetaAsync(null, _nuevoNombre, _opciones.Count % 6 + 1)
+                        : await Contactos.GuardarListaAsync(null, _nuevoNombre, null);
                 }
                 else if (_destino <= 0)
                 {

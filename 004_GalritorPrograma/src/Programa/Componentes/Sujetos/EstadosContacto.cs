@@ -11,10 +11,10 @@ public static class EstadosContacto
     public static string Clave(EstadoContacto e) => e switch
     {
         EstadoContacto.Activo => "Estado.Activo",
-        EstadoContacto.DeBaja => "Estado.DeBaja",
-        EstadoContacto.NoExiste => "Estado.NoExiste",
-        EstadoContacto.MarcoSpam => "Estado.MarcoSpam",
-        EstadoContacto.MalEscrita => "Estado.MalEscrita",
+        EstadoContacto.BajaVoluntaria => "Estado.DeBaja",
+        EstadoContacto.RebotadoDuro => "Estado.NoExiste",
+        EstadoContacto.Queja => "Estado.MarcoSpam",
+        EstadoContacto.EmailInvalido => "Estado.MalEscrita",
         _ => "Estado.Inactivo"
     };
 
@@ -22,9 +22,9 @@ public static class EstadosContacto
     public static Tono Tono(EstadoContacto e) => e switch
     {
         EstadoContacto.Activo => Galritor.UI.Componentes.Tono.Acento,
-        EstadoContacto.NoExiste or EstadoContacto.MarcoSpam => Galritor.UI.Componentes.Tono.Error,
-        EstadoContacto.MalEscrita => Galritor.UI.Componentes.Tono.Aviso,
-        _ => Galritor.UI.Componentes.Tono.Normal
+        EstadoContacto.RebotadoDuro or EstadoContacto.Queja => Galritor.UI.Componentes.Tono.Peligro,
+        EstadoContacto.EmailInvalido => Galritor.UI.Componentes.Tono.Cuidado,
+        _ => Galritor.UI.Componentes.Tono.Neutro
     };
 
     /// <summary>Todos los estados, en el orden del enum.</summary>

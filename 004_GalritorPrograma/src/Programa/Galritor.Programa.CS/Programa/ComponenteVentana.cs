@@ -64,7 +64,7 @@ public class Ventana : ComponentBase
         __builder.CloseElement();
         __builder.AddMarkupContent(18, "\n                ");
         __builder.OpenComponent<Boton>(19);
-        __builder.AddComponentParameter(20, "Variante", VarianteBoton.Texto);
+        __builder.AddComponentParameter(20, "Variante", VarianteBoton.Fantasma);
         __builder.AddComponentParameter(21, "Pequeno", true);
         __builder.AddComponentParameter(22, "Icono", "x");
         __builder.AddComponentParameter(23, "SoloIcono", true);

@@ -51,28 +51,28 @@ public partial class PaginaCorreo : ComponentBase, IDisposable
             builder.AddAttribute(13, "Acciones", (RenderFragment)(b2 =>
             {
                 b2.OpenComponent<Boton>(14);
-                b2.AddComponentParameter(15, "Variante", VarianteBoton.Tercero);
+                b2.AddComponentParameter(15, "Variante", VarianteBoton.Fantasma);
                 b2.AddComponentParameter(16, "Icono", "chevron-left");
                 b2.AddComponentParameter(17, "Href", $"campanas/{IdCampana}");
                 b2.AddAttribute(18, "ChildContent", (RenderFragment)(b3 => b3.AddContent(19, T["Correo.Volver"])));
                 b2.CloseComponent();
                 b2.AddMarkupContent(20, "\n");
                 b2.OpenComponent<Boton>(21);
-                b2.AddComponentParameter(22, "Variante", VarianteBoton.Secundario);
+                b2.AddComponentParameter(22, "Variante", VarianteBoton.Normal);
                 b2.AddComponentParameter(23, "Icono", "sparkles");
                 b2.AddComponentParameter(24, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, AbrirIa));
                 b2.AddAttribute(25, "ChildContent", (RenderFragment)(b3 => b3.AddContent(26, T["Ia.Boton"])));
                 b2.CloseComponent();
                 b2.AddMarkupContent(27, "\n");
                 b2.OpenComponent<Boton>(28);
-                b2.AddComponentParameter(29, "Variante", VarianteBoton.Secundario);
+                b2.AddComponentParameter(29, "Variante", VarianteBoton.Normal);
                 b2.AddComponentParameter(30, "Icono", "flask-conical");
                 b2.AddComponentParameter(31, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, AbrirPruebaAsync));
                 b2.AddAttribute(32, "ChildContent", (RenderFragment)(b3 => b3.AddContent(33, T["Correo.Prueba"])));
                 b2.CloseComponent();
                 b2.AddMarkupContent(34, "\n");
                 b2.OpenComponent<Boton>(35);
-                b2.AddComponentParameter(36, "Variante", VarianteBoton.Secundario);
+                b2.AddComponentParameter(36, "Variante", VarianteBoton.Normal);
                 b2.AddComponentParameter(37, "Icono", "layout-template");
                 b2.AddComponentParameter(38, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, AbrirPlantilla));
                 b2.AddAttribute(39, "ChildContent", (RenderFragment)(b3 => b3.AddContent(40, T["Correo.GuardarPlantilla"])));
@@ -90,7 +90,7 @@ public partial class PaginaCorreo : ComponentBase, IDisposable
             if (_enviados > 0)
             {
                 builder.OpenComponent<Aviso>(48);
-                builder.AddComponentParameter(49, "Tono", Tono.Advertencia);
+                builder.AddComponentParameter(49, "Tono", Tono.Cuidado);
                 builder.AddAttribute(50, "ChildContent", (RenderFragment)(b2 => b2.AddContent(51, T.Plural("Correo.YaEnviado", _enviados))));
                 builder.CloseComponent();
             }
@@ -138,7 +138,7 @@ public partial class PaginaCorreo : ComponentBase, IDisposable
             {
                 builder.OpenComponent<Boton>(76);
                 builder.AddComponentParameter(77, "Pequeno", true);
-                builder.AddComponentParameter(78, "Variante", VarianteBoton.Tercero);
+                builder.AddComponentParameter(78, "Variante", VarianteBoton.Fantasma);
                 builder.AddComponentParameter(79, "Icono", "trash-2");
                 builder.AddComponentParameter(80, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _quitarVersion = true));
                 builder.AddAttribute(81, "ChildContent", (RenderFragment)(b2 => b2.AddContent(82, T["Correo.QuitarVersion"])));
@@ -257,7 +257,7 @@ public partial class PaginaCorreo : ComponentBase, IDisposable
                     else
                     {
                         b3.OpenComponent<Aviso>(158);
-                        b3.AddComponentParameter(159, "Tono", Tono.Advertencia);
+                        b3.AddComponentParameter(159, "Tono", Tono.Cuidado);
                         b3.AddComponentParameter(160, "Titulo", T["Correo.EnHtml.Titulo"].Value);
                         b3.AddAttribute(161, "ChildContent", (RenderFragment)(b4 =>
                         {
@@ -267,7 +267,7 @@ public partial class PaginaCorreo : ComponentBase, IDisposable
                             b4.AddAttribute(165, "class", "sz-fila esc-aviso__acciones");
                             b4.OpenComponent<Boton>(166);
                             b4.AddComponentParameter(167, "Pequeno", true);
-                            b4.AddComponentParameter(168, "Variante", VarianteBoton.Secundario);
+                            b4.AddComponentParameter(168, "Variante", VarianteBoton.Normal);
                             b4.AddComponentParameter(169, "Icono", "type");
                             b4.AddComponentParameter(170, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, PasarABloques));
                             b4.AddAttribute(171, "ChildContent", (RenderFragment)(b5 => b5.AddContent(172, T["Correo.EnHtml.Bloques"])));
@@ -408,7 +408,7 @@ public partial class PaginaCorreo : ComponentBase, IDisposable
                                 {
                                     b4.OpenElement(256, "li");
                                     b4.OpenComponent<Pastilla>(257);
-                                    b4.AddComponentParameter(258, "Tono", h.Gravedad <= Gravedad.Error ? Tono.Peligro : h.Gravedad == Gravedad.Aviso ? Tono.Informe : Tono.Neutro);
+                                    b4.AddComponentParameter(258, "Tono", h.Gravedad <= Gravedad.Alta ? Tono.Peligro : h.Gravedad == Gravedad.Media ? Tono.Info : Tono.Neutro);
                                     b4.AddAttribute(259, "ChildContent", (RenderFragment)(b5 => b5.AddContent(260, T["Repaso.Puntos", h.Puntos.ToString("0.#", CultureInfo.CurrentCulture)])));
                                     b4.CloseComponent();
                                     b4.AddMarkupContent(261, "\n");
@@ -428,7 +428,7 @@ public partial class PaginaCorreo : ComponentBase, IDisposable
                             foreach (var a in _compuesto?.Avisos ?? new())
                             {
                                 b4.OpenComponent<Aviso>(268);
-                                b4.AddComponentParameter(269, "Tono", Tono.Advertencia);
+                                b4.AddComponentParameter(269, "Tono", Tono.Cuidado);
                                 b4.AddAttribute(270, "ChildContent", (RenderFragment)(b5 => b5.AddContent(271, Core.TextosCore.Interfaz(a))));
                                 b4.CloseComponent();
                             }
@@ -436,7 +436,7 @@ public partial class PaginaCorreo : ComponentBase, IDisposable
                             b4.AddAttribute(273, "class", "sz-fila");
                             b4.OpenComponent<Boton>(274);
                             b4.AddComponentParameter(275, "Pequeno", true);
-                            b4.AddComponentParameter(276, "Variante", VarianteBoton.Secundario);
+                            b4.AddComponentParameter(276, "Variante", VarianteBoton.Normal);
                             b4.AddComponentParameter(277, "Icono", "code");
                             b4.AddComponentParameter(278, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _porDentro = true));
                             b4.AddAttribute(279, "ChildContent", (RenderFragment)(b5 => b5.AddContent(280, T["Repaso.PorDentro"])));
@@ -474,7 +474,7 @@ public partial class PaginaCorreo : ComponentBase, IDisposable
                     {
                         b3.OpenComponent<Boton>(297);
                         b3.AddComponentParameter(298, "Pequeno", true);
-                        b3.AddComponentParameter(299, "Variante", VarianteBoton.Tercero);
+                        b3.AddComponentParameter(299, "Variante", VarianteBoton.Fantasma);
                         b3.AddComponentParameter(300, "Icono", "copy");
                         b3.AddComponentParameter(301, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, CopiarDireccionesAsync));
                         b3.AddAttribute(302, "ChildContent", (RenderFragment)(b4 => b4.AddContent(303, T["Seguimiento.Copiar"])));
@@ -567,7 +567,7 @@ public partial class PaginaCorreo : ComponentBase, IDisposable
                     if (_version.Contenido is not null)
                     {
                         b3.OpenComponent<Aviso>(350);
-                        b3.AddComponentParameter(351, "Tono", Tono.Informe);
+                        b3.AddComponentParameter(351, "Tono", Tono.Info);
                         b3.AddComponentParameter(352, "Titulo", T["Html.Bloques.Titulo"].Value);
                         b3.AddAttribute(353, "ChildContent", (RenderFragment)(b4 =>
                         {
@@ -577,7 +577,7 @@ public partial class PaginaCorreo : ComponentBase, IDisposable
                             b4.AddAttribute(357, "class", "sz-fila esc-aviso__acciones");
                             b4.OpenComponent<Boton>(358);
                             b4.AddComponentParameter(359, "Pequeno", true);
-                            b4.AddComponentParameter(360, "Variante", VarianteBoton.Secundario);
+                            b4.AddComponentParameter(360, "Variante", VarianteBoton.Normal);
                             b4.AddComponentParameter(361, "Icono", "code");
                             b4.AddComponentParameter(362, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, PasarAHtml));
                             b4.AddAttribute(363, "ChildContent", (RenderFragment)(b5 => b5.AddContent(364, T["Html.Bloques.Boton"])));
@@ -608,7 +608,7 @@ public partial class PaginaCorreo : ComponentBase, IDisposable
                         b3.AddAttribute(380, "class", "sz-fila");
                         b3.OpenComponent<Boton>(381);
                         b3.AddComponentParameter(382, "Pequeno", true);
-                        b3.AddComponentParameter(383, "Variante", VarianteBoton.Secundario);
+                        b3.AddComponentParameter(383, "Variante", VarianteBoton.Normal);
                         b3.AddComponentParameter(384, "Icono", "sparkles");
                         b3.AddComponentParameter(385, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, Ordenar));
                         b3.AddAttribute(386, "ChildContent", (RenderFragment)(b4 => b4.AddContent(387, T["Html.Ordenar"])));
@@ -765,7 +765,7 @@ public partial class PaginaCorreo : ComponentBase, IDisposable
             if (_edicion?.Campana.Remitente is null)
             {
                 b2.OpenComponent<Aviso>(495);
-                b2.AddComponentParameter(496, "Tono", Tono.Informe);
+                b2.AddComponentParameter(496, "Tono", Tono.Info);
                 b2.AddAttribute(497, "ChildContent", (RenderFragment)(b3 =>
                 {
                     b3.AddContent(498, T["Correo.Prueba.SinBuzon"]);

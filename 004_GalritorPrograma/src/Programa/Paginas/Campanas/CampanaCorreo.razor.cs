@@ -226,7 +226,7 @@ public partial class PaginaCorreo
             ? string.Join(Environment.NewLine + Environment.NewLine,
                 c.Bloques.Where(static b => b.Tipo is Core.Plantillas.TipoBloque.Titulo
                     or Core.Plantillas.TipoBloque.Subtitulo
-                    or Core.Plantillas.TipoBloque.Parrafo or Core.Plantillas.TipoBloque.Nota
+                    or Core.Plantillas.TipoBloque.Texto or Core.Plantillas.TipoBloque.Destacado
                     or Core.Plantillas.TipoBloque.Boton).Select(static b => b.Texto)
                     .Where(static t => !string.IsNullOrWhiteSpace(t)))
             : HtmlATexto.Convertir(PlantillaCorreo.ExtraerContenido(_version.Html));
@@ -283,7 +283,7 @@ public partial class PaginaCorreo
         var puesto = false;
         foreach (var b in c.Bloques)
         {
-            if (b.Tipo != Core.Plantillas.TipoBloque.Parrafo)
+            if (b.Tipo != Core.Plantillas.TipoBloque.Texto)
             {
                 bloques.Add(b);
                 continue;
@@ -299,7 +299,7 @@ public partial class PaginaCorreo
 
         if (!puesto)
         {
-            bloques.Add(new Core.Plantillas.Bloque(Core.Plantillas.TipoBloque.Parrafo, texto, null, null, null));
+            bloques.Add(new Core.Plantillas.Bloque(Core.Plantillas.TipoBloque.Texto, texto, null, null, null));
         }
 
         return c with { Bloques = bloques };

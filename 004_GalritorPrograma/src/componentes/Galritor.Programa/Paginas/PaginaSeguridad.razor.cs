@@ -105,13 +105,13 @@ namespace Galritor.Programa.Paginas
     private static string Pct(decimal tasa) => Pct((double)tasa);
 
     private static TonoMarcador TonoDe(double? tasa, double tope) =>
-      tasa is not { } t ? TonoMarcador.Neutro : t > tope ? TonoMarcador.Malo : TonoMarcador.Bueno;
+      tasa is not { } t ? TonoMarcador.Neutro : t > tope ? TonoMarcador.Peligro : TonoMarcador.Bien;
 
     private static Tono TonoDe(ResultadoComprobacion r) => r switch
     {
-      ResultadoComprobacion.Pasa => Tono.Bueno,
-      ResultadoComprobacion.Aviso => Tono.Aviso,
-      ResultadoComprobacion.Falla => Tono.Peligro,
+      ResultadoComprobacion.Cumple => Tono.Bien,
+      ResultadoComprobacion.Aviso => Tono.Cuidado,
+      ResultadoComprobacion.Critico => Tono.Peligro,
       _ => Tono.Neutro,
     };
   }

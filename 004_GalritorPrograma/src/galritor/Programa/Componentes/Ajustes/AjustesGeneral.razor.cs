@@ -212,7 +212,7 @@ public class AjustesGeneral : ComponentBase
             if (valores.HoraFin <= valores.HoraInicio)
             {
                 tarjeta.OpenComponent<Aviso>(50);
-                tarjeta.AddComponentParameter(51, "Tono", Tono.Advertencia);
+                tarjeta.AddComponentParameter(51, "Tono", Tono.Cuidado);
                 tarjeta.AddAttribute(52, "ChildContent", (RenderFragment)(aviso =>
                     aviso.AddContent(53, T["Ajustes.Horario.AlReves"].Value)));
                 tarjeta.CloseComponent();
@@ -403,7 +403,7 @@ public class AjustesGeneral : ComponentBase
 
             tarjeta.OpenComponent<Boton>(50);
             tarjeta.AddComponentParameter(51, "TipoHtml", "submit");
-            tarjeta.AddComponentParameter(52, "Variante", VarianteBoton.Secundario);
+            tarjeta.AddComponentParameter(52, "Variante", VarianteBoton.Normal);
             tarjeta.AddComponentParameter(53, "Icono", "plus");
             tarjeta.AddAttribute(54, "ChildContent", (RenderFragment)(boton =>
                 boton.AddContent(55, T["Ajustes.DiasSinEnvio.Anadir"].Value)));
@@ -463,7 +463,7 @@ public class AjustesGeneral : ComponentBase
                 tarjeta.OpenElement(99, "td");
                 tarjeta.OpenComponent<Pastilla>(100);
                 tarjeta.AddComponentParameter(101, "Tono",
-                    dia.Origen == OrigenDiaSinEnvio.Festivo ? Tono.Informacion : Tono.Neutro);
+                    dia.Origen == OrigenDiaSinEnvio.Festivo ? Tono.Info : Tono.Neutro);
                 tarjeta.AddAttribute(102, "ChildContent", (RenderFragment)(pastilla =>
                     pastilla.AddContent(103, T["Ajustes.DiasSinEnvio.Origen." + dia.Origen].Value)));
                 tarjeta.CloseComponent();
@@ -472,7 +472,7 @@ public class AjustesGeneral : ComponentBase
 
                 tarjeta.OpenElement(105, "td");
                 tarjeta.AddAttribute(106, "class", "num");
-                if (dia.Origen == OrigenDiaSinEnvio.Manual)
+                if (dia.Origen == OrigenDiaSinEnvio.Propio)
                 {
                     tarjeta.OpenComponent<Boton>(107);
                     tarjeta.AddComponentParameter(108, "Variante", VarianteBoton.Fantasma);
@@ -578,7 +578,7 @@ public class AjustesGeneral : ComponentBase
             await LeerDiasAsync();
         }
 
-        Notificaciones.Mostrar(T["Ajustes.Guardados"], Tono.Exito);
+        Notificaciones.Mostrar(T["Ajustes.Guardados"], Tono.Bien);
     }
 
     private async Task AnadirDiaAsync()
@@ -600,13 +600,13 @@ public class AjustesGeneral : ComponentBase
             {
                 bd.DiasSinEnvio.Add(new DiaSinEnvio
                 {
-                    Fecha = fecha, Descripcion = descripcion, Origen = OrigenDiaSinEnvio.Manual
+                    Fecha = fecha, Descripcion = descripcion, Origen = OrigenDiaSinEnvio.Propio
                 });
             }
             else
             {
                 existente.Descripcion = descripcion;
-                existente.Origen = OrigenDiaSinEnvio.Manual;
+                existente.Origen = OrigenDiaSinEnvio.Propio;
             }
 
             await bd.SaveChangesAsync();
@@ -624,7 +624,7 @@ public class AjustesGeneral : ComponentBase
     {
         await using (ContextoLocal bd = await Fabrica.CreateDbContextAsync())
         {
-            await bd.DiasSinEnvio.Where(d => d.Fecha == fecha && d.Origen == OrigenDiaSinEnvio.Manual)
+            await bd.DiasSinEnvio.Where(d => d.Fecha == fecha && d.Origen == OrigenDiaSinEnvio.Propio)
                 .ExecuteDeleteAsync();
         }
 

@@ -87,11 +87,11 @@ public partial class PaginaCampana
     /// <summary>Adónde llevar al que la comprobación ha parado.</summary>
     private string Arreglo(ProblemaArranque p) => p switch
     {
-        ProblemaArranque.SinRemitente or ProblemaArranque.HorarioSinElegir => $"campanas/{Id}/ajustes",
-        ProblemaArranque.RemitenteCaducado         => _ficha?.Campana.IdRemitente is { } r ? $"quien-envia/{r}" : "quien-envia",
-        ProblemaArranque.SinImportacion            => $"campanas/{Id}",
-        ProblemaArranque.SinDestinatarios          => $"campanas/{Id}/recibe",
-        ProblemaArranque.SinContenido              => $"campanas/{Id}",
+        ProblemaArranque.SinRemitente or ProblemaArranque.SinDiasDeEnvio     => $"campanas/{Id}/ajustes",
+        ProblemaArranque.RemitenteInactivo         => _ficha?.Campana.IdRemitente is { } r ? $"quien-envia/{r}" : "quien-envia",
+        ProblemaArranque.CampanaArchivada          => $"campanas/{Id}",
+        ProblemaArranque.SinPersonas               => $"campanas/{Id}/recibe",
+        ProblemaArranque.SinMensajes               => $"campanas/{Id}",
         _                                          => "mi-licencia",
     };
 

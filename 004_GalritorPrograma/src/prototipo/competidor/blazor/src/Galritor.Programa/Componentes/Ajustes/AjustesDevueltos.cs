@@ -144,7 +144,7 @@ namespace Galritor.Programa.Componentes.Ajustes
                     }
                     tarjeta.CloseElement();
 
-                    if (valores.RebotesAccion == AccionRebote.MoverCarpeta)
+                    if (valores.RebotesAccion == AccionRebote.MoverACarpeta)
                     {
                         tarjeta.OpenComponent<Campo>(75);
                         tarjeta.AddComponentParameter(76, "Id", "ajustes-carpeta");
@@ -254,7 +254,7 @@ namespace Galritor.Programa.Componentes.Ajustes
         {
             if (_valores is null || !Licencia.EsPro) return;
             await _valores.GuardarAsync(Fabrica);
-            Notificaciones.Mostrar(T["Ajustes.Guardados"], Tono.Exito);
+            Notificaciones.Mostrar(T["Ajustes.Guardados"], Tono.Bien);
         }
     }
 }
