@@ -32,6 +32,9 @@ public partial class VentanaPrincipal : System.Windows.Window
         _servicios = servicios;
         _carpetaDatos = servicios.GetRequiredService<IEscritorio>().CarpetaDatos;
         InitializeComponent();
+        // Son propiedades del control, no eventos: no se pueden enlazar desde el XAML.
+        Vista.BlazorWebViewInitializing += AlPrepararWebView;
+        Vista.BlazorWebViewInitialized += AlTenerWebView;
         Vista.Services = servicios;
         AplicarTema(EscritorioWindows.EsOscuro(servicios.GetRequiredService<Preferencias>().Tema));
     }

@@ -70,11 +70,11 @@ public class PaginaResultados : ComponentBase
         _porCampana = await Resultados.PorCampanaAsync(filtro);
         _porCorreo = await Resultados.PorMensajeAsync(filtro);
         _porDia = await Resultados.PorDiaAsync(filtro);
-        _aperturas = await Resultados.AperturasAsync(filtro);
-        _clics = await Resultados.ClicsAsync(filtro);
 
         if (Plan.EsPro)
         {
+            _aperturas = await Resultados.AperturasAsync(filtro);
+            _clics = await Resultados.ClicsAsync(filtro);
             _porProveedor = await Resultados.PorProveedorAsync(filtro);
             _interes = await Resultados.AQuienLlamarAsync();
         }
