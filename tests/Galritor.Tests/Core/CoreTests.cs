@@ -145,6 +145,15 @@ public sealed class CoreTests : BaseCore
     }
 
     [Fact]
+    public void ElDisenoDeMarcaComponeUnTextoConSaltosYSeparador()
+    {
+        var html = DisenosCorreo.Componer(ContenidoCorreo.DeTexto("Hola:\nlínea dos\n\n---\n\nAdiós", DisenosCorreo.Marca),
+            "es", new FichaEmpresa { RazonSocial = "Tienda Sol SL" });
+        Assert.Contains("línea dos", html);
+        Assert.Contains("Adiós", html);
+    }
+
+    [Fact]
     public async Task LosResultadosDeUnaCampanaSeMidenYSeExportanACsvYXlsx()
     {
         await using var bd = await AbrirAsync();

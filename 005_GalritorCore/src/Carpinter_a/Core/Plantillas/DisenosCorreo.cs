@@ -117,6 +117,8 @@ public static class DisenosCorreo
             + $"    <mj-raw><!-- /Contenido --></mj-raw>\n    <mj-section background-color=\"#fafbfc\" border=\"1px solid {ColLinea}\" border-radius=\"0 0 10px 10px\" padding=\"20px 40px 24px 40px\">\n      <mj-column>\n        <mj-text font-size=\"12px\" line-height=\"19px\" color=\"{ColSuave}\">{PlantillaCorreo.PieLegal(idioma, ficha)}</mj-text>\n      </mj-column>\n    </mj-section>\n"
             + $"    <mj-section padding=\"0 0 28px 0\"><mj-column><mj-spacer height=\"1px\" /></mj-column></mj-section>\n  </mj-body>\n</mjml>";
 
+        // El componedor lee XML: las etiquetas vacías del HTML (<br>, <hr>, <img>) van cerradas.
+        mjml = Regex.Replace(mjml, @"<(br|hr|img)\b([^>]*?)\s*/?>", "<$1$2 />");
         var r = Mjml.Render(mjml, new MjmlOptions { KeepComments = true, Beautify = false });
         if (r.Errors.Count > 0) throw new DisenoNoValidoException(string.Join("; ", r.Errors.Select(e => e.Error)));
         return r.Html;
