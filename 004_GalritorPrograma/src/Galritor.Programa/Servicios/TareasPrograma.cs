@@ -54,7 +54,7 @@ public sealed class TareasPrograma(
 
     private async Task PasadaAsync(CancellationToken ct)
     {
-        if (licencia.TocaComprobar && await TocaAsync(ClavesAjustes.TareaLicencia, ServicioLicencia.Intervalo, ct))
+        if (licencia.Registrada && licencia.TocaComprobar && await TocaAsync(ClavesAjustes.TareaLicencia, ServicioLicencia.Intervalo, ct))
             await HacerAsync("licencia", () => licencia.ComprobarAsync(ct));
 
         if (licencia.Registrada && sincronizacion.Toca)
