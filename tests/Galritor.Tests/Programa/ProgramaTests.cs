@@ -39,7 +39,7 @@ public sealed class ProgramaTests : BasePrograma
     }
 
     [Fact]
-    public async Task LaCopiaDeSeguridadSeRestauraAlPrepararElProgramaOtraVez()
+    public async Task LaCopiaMasAntiguaDeLasCatorceSeRestauraAlPrepararElProgramaOtraVez()
     {
         await using (var sp = await AbrirAsync())
         {
@@ -47,9 +47,16 @@ public sealed class ProgramaTests : BasePrograma
             var copias = sp.GetRequiredService<ServicioCopias>();
             await contactos.GuardarAsync(new Contacto { Email = "ana@cliente.test" }, [], []);
             var copia = await copias.HacerAsync();
+            File.SetLastWriteTimeUtc(copia, DateTime.UtcNow.AddDays(-14));
             await contactos.GuardarAsync(new Contacto { Email = "luis@cliente.test" }, [], []);
-            Reloj.Ahora += TimeSpan.FromMinutes(1);   // la copia de antes de restaurar, con otro nombre
+            for (int dia = 1; dia < 14; dia++)   // las catorce que se guardan
+            {
+                Reloj.Ahora += TimeSpan.FromDays(1);
+                await copias.HacerAsync();
+            }
+            Reloj.Ahora += TimeSpan.FromDays(1);   // la copia de antes de restaurar, con otro nombre, poda la elegida
             await copias.PrepararRestauracionAsync(copia);
+            Assert.DoesNotContain(copias.Locales(), c => c.Ruta == copia);
         }
         SqliteConnection.ClearAllPools();
 

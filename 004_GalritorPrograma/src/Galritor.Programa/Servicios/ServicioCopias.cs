@@ -146,14 +146,21 @@ public sealed class ServicioCopias
     /// </summary>
     public async Task PrepararRestauracionAsync(string rutaCopia, CancellationToken ct = default)
     {
+        // La base de la copia elegida sale antes: la copia de abajo poda las
+        // antiguas, y la elegida puede ser justo la que sobra.
+        var pendiente = Path.Combine(escritorio.CarpetaDatos, Pendiente);
+        using (var zip = ZipFile.OpenRead(rutaCopia))
+        {
+            var entrada = zip.GetEntry(NombreBase)
+                ?? throw new InvalidDataException(rutaCopia);
+
+            entrada.ExtractToFile(pendiente + ".tmp", true);
+        }
+
         // Antes de machacarla, que de eso también se vuelve.
         await HacerAsync(ct);
 
-        using var zip = ZipFile.OpenRead(rutaCopia);
-        var entrada = zip.GetEntry(NombreBase)
-            ?? throw new InvalidDataException(rutaCopia);
-
-        entrada.ExtractToFile(Path.Combine(escritorio.CarpetaDatos, Pendiente), true);
+        File.Move(pendiente + ".tmp", pendiente, true);
     }
 
     /// <summary>
