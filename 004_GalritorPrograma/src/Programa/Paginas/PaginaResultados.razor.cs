@@ -294,8 +294,8 @@ public class PaginaResultados : ComponentBase
             Tabla(ColCorreos, _porCorreo, T["Resultados.Correos.Titulo"].Value, vacio)));
         builder.AddContent(2, Panel(T["Resultados.Pestana.Dias"].Value, "Dias", PanelDias));
         builder.AddContent(3, Panel(ConPro(T["Resultados.Pestana.Proveedores"].Value), "Proveedores", PanelProveedores, 20));
-        builder.AddContent(4, Panel(T["Resultados.Pestana.Aperturas"].Value, "Aperturas", PanelAperturas));
-        builder.AddContent(5, Panel(T["Resultados.Pestana.Clics"].Value, "Clics", PanelClics));
+        builder.AddContent(4, Panel(ConPro(T["Resultados.Pestana.Aperturas"].Value), "Aperturas", PanelAperturas));
+        builder.AddContent(5, Panel(ConPro(T["Resultados.Pestana.Clics"].Value), "Clics", PanelClics));
         builder.AddContent(6, Panel(ConPro(T["Resultados.Pestana.AQuienLlamar"].Value), "AQuienLlamar", PanelAQuienLlamar));
     }
 
@@ -360,6 +360,12 @@ public class PaginaResultados : ComponentBase
 
     private void PanelAperturas(RenderTreeBuilder builder)
     {
+        if (!Plan.EsPro)
+        {
+            builder.AddContent(2, AvisoDePro(T["Resultados.Pro.Aperturas"].Value));
+            return;
+        }
+
         builder.AddContent(0, Tabla(ColAperturas, _aperturas,
             T["Resultados.Aperturas.Titulo"].Value, T["Resultados.Aperturas.Vacio"].Value));
         if (_aperturas.Count >= MaximoFilas)
@@ -368,6 +374,12 @@ public class PaginaResultados : ComponentBase
 
     private void PanelClics(RenderTreeBuilder builder)
     {
+        if (!Plan.EsPro)
+        {
+            builder.AddContent(2, AvisoDePro(T["Resultados.Pro.Clics"].Value));
+            return;
+        }
+
         builder.AddContent(0, Tabla(ColClics, _clics,
             T["Resultados.Clics.Titulo"].Value, T["Resultados.Clics.Vacio"].Value));
         if (_clics.Count >= MaximoFilas)
