@@ -231,6 +231,10 @@ public sealed partial class MotorEnvio(IDbContextFactory<ContextoLocal> fabrica,
         var resultado = await EnviarUnoAsync(bd, envio, remitente, ajustes, ct);
         if (resultado == ResultadoEntrega.Enviado) Estado.EnviadosSesion++; else Estado.ErroresSesion++;
 
+        // El freno del proveedor, para el dominio de este destinatario.
+        if (await new FrenoSeguridad(bd, _reloj).EvaluarProveedorAsync(envio.Dominio, ct) is not null)
+            Notificar("ERROR", "Freno.ProveedorPausado", envio.Dominio);
+
         // El siguiente correo del buzón sale tras un retardo aleatorio que calcula Cadencia según su tope de hoy,
         // lo ya enviado y lo que queda de ventana. Cada buzón lleva el suyo.
         var enviadosHoy = Consumo(consumo, remitente.Id).Hoy + (resultado == ResultadoEntrega.Enviado ? 1 : 0);

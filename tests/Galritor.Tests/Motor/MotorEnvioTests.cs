@@ -9,6 +9,7 @@ using SmtpServer.Storage;
 using Galritor.Contratos;
 using Galritor.Core;
 using Galritor.Core.Envios;
+using Galritor.Core.Reputacion;
 using Galritor.Core.Seguridad;
 using Galritor.Datos.Modelo;
 
@@ -79,6 +80,32 @@ public sealed class MotorEnvioTests : BaseMotor
         Assert.Equal((MotivoEspera.SinEnvioListo, null), (pasada.Motivo, pasada.Entrega));
         await using (var bd = Bd.CreateDbContext())
             Assert.Equal(EstadoEnvio.Pendiente, (await bd.Envios.SingleAsync(e => e.Email == "ana@cliente.test")).Estado);
+    }
+
+    [Fact]
+    public async Task LaPasadaPausaElProveedorConCincuentaEnviosMedidosSinQueNadieAbra()
+    {
+        await SembrarAsync();
+        await using (var bd = Bd.CreateDbContext())
+        {
+            var campana = await bd.Campanas.Include(x => x.Mensajes).SingleAsync();
+            for (int i = 0; i < FrenoSeguridad.EnviosProveedor; i++)
+            {
+                var k = Contacto($"k{i}@cliente.test");
+                bd.Contactos.Add(k);
+                await bd.SaveChangesAsync();
+                await EnviadoAsync(bd, campana, k, $"m{i}@galritor.test");
+            }
+            await bd.Envios.ExecuteUpdateAsync(s => s.SetProperty(e => e.FechaEnvio, Reloj.GetUtcNow().UtcDateTime.AddDays(-3)));
+        }
+
+        await Motor().UnaPasadaAsync();
+
+        await using (var bd = Bd.CreateDbContext())
+        {
+            Assert.Equal("cliente.test", (await bd.ProveedoresPausados.SingleAsync()).Dominio);
+            Assert.Equal(TipoFreno.ProveedorSinRespuesta, (await bd.AvisosFreno.SingleAsync()).Tipo);
+        }
     }
 
     /// <summary>Lo que recibe el servidor SMTP de la prueba: destinatario y mensaje en bruto.</summary>
