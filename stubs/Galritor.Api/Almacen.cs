@@ -1,3 +1,4 @@
+// Sustituto local de la API de Galritor (ver Program.cs): los datos que guarda, en memoria.
 using Galritor.Contratos;
 using Galritor.Contratos.Api;
 

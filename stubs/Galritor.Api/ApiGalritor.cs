@@ -1,3 +1,4 @@
+// Sustituto local de la API de Galritor (ver Program.cs): sus rutas, con la firma de cada petición comprobada.
 using System.Net;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http.Features;
