@@ -1,6 +1,7 @@
 // Sustituto local de la API de Galritor (ver Program.cs): los datos que guarda, en memoria.
 using Galritor.Contratos;
 using Galritor.Contratos.Api;
+using PublicHoliday;
 
 namespace Galritor.Api;
 
@@ -101,46 +102,33 @@ public sealed class Almacen(TimeProvider reloj, IReadOnlyList<AvisoGalritor> avi
         return true;
     }
 
-    /// <summary>Los festivos nacionales de un país y un año: los de fecha fija y los que dependen de la Pascua.</summary>
-    public static List<Festivo> Festivos(string pais, int anio)
+    /// <summary>Los festivos de un país y un año, del paquete PublicHoliday: con los de la región donde el paquete
+    /// la tiene (los estados alemanes y las naciones del Reino Unido), los nacionales en los demás; el día que se
+    /// libra, uno por fecha. Un país que el paquete no tiene no da ninguno.</summary>
+    public static List<Festivo> Festivos(string pais, int anio, string? region)
     {
-        (int Mes, int Dia, string Nombre)[] fijos = pais switch
+        var parte = region?.Split('-')[^1] ?? "";
+        PublicHolidayBase? calendario = pais switch
         {
-            "ES" => [(1, 1, "Año Nuevo"), (1, 6, "Epifanía del Señor"), (5, 1, "Fiesta del Trabajo"), (8, 15, "Asunción de la Virgen"),
-                (10, 12, "Fiesta Nacional de España"), (11, 1, "Todos los Santos"), (12, 6, "Día de la Constitución"),
-                (12, 8, "Inmaculada Concepción"), (12, 25, "Natividad del Señor")],
-            "PT" => [(1, 1, "Ano Novo"), (4, 25, "Dia da Liberdade"), (5, 1, "Dia do Trabalhador"), (6, 10, "Dia de Portugal"),
-                (8, 15, "Assunção de Nossa Senhora"), (10, 5, "Implantação da República"), (11, 1, "Dia de Todos os Santos"),
-                (12, 1, "Restauração da Independência"), (12, 8, "Imaculada Conceição"), (12, 25, "Natal")],
-            "FR" => [(1, 1, "Jour de l'an"), (5, 1, "Fête du Travail"), (5, 8, "Victoire 1945"), (7, 14, "Fête nationale"),
-                (8, 15, "Assomption"), (11, 1, "Toussaint"), (11, 11, "Armistice 1918"), (12, 25, "Noël")],
-            "IT" => [(1, 1, "Capodanno"), (1, 6, "Epifania"), (4, 25, "Festa della Liberazione"), (5, 1, "Festa del Lavoro"),
-                (6, 2, "Festa della Repubblica"), (8, 15, "Ferragosto"), (11, 1, "Ognissanti"), (12, 8, "Immacolata Concezione"),
-                (12, 25, "Natale"), (12, 26, "Santo Stefano")],
-            "DE" => [(1, 1, "Neujahr"), (5, 1, "Tag der Arbeit"), (10, 3, "Tag der Deutschen Einheit"), (12, 25, "1. Weihnachtstag"),
-                (12, 26, "2. Weihnachtstag")],
-            _ => [],
+            "ES" => new SpainPublicHoliday(),
+            "FR" => new FrancePublicHoliday(),
+            "IT" => new ItalyPublicHoliday(),
+            "DE" => new GermanPublicHoliday
+            {
+                State = Enum.TryParse(parte, true, out GermanPublicHoliday.States estado) ? estado : GermanPublicHoliday.States.ALL,
+            },
+            "GB" => new UKBankHoliday(parte.ToUpperInvariant() switch
+            {
+                "SCT" => UKBankHoliday.UkCountries.Scotland,
+                "WLS" => UKBankHoliday.UkCountries.Wales,
+                "NIR" => UKBankHoliday.UkCountries.NorthernIreland,
+                _ => UKBankHoliday.UkCountries.England,
+            }),
+            _ => null,
         };
-        (int Dias, string Nombre)[] moviles = pais switch
-        {
-            "ES" => [(-2, "Viernes Santo")],
-            "PT" => [(-2, "Sexta-feira Santa"), (60, "Corpo de Deus")],
-            "FR" => [(1, "Lundi de Pâques"), (39, "Ascension"), (50, "Lundi de Pentecôte")],
-            "IT" => [(1, "Lunedì dell'Angelo")],
-            "DE" => [(-2, "Karfreitag"), (1, "Ostermontag"), (39, "Christi Himmelfahrt"), (50, "Pfingstmontag")],
-            _ => [],
-        };
-        var pascua = Pascua(anio);
-        return [.. fijos.Select(f => new Festivo(new DateOnly(anio, f.Mes, f.Dia), f.Nombre, ""))
-            .Concat(moviles.Select(m => new Festivo(pascua.AddDays(m.Dias), m.Nombre, "")))
+        return calendario is null ? [] : [.. calendario.PublicHolidaysInformation(anio)
+            .Select(f => new Festivo(DateOnly.FromDateTime(f.ObservedDate), f.Name, ""))
+            .DistinctBy(f => f.Fecha)
             .OrderBy(f => f.Fecha)];
-    }
-
-    /// <summary>El domingo de Pascua del calendario gregoriano (algoritmo anónimo de Meeus).</summary>
-    private static DateOnly Pascua(int y)
-    {
-        int a = y % 19, b = y / 100, c = y % 100, d = b / 4, e = b % 4, f = (b + 8) / 25, g = (b - f + 1) / 3;
-        int h = (19 * a + b - d - g + 15) % 30, i = c / 4, k = c % 4, l = (32 + 2 * e + 2 * i - h - k) % 7, m = (a + 11 * h + 22 * l) / 451;
-        return new DateOnly(y, (h + l - 7 * m + 114) / 31, (h + l - 7 * m + 114) % 31 + 1);
     }
 }

@@ -124,9 +124,9 @@ public static class ApiGalritor
             lock (a.Cerrojo) Inst(c).Perfil = p;
             return Results.NoContent();
         });
-        app.MapGet(RutasApi.Festivos, (string pais, int anio) =>
+        app.MapGet(RutasApi.Festivos, (string pais, int anio, string? region) =>
             pais.Length == 2 && anio is >= 1900 and <= 2200
-                ? Results.Ok(Almacen.Festivos(pais.ToUpperInvariant(), anio))
+                ? Results.Ok(Almacen.Festivos(pais.ToUpperInvariant(), anio, region))
                 : Fallo(HttpStatusCode.BadRequest, "datos"));
         app.MapGet(RutasApi.Avisos, () => a.Avisos());
         app.MapPost(RutasApi.Telemetria, (Telemetria t, HttpContext c) =>
