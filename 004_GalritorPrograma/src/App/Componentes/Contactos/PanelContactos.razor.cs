@@ -49,6 +49,7 @@ public class PanelContactos : ComponentBase, IDisposable
     private AccionMasiva? _accion;
     private CancellationTokenSource? _espera;
     private bool _sacadosAnterior;
+    private (int? Lista, int? Etiqueta, int? Segmento, int? Campana) _parametrosAnterior;
 
     // Un campo por columna ordenable.
     private readonly GridSort<FilaContacto> _porNombre = GridSort<FilaContacto>.ByAscending(f => f.Nombre);
@@ -418,15 +419,24 @@ public class PanelContactos : ComponentBase, IDisposable
 
     protected override async Task OnParametersSetAsync()
     {
-        if (_proveedor is null || Sacados == _sacadosAnterior)
+        var parametros = (Lista, Etiqueta, Segmento, Campana);
+        if (_proveedor is null || (Sacados == _sacadosAnterior && parametros == _parametrosAnterior))
             return;
+        if (Lista != _parametrosAnterior.Lista)
+            _lista = Lista ?? 0;
+        if (Etiqueta != _parametrosAnterior.Etiqueta)
+            _etiqueta = Etiqueta ?? 0;
+        if (Segmento != _parametrosAnterior.Segmento)
+            _segmento = Segmento ?? 0;
         _sacadosAnterior = Sacados;
+        _parametrosAnterior = parametros;
         await FiltrarAsync();
     }
 
     protected override async Task OnInitializedAsync()
     {
         _sacadosAnterior = Sacados;
+        _parametrosAnterior = (Lista, Etiqueta, Segmento, Campana);
         _proveedor = ProveerAsync;
         _lista = Lista ?? 0;
         _etiqueta = Etiqueta ?? 0;
