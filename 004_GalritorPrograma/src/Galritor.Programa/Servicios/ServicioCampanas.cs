@@ -495,14 +495,15 @@ public sealed class ServicioCampanas
         var mensajes = await bd.Mensajes.Where(x => x.IdCampana == m.IdCampana)
             .OrderBy(x => x.Orden).ThenBy(x => x.Variante).ToListAsync(ct);
 
-        var origen = mensajes.FindIndex(x => x.Id == idMensaje);
+        var ordenes = mensajes.Select(x => x.Orden).Distinct().ToList();
+        var origen = ordenes.IndexOf(m.Orden);
         var destino = origen + Math.Sign(sentido);
-        if (destino < 0 || destino >= mensajes.Count)
+        if (destino < 0 || destino >= ordenes.Count)
             return;
 
-        (mensajes[origen], mensajes[destino]) = (mensajes[destino], mensajes[origen]);
-        for (var i = 0; i < mensajes.Count; i++)
-            mensajes[i].Orden = Orden(i + 1);
+        (ordenes[origen], ordenes[destino]) = (ordenes[destino], ordenes[origen]);
+        foreach (var x in mensajes)
+            x.Orden = Orden(ordenes.IndexOf(x.Orden) + 1);
 
         await bd.SaveChangesAsync(ct);
     }
@@ -521,8 +522,9 @@ public sealed class ServicioCampanas
     {
         var mensajes = await bd.Mensajes.Where(m => m.IdCampana == idCampana)
             .OrderBy(m => m.Orden).ThenBy(m => m.Variante).ToListAsync(ct);
-        for (var i = 0; i < mensajes.Count; i++)
-            mensajes[i].Orden = Orden(i + 1);
+        var ordenes = mensajes.Select(m => m.Orden).Distinct().ToList();
+        foreach (var m in mensajes)
+            m.Orden = Orden(ordenes.IndexOf(m.Orden) + 1);
         await bd.SaveChangesAsync(ct);
     }
 
