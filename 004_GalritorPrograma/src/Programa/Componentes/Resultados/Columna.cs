@@ -27,7 +27,7 @@ public sealed class Columna<T>(string titulo, TipoColumna tipo, Func<T, object?>
         {
             double n when tipo == TipoColumna.Porcentaje => Math.Round(n * 100, 1),
             // A la zona local: la hoja recibe la misma hora que el resto de la pantalla.
-            DateTime f => f.Kind == DateTimeKind.Unspecified ? f : f.ToLocalTime(),
+            DateTime f => f.ToLocalTime(),
             _ => dato,
         };
     }
