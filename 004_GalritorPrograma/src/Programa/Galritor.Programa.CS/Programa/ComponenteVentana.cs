@@ -23,8 +23,13 @@ public class Ventana : ComponentBase
     private readonly string _idTitulo = "ventana-" + System.Guid.NewGuid().ToString("N")[..8];
     private ElementReference _caja;
     private bool _enfocar;
+    private bool _visibleAntes;
 
-    protected override void OnParametersSet() => _enfocar = Visible;
+    protected override void OnParametersSet()
+    {
+        if (Visible && !_visibleAntes) _enfocar = true;
+        _visibleAntes = Visible;
+    }
 
     protected override async Task OnAfterRenderAsync(bool primeraVez)
     {
