@@ -42,8 +42,8 @@ public sealed partial class ServicioContactos(IDbContextFactory<ContextoLocal> f
                 ? consulta.OrderByDescending(c => c.Empresa).ThenBy(c => c.Id)
                 : consulta.OrderBy(c => c.Empresa).ThenBy(c => c.Id),
             OrdenContactos.Actividad => descendente
-                ? consulta.OrderByDescending(c => c.UltimoClic ?? c.UltimaAperturaHumana ?? c.UltimaRespuesta).ThenBy(c => c.Id)
-                : consulta.OrderBy(c => c.UltimoClic ?? c.UltimaAperturaHumana ?? c.UltimaRespuesta).ThenBy(c => c.Id),
+                ? consulta.OrderByDescending(UltimaActividad).ThenBy(c => c.Id)
+                : consulta.OrderBy(UltimaActividad).ThenBy(c => c.Id),
             _ => descendente
                 ? consulta.OrderByDescending(c => c.Alta).ThenByDescending(c => c.Id)
                 : consulta.OrderBy(c => c.Alta).ThenBy(c => c.Id),
@@ -104,6 +104,12 @@ public sealed partial class ServicioContactos(IDbContextFactory<ContextoLocal> f
 
     private static DateTime? Ultima(params DateTime?[] fechas) =>
         fechas.Where(x => x.HasValue).DefaultIfEmpty().Max();
+
+    private static readonly Expression<Func<Contacto, DateTime?>> UltimaActividad = c =>
+        c.UltimaRespuesta > (c.UltimoClic == null || c.UltimaAperturaHumana > c.UltimoClic ? c.UltimaAperturaHumana : c.UltimoClic)
+            || (c.UltimoClic == null && c.UltimaAperturaHumana == null)
+            ? c.UltimaRespuesta
+            : (c.UltimoClic == null || c.UltimaAperturaHumana > c.UltimoClic ? c.UltimaAperturaHumana : c.UltimoClic);
 
     private static string EscaparLike(string texto) => LikeEspeciales().Replace(texto, "\\$0");
 
