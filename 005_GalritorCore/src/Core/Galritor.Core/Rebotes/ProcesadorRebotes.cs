@@ -253,7 +253,7 @@ public sealed class ProcesadorRebotes
             informe.NoAccionables++;
             var motivo = TextosCore.Interfaz("Rebote.Tipo." + rebote.Tipo) + ": " + rebote.Codigo;
             if (op.SoloSimulacion) rebote.Resultado = ResultadoRebote.SeTrataria;
-            else if (!yaTratados.Add(rebote.IdContacto)) rebote.Resultado = ResultadoRebote.YaAnotado;
+            else if (!yaTratados.Add(-rebote.IdContacto)) rebote.Resultado = ResultadoRebote.YaAnotado;
             else
             {
                 var b = await gestor.RegistrarReboteBlandoAsync(rebote.Email, motivo,
