@@ -226,14 +226,16 @@ public sealed class ComprobacionesRemitente(IConsultasDns dns, TimeProvider relo
             return new(TipoComprobacion.Dmarc, ResultadoComprobacion.Critico, ["dmarc.no-existe"], datos,
                 "_dmarc." + organizativo, null, propuesta);
 
-        var politica = Etiqueta(registro, "p")?.ToLowerInvariant() ?? "none";
+        // Sin registro propio, al subdominio le aplica `sp=` de la organización si lo hay.
+        var clavePolitica = nombre != "_dmarc." + dominio && Etiqueta(registro, "sp") is not null ? "sp" : "p";
+        var politica = Etiqueta(registro, clavePolitica)?.ToLowerInvariant() ?? "none";
         datos["politica"] = politica;
         List<string> hallazgos = [];
         if (Etiqueta(registro, "rua") is null) hallazgos.Add("dmarc.sin-rua");
 
         // `none` no impide que suplanten al dominio: sólo pide informes.
         string? nuevo = null;
-        if (politica == "none") { hallazgos.Insert(0, "dmarc.p-none"); nuevo = Reemplazar(registro, "p", "quarantine"); }
+        if (politica == "none") { hallazgos.Insert(0, "dmarc.p-none"); nuevo = Reemplazar(registro, clavePolitica, "quarantine"); }
         if (hallazgos.Contains("dmarc.sin-rua")) nuevo = Reemplazar(nuevo ?? registro, "rua", "mailto:dmarc@" + organizativo);
 
         var peor = politica == "none" ? ResultadoComprobacion.Aviso
