@@ -128,7 +128,7 @@ public static partial class TextoAHtml
     [GeneratedRegex(@"^(?<texto>[^()]{1,120}?)\s+\((?<url>(?:https?://|mailto:)[^\s)]+)\)$")]
     private static partial Regex EnlaceCompleto();
 
-    [GeneratedRegex(@"(?<![\"">])(?<url>https?://[^\s<>""']+)")]
+    [GeneratedRegex(@"(?<![\"">])(?<url>https?://(?:(?!&(?:quot|lt|gt);)[^\s<>""'])+)")]
     private static partial Regex Url();
 
     [GeneratedRegex(@"(?<![\"">:])(?<correo>[A-Za-z0-9._%+\-]+@[A-Za-z0-9.\-]+\.[A-Za-z]{2,})")]
