@@ -317,6 +317,10 @@ public sealed class Importador(
         var aCrear = new List<FilaImportacion>();
         var yaEstan = (await bd.Contactos.AsNoTracking().Select(c => c.EmailNorm).ToListAsync(ct))
             .ToHashSet(StringComparer.Ordinal);
+        var suprimidos = (await bd.Supresiones.AsNoTracking().Select(s => s.EmailNorm).ToListAsync(ct))
+            .ToHashSet(StringComparer.Ordinal);
+        var vetados = (await bd.Vetados.AsNoTracking().Select(v => v.Huella).ToListAsync(ct))
+            .ToHashSet(StringComparer.Ordinal);
         foreach (var f in a.Filas)
         {
             if (f.Clase == ClaseFila.Errata && op.CorregirErratas)
@@ -326,6 +330,8 @@ public sealed class Importador(
                     f.Email = f.Sugerencia.Contains('@', StringComparison.Ordinal)
                         ? f.Sugerencia : f.Email[..(f.Email.LastIndexOf('@') + 1)] + f.Sugerencia;
                     f.EmailNorm = ValidadorEmail.Normalizar(f.Email);
+                    if (vetados.Contains(Huellas.De(f.EmailNorm))) { informe.Vetados++; continue; }
+                    if (suprimidos.Contains(f.EmailNorm)) { informe.SaltadosPorBaja++; continue; }
                     if (yaEstan.Contains(f.EmailNorm)) { informe.Duplicadas++; continue; }
                     informe.ErratasCorregidas++;
                     aCrear.Add(f);
