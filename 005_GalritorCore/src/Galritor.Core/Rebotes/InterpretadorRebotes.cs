@@ -43,6 +43,7 @@ public static partial class InterpretadorRebotes
         if (mensaje.Body is MultipartReport informe)
         {
             var ndr = informe.OfType<MessageDeliveryStatus>().FirstOrDefault();
+            var accionElegida = "";
             if (ndr is not null)
             {
                 foreach (var grupo in ndr.StatusGroups)
@@ -67,6 +68,7 @@ public static partial class InterpretadorRebotes
                     rebote.Codigo = codigo;
                     rebote.Diagnostico = Recortar(diagnostico, 400);
                     rebote.Tipo = Clasificar(codigo, diagnostico, accion);
+                    accionElegida = accion;
                     break;
                 }
             }
@@ -78,7 +80,7 @@ public static partial class InterpretadorRebotes
                 if (motivo.Length > 0)
                 {
                     rebote.Diagnostico = Recortar(motivo, 400);
-                    rebote.Tipo = Clasificar(rebote.Codigo, motivo, "");
+                    rebote.Tipo = Clasificar(rebote.Codigo, motivo, accionElegida);
                 }
             }
 
