@@ -130,10 +130,13 @@ public sealed class ComprobadorDominio
         if (ip == RespuestaDns.SinRespuesta) return EstadoDominio.Desconocido;
 
         // El dominio está delegado pero no tiene ni MX ni dirección: no recibe correo.
-        if (ns == RespuestaDns.Registros) return EstadoDominio.SinCorreo;
+        if (ns == RespuestaDns.Registros
+            && (mx1 is not (RespuestaDns.SinRespuesta or RespuestaDns.FalloServidor)
+                || mx2 is not (RespuestaDns.SinRespuesta or RespuestaDns.FalloServidor)))
+            return EstadoDominio.SinCorreo;
 
         if (dns.Contains(RespuestaDns.SinRespuesta))
-            return EstadoDominio.SinCorreo;
+            return EstadoDominio.Desconocido;
 
         if (dns.Contains(RespuestaDns.FalloServidor))
             return EstadoDominio.Desconocido;
