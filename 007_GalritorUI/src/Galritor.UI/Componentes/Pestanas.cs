@@ -22,6 +22,8 @@ public class Pestanas : ComponentBase
     // Cada pestaña se registra a sí misma a través de la cascada.
     private readonly List<Pestana> _pestanas = [];
     private readonly string _id = "pestanas-" + Guid.NewGuid().ToString("N")[..8];
+    private readonly Dictionary<int, ElementReference> _botones = new();
+    private int? _enfocar;
 
     /// <summary>La etiqueta accesible de la fila de pestañas.</summary>
     [Parameter, EditorRequired] public string Etiqueta { get; set; } = "";
@@ -49,12 +51,28 @@ public class Pestanas : ComponentBase
     // Flechas con vuelta al principio y al final; Inicio y Fin van a la primera y la última.
     private Task Tecla(KeyboardEventArgs e, int i) => e.Key switch
     {
-        "ArrowRight" => Elegir((i + 1) % _pestanas.Count),
-        "ArrowLeft" => Elegir((i - 1 + _pestanas.Count) % _pestanas.Count),
-        "Home" => Elegir(0),
-        "End" => Elegir(_pestanas.Count - 1),
+        "ArrowRight" => Mover((i + 1) % _pestanas.Count),
+        "ArrowLeft" => Mover((i - 1 + _pestanas.Count) % _pestanas.Count),
+        "Home" => Mover(0),
+        "End" => Mover(_pestanas.Count - 1),
         _ => Task.CompletedTask
     };
+
+    private Task Mover(int i)
+    {
+        _enfocar = i;
+        return Elegir(i);
+    }
+
+    protected override async Task OnAfterRenderAsync(bool firstRender)
+    {
+        if (_enfocar is int i)
+        {
+            _enfocar = null;
+            if (_botones.TryGetValue(i, out var boton))
+                await boton.FocusAsync();
+        }
+    }
 
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
@@ -84,6 +102,7 @@ public class Pestanas : ComponentBase
                                       "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Elegir(indice)));
                 __builder2.AddAttribute(19,
                                       "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, (e) => Tecla(e, indice)));
+                __builder2.AddElementReferenceCapture(23, (r) => _botones[indice] = r);
                 __builder2.AddContent(20,
                                       _pestanas[indice].Titulo);
                 __builder2.CloseElement();
