@@ -41,6 +41,7 @@ public class DialogoConfirmacion : ComponentBase
     private readonly string IdTitulo = "dialogo-" + Guid.NewGuid().ToString("N")[..8];
     private ElementReference _caja;
     private bool _enfocar;
+    private bool _visibleAntes;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -113,7 +114,11 @@ public class DialogoConfirmacion : ComponentBase
         builder.CloseElement();
     }
 
-    protected override void OnParametersSet() => _enfocar = Visible;
+    protected override void OnParametersSet()
+    {
+        if (Visible && !_visibleAntes) _enfocar = true;
+        _visibleAntes = Visible;
+    }
 
     protected override async Task OnAfterRenderAsync(bool primeraVez)
     {
