@@ -55,6 +55,22 @@ public sealed class CoreTests : BaseCore
     }
 
     [Fact]
+    public async Task LaErrataCorregidaNoEntraSiLaDireccionEstaDadaDeBajaOVetada()
+    {
+        await using var bd = await AbrirAsync();
+        bd.Supresiones.Add(new Supresion { EmailNorm = "luis@gmail.com", Fecha = Ahora });
+        bd.Vetados.Add(new Vetado { Huella = Huellas.De("eva@gmail.com"), Fecha = Ahora });
+        await bd.SaveChangesAsync();
+        var importador = new Importador(bd, Reloj, new PlanFijo());
+        var tabla = LectorTabla.LeerTexto("Correo;Nombre\nluis@gmial.com;Luis\neva@gmial.com;Eva");
+
+        var informe = await importador.ImportarAsync(await importador.AnalizarAsync(tabla, Opciones(tabla)), Opciones(tabla));
+
+        Assert.Equal((0, 1, 1), (informe.Nuevos, informe.SaltadosPorBaja, informe.Vetados));
+        Assert.Empty(bd.Contactos);
+    }
+
+    [Fact]
     public async Task UnSegmentoGuardadoSeleccionaLosContactosQueCumplenSusReglas()
     {
         await using var bd = await AbrirAsync();
@@ -147,10 +163,11 @@ public sealed class CoreTests : BaseCore
     [Fact]
     public void ElDisenoDeMarcaComponeUnTextoConSaltosYSeparador()
     {
-        var html = DisenosCorreo.Componer(ContenidoCorreo.DeTexto("Hola:\nlínea dos\n\n---\n\nAdiós", DisenosCorreo.Marca),
+        var html = DisenosCorreo.Componer(ContenidoCorreo.DeTexto("Hola:\nlínea dos\n\n---\n\nAdiós, en \"https://tiendasol.test/oferta\"", DisenosCorreo.Marca),
             "es", new FichaEmpresa { RazonSocial = "Tienda Sol SL" });
         Assert.Contains("línea dos", html);
         Assert.Contains("Adiós", html);
+        Assert.Contains("href=\"https://tiendasol.test/oferta\"", html);
     }
 
     [Fact]

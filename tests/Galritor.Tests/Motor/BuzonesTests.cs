@@ -90,6 +90,24 @@ public sealed class BuzonesTests : BaseMotor
     }
 
     [Fact]
+    public async Task UnReboteDuroTrasUnoBlandoDelMismoContactoLoMarcaIgual()
+    {
+        var (r, c, ana) = await SembrarAsync();
+        await using (var bd = Bd.CreateDbContext())
+            await EnviadoAsync(bd, c, ana, "original-1@galritor.test");
+        var buzon = new BuzonFalso([.. new[] { RebotePostfix.Replace("5.1.1", "5.2.2"), RebotePostfix }
+            .Select(t => MimeMessage.Load(new MemoryStream(Encoding.ASCII.GetBytes(t))))]);
+        var procesador = new ProcesadorRebotes(Bd, Reloj, buzon, Secretos, Pro,
+            new ComprobadorDominio(new ResolutorDnsPublico([new(System.Net.IPAddress.Loopback, 9)]), Reloj));
+
+        var informe = await procesador.ProcesarAsync(r, new OpcionesRebotes { Politica = PoliticaBaja.SoloInexistentes, DiasAtras = 30, UmbralRebotesBlandos = 3 });
+
+        Assert.Equal([ResultadoRebote.RebotesAnotados, ResultadoRebote.DadoDeBaja], informe.Rebotes.Select(x => x.Resultado));
+        await using (var bd = Bd.CreateDbContext())
+            Assert.Equal(EstadoContacto.RebotadoDuro, (await bd.Contactos.SingleAsync()).Estado);
+    }
+
+    [Fact]
     public async Task UnaRespuestaQueCitaElEnvioCortaLaSecuencia()
     {
         var (_, c, ana) = await SembrarAsync();

@@ -66,12 +66,19 @@ public sealed class ComprobacionesTests
 
         Assert.Equal(EstadoDominio.Contactable, await dominios.ComprobarAsync("cliente.test"));
         Assert.Equal(EstadoDominio.NoExiste, await dominios.ComprobarAsync("no-existe.test"));
+        Assert.Equal(EstadoDominio.Desconocido, await dominios.ComprobarAsync("cortado.test"));
     }
 
     private sealed class ResolutorFalso : IResolutorDns
     {
         public Task<RespuestaDns> ConsultarAsync(string dominio, TipoConsultaDns tipo, int resolutor, CancellationToken ct) =>
-            Task.FromResult(dominio == "cliente.test" ? tipo == TipoConsultaDns.Mx ? RespuestaDns.Registros : RespuestaDns.SinRegistros
-                : RespuestaDns.NoExiste);
+            Task.FromResult(dominio switch
+            {
+                "cliente.test" => tipo == TipoConsultaDns.Mx ? RespuestaDns.Registros : RespuestaDns.SinRegistros,
+                // Delegado, sin dirección, y las dos consultas de MX cortadas por la red.
+                "cortado.test" => tipo == TipoConsultaDns.Mx ? RespuestaDns.SinRespuesta
+                    : tipo == TipoConsultaDns.Ns ? RespuestaDns.Registros : RespuestaDns.SinRegistros,
+                _ => RespuestaDns.NoExiste,
+            });
     }
 }

@@ -106,6 +106,31 @@ public sealed class ProgramaTests : BasePrograma
         Assert.Equal(["ana@acme.test", "luis@acme.test"], await EmailsAsync(sp, new FiltroContactos { IdLista = lista }));
     }
 
+    [Fact]
+    public async Task SubirOBorrarUnCorreoMueveLasVariantesDeUnPasoJuntas()
+    {
+        await using var sp = await AbrirAsync();
+        var campanas = sp.GetRequiredService<ServicioCampanas>();
+        var id = await campanas.CrearAsync("Bienvenida", null, "es", new OrigenCampana());
+        var primero = (await campanas.LeerAsync(id))!.Mensajes[0].Id;
+        var a = await campanas.NuevoMensajeAsync(id);
+        var b = await campanas.NuevoMensajeAsync(id);
+        var fabrica = sp.GetRequiredService<IDbContextFactory<ContextoLocal>>();
+        await using (var bd = await fabrica.CreateDbContextAsync())
+            await bd.Mensajes.Where(m => m.Id == b).ExecuteUpdateAsync(s => s.SetProperty(m => m.Orden, "02").SetProperty(m => m.Variante, "B"));
+
+        await campanas.MoverMensajeAsync(a, -1);
+        Assert.Equal([(a, "01"), (b, "01"), (primero, "02")], await OrdenesAsync());
+        await campanas.EliminarMensajeAsync(primero, false);
+        Assert.Equal([(a, "01"), (b, "01")], await OrdenesAsync());
+
+        async Task<List<(int, string)>> OrdenesAsync()
+        {
+            await using var bd = await fabrica.CreateDbContextAsync();
+            return [.. (await bd.Mensajes.OrderBy(m => m.Orden).ThenBy(m => m.Variante).ToListAsync()).Select(m => (m.Id, m.Orden))];
+        }
+    }
+
     private static async Task<IEnumerable<string>> EmailsAsync(IServiceProvider sp, FiltroContactos filtro) =>
         (await sp.GetRequiredService<ServicioContactos>().PaginaAsync(filtro, OrdenContactos.Email, false, 0, 10)).Item2
         .Select(f => f.Email);

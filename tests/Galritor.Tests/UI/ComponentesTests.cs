@@ -39,6 +39,19 @@ public class ComponentesTests : BunitContext
     }
 
     [Fact]
+    public void DialogoConfirmacion_EnfocaAlAbrirseYNoCadaVezQueElPadreRepinta()
+    {
+        Services.AddLocalization();
+        JSInterop.Mode = JSRuntimeMode.Loose;
+        var cut = Render<DialogoConfirmacion>(p => p.Add(d => d.Visible, true).Add(d => d.Titulo, "Nuevo campo").Add(d => d.TextoConfirmar, "Guardar"));
+
+        // Escribir en un campo del diálogo repinta al padre, que vuelve a pasarle sus parámetros.
+        cut.Render(p => p.Add(d => d.ChildContent, "Sector"));
+
+        Assert.Single(JSInterop.Invocations, i => i.Identifier == "Blazor._internal.domWrapper.focus");
+    }
+
+    [Fact]
     public void Boton_LlevaLaClaseDeSuVarianteYSeApaga()
     {
         var cut = Render<Boton>(p => p.Add(b => b.Variante, VarianteBoton.Peligro).Add(b => b.Deshabilitado, true));
