@@ -57,6 +57,11 @@ public sealed class ComprobacionesTests
         Assert.Equal(ResultadoComprobacion.Aviso, dmarc.Resultado);
         Assert.Equal(["dmarc.p-none", "dmarc.sin-rua"], dmarc.Hallazgos);
         Assert.Equal("v=DMARC1; p=quarantine; rua=mailto:dmarc@galritor.test", dmarc.RegistroPropuesto);
+
+        // Un subdominio sin registro propio se rige por el `sp=` de la organización, no por su `p=`.
+        dns.Txt["_dmarc.tienda.test"] = ["v=DMARC1; p=reject; sp=none; rua=mailto:dmarc@tienda.test"];
+        var sub = await new ComprobacionesRemitente(dns, Reloj).DmarcAsync("correo.tienda.test");
+        Assert.Equal((ResultadoComprobacion.Aviso, "v=DMARC1; p=reject; sp=quarantine; rua=mailto:dmarc@tienda.test"), (sub.Resultado, sub.RegistroPropuesto));
     }
 
     [Fact]
