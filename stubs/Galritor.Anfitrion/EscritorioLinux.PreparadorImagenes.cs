@@ -1,4 +1,4 @@
-// Sustituto de EscritorioWindows.PreparadorImagenes (006, imágenes de WPF) para arrancar el programa aquí:
+// Sustituto de EscritorioWindows.PreparadorImagenes (Galritor.Escritorio, imágenes de WPF) para arrancar el programa aquí:
 // lo mismo con SixLabors.ImageSharp 2.1.13, totalmente gestionado, así que carga en x86 y en Arm.
 using Galritor.Contratos.Api;
 using Galritor.Programa.Servicios;

@@ -1,4 +1,4 @@
-// Sustituto de EscritorioWindows (006, el escritorio de Windows) para arrancar el programa aquí, en un navegador.
+// Sustituto de EscritorioWindows (Galritor.Escritorio, el escritorio de Windows) para arrancar el programa aquí, en un navegador.
 // Sin diálogos nativos: guardar, abrir y elegir carpeta se resuelven en la carpeta de intercambio; el PDF sale de
 // Chromium sin ventana; enlaces y notificaciones van al registro; arranque con la sesión, mantener despierto y tema
 // son solo estado; reiniciar termina el proceso, y el siguiente arranque aplica la restauración pendiente.

@@ -1,4 +1,4 @@
-// Sustituto de la ventanita de Windows (006: Entrada.Main -> App -> Arranque.OnStartup) para arrancar el programa aquí:
+// Sustituto de la ventanita de Windows (Galritor.Escritorio: Entrada.Main -> App -> Arranque.OnStartup) para arrancar el programa aquí:
 // hace, paso a paso, la parte del anfitrión de Arranque.OnStartup, con un navegador en lugar de la ventana de WPF.
 // Arranque: dotnet run --project stubs/Galritor.Anfitrion -- --urls http://127.0.0.1:5000
 using Galritor.Anfitrion;

@@ -1,5 +1,5 @@
 // Sustituto solo para compilar del paquete Microsoft.AspNetCore.Components.WebView.Wpf, que el registro de paquetes
-// de aquí no sirve. Declara únicamente los tipos y miembros que usa Galritor.Escritorio (006), con los nombres y tipos
+// de aquí no sirve. Declara únicamente los tipos y miembros que usa Galritor.Escritorio, con los nombres y tipos
 // del paquete real y sin ningún comportamiento: no monta ningún componente ni abre ningún WebView2.
 // La ventanita solo funciona en Windows, compilada con el paquete real en lugar de este proyecto.
 using System.Collections.ObjectModel;
