@@ -4,7 +4,7 @@ namespace Galritor.Core.Buzones;
 
 /// <summary>Datos de conexión IMAP autónoma de un remitente persistido.</summary>
 /// <param name="OAuth2">
-/// Si el buzón usa OAuth2/XOAUTH2 (modo avanzado HU-09). En ese caso la autenticación se
+/// Si el buzón usa OAuth2/XOAUTH2. En ese caso la autenticación se
 /// hace con un token Bearer (<c>Contrasena</c> viaja el token) en lugar de con clave.
 /// </param>
 public sealed record ConexionImap(

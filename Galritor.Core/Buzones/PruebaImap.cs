@@ -7,7 +7,7 @@ namespace Galritor.Core.Buzones;
 /// <param name="Carpetas">Carpetas disponibles, para que el asistente pueda sugerir dónde buscar la respuesta.</param>
 /// <param name="Error">Mensaje accionable cuando no se pudo entrar; <c>null</c> si fue bien.</param>
 /// <param name="Fallo">
-/// Naturaleza del fallo de acceso (HU-69): credenciales frente a protocolo/TLS frente a red,
+/// Naturaleza del fallo de acceso: credenciales frente a protocolo/TLS frente a red,
 /// para que la interfaz indique lo que toca. <see cref="FalloConexion.Ninguno"/> si fue bien.
 /// </param>
 public sealed record PruebaImap(

@@ -11,7 +11,7 @@ public sealed class GestorCampanas
     /// <summary>
     /// Ponderación del spam de una variante a partir de la cual se avisa, en la propia puntuación de
     /// SpamAssassin: los correos en torno a los 5 ya hablan de superar el corte, y es donde conviene
-    /// mirar (§5.3).
+    /// mirar.
     /// </summary>
     public const decimal PuntuacionSpamAlta = 5m;
 
@@ -28,7 +28,7 @@ public sealed class GestorCampanas
 
     /// <summary>
     /// Todo lo que puede impedir que la secuencia arranque, y todo lo que conviene revisar antes de
-    /// hacerlo, calculado de una vez (§3.3.4).
+    /// hacerlo, calculado de una vez.
     /// </summary>
     public async Task<ComprobacionArranque> ComprobarArranqueAsync(int idCampana, CancellationToken ct = default)
     {
@@ -91,7 +91,7 @@ public sealed class GestorCampanas
         {
             // Un mensaje que solo existe en un idioma distinto del de la campaña le saldrá a todo el
             // mundo en ese otro: casi siempre es un descuido al crearla, y merece un aviso antes de
-            // lanzarla (§3.3.4).
+            // lanzarla.
             avisos.Add(AvisoArranque.MensajeSinIdiomaPorDefecto);
         }
 
@@ -116,7 +116,7 @@ public sealed class GestorCampanas
 
     /// <summary>
     /// Parar no espera a nada: la campaña deja de elegir en el primer paso siguiente del motor, y lo
-    /// que ya esté en cola se ignora al llegar a enviarse (§3.3.5).
+    /// que ya esté en cola se ignora al llegar a enviarse.
     /// </summary>
     public Task<int> PararAsync(int idCampana, CancellationToken ct = default) =>
         bd.Campanas.Where(c => c.Id == idCampana)
@@ -194,7 +194,7 @@ public sealed class GestorCampanas
     /// <summary>
     /// Borrarla entera —campaña, mensajes, variantes y horarios con ella— junto con sus envíos,
     /// aperturas, clics e inscripciones. Si ya se envió algo, exige pasar
-    /// <paramref name="aunqueHayaEnviado"/> (§3.3.7). Entera en una transacción.
+    /// <paramref name="aunqueHayaEnviado"/>. Entera en una transacción.
     /// </summary>
     public async Task EliminarAsync(int idCampana, bool aunqueHayaEnviado = false,
                                     CancellationToken ct = default)
@@ -221,7 +221,7 @@ public sealed class GestorCampanas
 
     /// <summary>
     /// Cuántas personas le tocarían: las inscritas con efecto en ella cuyo contacto siga activo y no
-    /// esté suprimido (§3.1.2). Vale para la pantalla de arranque y para la previsión.
+    /// esté suprimido. Vale para la pantalla de arranque y para la previsión.
     /// </summary>
     public Task<int> PersonasAsync(int idCampana, CancellationToken ct = default)
     {

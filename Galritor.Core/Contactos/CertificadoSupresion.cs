@@ -5,7 +5,7 @@ using Galritor.Textos;
 
 namespace Galritor.Core.Contactos;
 
-/// <summary>El certificado del borrado (A.06h). Es el justificante que pide quien ejerce el
+/// <summary>El certificado del borrado. Es el justificante que pide quien ejerce el
 /// derecho de supresión o de acceso: qué se ha hecho, con qué pista, y quién lo firma.</summary>
 public static class CertificadoSupresion
 {

@@ -73,7 +73,7 @@ public sealed class Planificador
             cmd.CommandText = $"""
                 -- El último enviado de cada suscriptor se busca con el índice (IdContacto, IdCampana, Estado)
                 -- de cada uno: numerar antes todo el historial de envíos tardaba minutos con 180 000 y
-                -- bloqueaba la base mientras tanto (D-100)
+                -- bloqueaba la base mientras tanto
                 WITH Candidatos AS (
                     SELECT S.IdContacto, S.IdCampana, Co.Email, Co.Dominio, Co.Idioma AS IdiomaContacto,
                            C.IdiomaPorDefecto, C.IdRemitente, C.Prioridad,
@@ -127,7 +127,7 @@ public sealed class Planificador
                                 (SELECT V.Idioma FROM VersionesMensaje V WHERE V.IdMensaje = S.IdMensaje ORDER BY V.Id LIMIT 1),
                                 S.IdiomaPorDefecto),
                        0, $ahora, 0, token_seguimiento(), 0, 0, 0, 0
-                -- Por turnos (D-095): el primero de cada campaña, luego el segundo de cada una… Así una
+                -- Por turnos: el primero de cada campaña, luego el segundo de cada una… Así una
                 -- tanda de 5000 no se la lleva entera la campaña cuyos contactos tienen los Id más bajos
                 FROM (SELECT S.*, ROW_NUMBER() OVER (PARTITION BY S.IdCampana ORDER BY S.UltimoEnvio, S.IdContacto) AS Turno
                         FROM Siguiente S

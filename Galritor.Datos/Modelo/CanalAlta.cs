@@ -1,6 +1,6 @@
 namespace Galritor.Datos.Modelo;
 
-// Por dónde entró el alta de contacto (#70): suscripción por formulario web o
+// Por dónde entró el alta de contacto: suscripción por formulario web o
 // vía la API externa. Se queda en Contacto como información, no decide nada.
 public enum CanalAlta : byte
 {

@@ -4,9 +4,9 @@ namespace Galritor.Datos.Modelo;
 public enum EstadoContacto : byte
 {
     Activo = 0,            // único válido para envío
-    BajaVoluntaria = 1,    // pulsó el enlace de baja (#35)
-    RebotadoDuro = 2,      // #39
-    Queja = 3,             // #39
-    EmailInvalido = 4,     // #34
-    Inactivo = 5,          // caducidad (#80)
+    BajaVoluntaria = 1,    // pulsó el enlace de baja
+    RebotadoDuro = 2,
+    Queja = 3,
+    EmailInvalido = 4,
+    Inactivo = 5,          // caducidad
 }

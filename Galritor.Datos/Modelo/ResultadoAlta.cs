@@ -1,6 +1,6 @@
 namespace Galritor.Datos.Modelo;
 
-// Resultado de dar de alta a uno de la lista de una campaña (caso C del spec).
+// Resultado de dar de alta a uno de la lista de una campaña.
 public enum ResultadoAlta : byte
 {
     Nuevo,                    // contacto creado y asociado
@@ -11,6 +11,6 @@ public enum ResultadoAlta : byte
     Vetado,                   // dominio en la lista negra global
     Limite,                   // excede maxEnviosPorContanto
     EmailNoValido,            // email descartado en la validación, no cuenta para el resumen
-    SinCampana,               // destino de alta que no es ni campaña ni campaña maestra (#195):
+    SinCampana,               // destino de alta que no es ni campaña ni campaña maestra:
                               // no hay nada a lo que asociar el alta
 }

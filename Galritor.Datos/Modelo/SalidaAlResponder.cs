@@ -1,6 +1,6 @@
 namespace Galritor.Datos.Modelo;
 
-// Qué hace con los mensajes que responden (#201). Antes: un punto global de la
+// Qué hace con los mensajes que responden. Antes: un punto global de la
 // cuenta que se aplicaba a todas las campañas a la vez. Ahora cada campaña
 // tiene el suyo, con valor por defecto de la cuenta; este enum es el de la
 // campaña (y, cuando exista, el del contacto).

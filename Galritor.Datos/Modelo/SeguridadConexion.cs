@@ -1,7 +1,7 @@
 namespace Galritor.Datos.Modelo;
 
-// Modo de cifrado de la conexión SMTP (#32). Configuración por cuenta (#43):
-// cada cuenta manda sus mensajes desde un dominio (#46) y su propio servidor,
+// Modo de cifrado de la conexión SMTP. Configuración por cuenta:
+// cada cuenta manda sus mensajes desde un dominio y su propio servidor,
 // así que el cifrado es por cuenta también.
 public enum SeguridadConexion : byte
 {

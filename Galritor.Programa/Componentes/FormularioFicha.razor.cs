@@ -11,7 +11,7 @@ using Galritor.UI.Componentes;
 
 namespace Galritor.Programa.Componentes;
 
-/// <summary>Formulario de los Ajustes del emisario (§9/§19): identificación, dirección, contacto contable, marca y firma, y — solo en Pro — la opción de
+/// <summary>Formulario de los Ajustes del emisario: identificación, dirección, contacto contable, marca y firma, y — solo en Pro — la opción de
 /// ocultar el pie «Generado con Galritor».</summary>
 public partial class FormularioFicha : ComponentBase
 {
@@ -23,7 +23,7 @@ public partial class FormularioFicha : ComponentBase
     /// <summary>Se invoca si la ficha se guarda con éxito.</summary>
     [Parameter] public EventCallback OnGuardado { get; set; }
 
-    /// <summary>En el asistente de primera ejecución (§4.7) se omite la sección del pie y la ayuda del logo es otra.</summary>
+    /// <summary>En el asistente de primera ejecución se omite la sección del pie y la ayuda del logo es otra.</summary>
     [Parameter] public bool EnAsistente { get; set; }
 
     [Inject] private IStringLocalizer<Comun> C { get; set; } = null!;
@@ -45,7 +45,7 @@ public partial class FormularioFicha : ComponentBase
 
         if (_ficha is null)
         {
-            // Primera apertura (§19): todavía no hay nada guardado. No se escribe aquí: se precarga con los datos de la licencia
+            // Primera apertura: todavía no hay nada guardado. No se escribe aquí: se precarga con los datos de la licencia
             // y el país solo si su código es conocido; se guarda cuando el usuario lo confirme.
             var reg = await Licencia.EmpresaRegistradaAsync();
             _ficha = new FichaEmpresa

@@ -11,7 +11,7 @@ namespace Galritor.Programa.Servicios;
 
 /// <summary>
 /// Las avisos del escritorio: un freno que se llevó un dato, una licencia que deja de ser la que era y
-/// una versión nueva. Corren al arrancar y cada pocas horas <c>[A02]</c>.
+/// una versión nueva. Corren al arrancar y cada pocas horas.
 /// </summary>
 /// <remarks>
 /// <para>
@@ -31,8 +31,8 @@ namespace Galritor.Programa.Servicios;
 public sealed class AvisosEscritorio
 {
     /// <summary>
-    /// El identificador del último freno avisado <c>[A02]</c>; se avisa de lo que llegue después. El
-    /// prefijo, como con el resto de temas <c>[A02]</c>, para no chocar con los del programa.
+    /// El identificador del último freno avisado; se avisa de lo que llegue después. El
+    /// prefijo, como con el resto de temas, para no chocar con los del programa.
     /// </summary>
     public const string UltimoFreno = "Notificacion.Freno";
 
@@ -42,7 +42,7 @@ public sealed class AvisosEscritorio
     /// </summary>
     public const string UltimaLicencia = "Notificacion.Licencia";
 
-    /// <summary>La última versión nueva avisada, para no repetirla <c>[A02]</c>.</summary>
+    /// <summary>La última versión nueva avisada, para no repetirla.</summary>
     public const string UltimaVersion = "Notificacion.Version";
 
     /// <summary>
@@ -64,7 +64,7 @@ public sealed class AvisosEscritorio
     private readonly IEscritorio _escritorio;
     private readonly IStringLocalizer<TextosPrograma> _t;
 
-    /// <summary>Un aviso que repasa los frenos, la licencia y la versión <c>[A02]</c>.</summary>
+    /// <summary>Un aviso que repasa los frenos, la licencia y la versión.</summary>
     public AvisosEscritorio(
         IDbContextFactory<ContextoLocal> fabrica, TimeProvider reloj, ServicioLicencia licencia,
         IEscritorio escritorio, IStringLocalizer<TextosPrograma> t)
@@ -76,7 +76,7 @@ public sealed class AvisosEscritorio
         _t = t;
     }
 
-    /// <summary>Avisa de lo que haya pasado <c>[A02]</c>.</summary>
+    /// <summary>Avisa de lo que haya pasado.</summary>
     public async Task RevisarAsync(CancellationToken ct = default)
     {
         await using ContextoLocal bd = await _fabrica.CreateDbContextAsync(ct);
@@ -89,7 +89,7 @@ public sealed class AvisosEscritorio
 
     /// <summary>
     /// Los frenos que llegaron desde que se miró, de uno en uno; el primer arranque solo avisa de los del
-    /// último día <c>[A02]</c>.
+    /// último día.
     /// </summary>
     private async Task FrenosAsync(ContextoLocal bd, Galritor.Core.Ajustes ajustes, CancellationToken ct)
     {

@@ -3,32 +3,32 @@ using Galritor.Textos;
 namespace Galritor.Programa.Servicios;
 
 /// <summary>
-/// Las direcciones y los avisos del propio programa, unos y otros en la configuración <c>[B.11]</c>: cambiar
+/// Las direcciones y los avisos del propio programa, unos y otros en la configuración: cambiar
 /// el titular, el proveedor de firma o la dirección de la API no lleva a tocar el código. La opción
 /// <c>Galritor</c>.
 /// </summary>
 public sealed class OpcionesPrograma
 {
-    /// <summary>El titular de los documentos <c>[B.00]</c>.</summary>
+    /// <summary>El titular de los documentos.</summary>
     public const string Titular = "Rendaria Consultores Informáticos, S.L.";
 
-    /// <summary>La dirección de Galritor.Api <c>[A14]</c>.</summary>
+    /// <summary>La dirección de Galritor.Api.</summary>
     public string UrlApi { get; set; } = "https://api.galritor.com";
 
-    /// <summary>La de la web: donde se inicia sesión, se <em>registra</em> y se hace el checkout <c>[A20]</c>.</summary>
+    /// <summary>La de la web: donde se inicia sesión, se <em>registra</em> y se hace el checkout.</summary>
     public string UrlWeb { get; set; } = "https://www.galritor.com";
 
-    /// <summary>Los instaladores <c>[A48]</c>.</summary>
+    /// <summary>Los instaladores.</summary>
     public string UrlDescargas { get; set; } = "https://www.galritor.com/descargas";
 
-    /// <summary>«Descargas/{canal}» de la web: desde ella se miran y se instalan las nuevas <c>[A48]</c>.</summary>
+    /// <summary>«Descargas/{canal}» de la web: desde ella se miran y se instalan las nuevas.</summary>
     public string Descargas(string canal) => UrlDescargas.TrimEnd('/') + "/" + canal;
 
     /// <summary>Un artículo de la web en el idioma dado.</summary>
     public string Academy(string idioma, string articulo) =>
         UrlWeb.TrimEnd('/') + RutasWeb.Articulo(articulo, idioma);
 
-    /// <summary>La página de novedades, en el idioma que toque <c>[A48]</c>.</summary>
+    /// <summary>La página de novedades, en el idioma que toque.</summary>
     public string Novedades(string idioma) => Pagina(PaginaWeb.Novedades, idioma);
 
     /// <summary>
@@ -38,16 +38,16 @@ public sealed class OpcionesPrograma
     public string Comprar(string idioma, Guid? instalacion) =>
         Pagina(PaginaWeb.Comprar, idioma) + (instalacion is { } i ? "?instalacion=" + i.ToString("N") : "");
 
-    /// <summary>Mi cuenta, en la web <c>[A48]</c>.</summary>
+    /// <summary>Mi cuenta, en la web.</summary>
     public string MiCuenta(string idioma) => Pagina(PaginaWeb.MiCuenta, idioma);
 
-    /// <summary>Una página de la web en el idioma que toque: las rutas, una, en un solo sitio <c>[A48]</c>.</summary>
+    /// <summary>Una página de la web en el idioma que toque: las rutas, una, en un solo sitio.</summary>
     public string Pagina(PaginaWeb pagina, string idioma) =>
         UrlWeb.TrimEnd('/') + RutasWeb.Ruta(pagina, idioma);
 
     /// <summary>
     /// Una dirección de la web en el idioma que toque —
-    /// «<c>{Web}/{Idioma}/{Ruta}</c>»— quitando lo que sobre <c>[A48]</c>.
+    /// «<c>{Web}/{Idioma}/{Ruta}</c>»— quitando lo que sobre.
     /// </summary>
     public string Web(string idioma, string ruta = "") =>
         $"{UrlWeb.TrimEnd('/')}/{idioma}/{ruta.TrimStart('/')}".TrimEnd('/');
@@ -73,7 +73,7 @@ public sealed class OpcionesPrograma
     /// <summary>La versión vigente de las condiciones.</summary>
     public string VersionCondiciones { get; set; } = "2026-10";
 
-    /// <summary>El correo de soporte <c>[A44]</c>.</summary>
+    /// <summary>El correo de soporte.</summary>
     public string CorreoSoporte { get; set; } = "info@galritor.com";
 
     /// <summary>

@@ -11,7 +11,7 @@ using Galritor.Textos;
 namespace Galritor.UI.Componentes;
 
 /// <summary>
-/// Diálogo de confirmación (sección 4.x, asesoría 4 punto 2): qué se pierde y qué
+/// Diálogo de confirmación: qué se pierde y qué
 /// pasa, dos salidas reversibles, Escape y clic en el velo equivalen a cancelar
 /// y el foco entra en el diálogo al abrirse.
 /// </summary>
@@ -27,7 +27,7 @@ public class DialogoConfirmacion : ComponentBase
     [Parameter] public string? TextoCancelar { get; set; }
     [Parameter] public bool Peligroso { get; set; }
 
-    /// <summary>Lo que no pasa se dice para tranquilizar (sección 4.x, asesoría 4 punto 2).</summary>
+    /// <summary>Lo que no pasa se dice para tranquilizar.</summary>
     [Parameter] public RenderFragment? NoPasa { get; set; }
     [Parameter] public RenderFragment? ChildContent { get; set; }
 

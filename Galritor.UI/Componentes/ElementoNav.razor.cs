@@ -7,7 +7,7 @@ namespace Galritor.UI.Componentes;
 /// <summary>
 /// Una opción de la navegación lateral: icono fino, etiqueta y, opcional,
 /// una insignia con el conteo. Añade la forma de una opción marcada como
-/// activa (sección 3.4). Presentacional: quien construye la navegación decide
+/// activa. Presentacional: quien construye la navegación decide
 /// qué opciones va añadiendo.
 /// </summary>
 public class ElementoNav : ComponentBase
@@ -20,8 +20,7 @@ public class ElementoNav : ComponentBase
     [Parameter] public string? Insignia { get; set; }
 
     /// <summary>
-    /// Cómo contrasta la ruta con la actual (sección 3.4, regla técnica del
-    /// umbral 1). En los dos niveles superiores es <see cref="NavLinkMatch.Prefix"/>
+    /// Cómo contrasta la ruta con la actual. En los dos niveles superiores es <see cref="NavLinkMatch.Prefix"/>
     /// para que cualquier subruta siga marcándola. En el detalle de un recurso
     /// concreto es <see cref="NavLinkMatch.All"/> para que solo se marque al
     /// estar dentro de ese recurso, no en las listas hermanas.

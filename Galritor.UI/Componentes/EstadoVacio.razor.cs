@@ -6,7 +6,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 namespace Galritor.UI.Componentes;
 
 /// <summary>
-/// Bloque reutilizable del estado vacío (sección 4.x): icono dentro de un
+/// Bloque reutilizable del estado vacío: icono dentro de un
 /// círculo claro, título y texto. Acepta una sección de acciones opcional.
 /// </summary>
 public class EstadoVacio : ComponentBase
@@ -25,7 +25,7 @@ public class EstadoVacio : ComponentBase
 
     /// <summary>
     /// Renderiza el título como &lt;h3&gt; o el nivel pedido para evitar saltos
-    /// en la jerarquía (matiz 2 de la asesoría 3 punto 1: la sección carga
+    /// en la jerarquía (la sección carga
     /// &lt;h2&gt; y los estados vacíos cuelgan un nivel por debajo).
     /// </summary>
     private RenderFragment TituloVacio => b =>

@@ -4,9 +4,9 @@ using Microsoft.AspNetCore.Components.Rendering;
 namespace Galritor.UI.Componentes;
 
 /// <summary>
-/// Icono de la paleta fija de Lucide (sección 4.x), oculto a los lectores de
+/// Icono de la paleta fija de Lucide, oculto a los lectores de
 /// pantalla. Recibe un único parámetro <see cref="Nombre"/> (p. ej. "mail"); el
-/// atributo href del &lt;use&gt; se arma aquí. Reutilizable para las secciones restantes.
+/// atributo href del &lt;use&gt; se arma aquí.
 /// </summary>
 public class Icono : ComponentBase
 {

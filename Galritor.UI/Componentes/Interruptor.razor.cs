@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 namespace Galritor.UI.Componentes;
 
 /// <summary>
-/// Interruptor con rail y saliente (sección 4.x): una casilla con papel de
+/// Interruptor con rail y saliente: una casilla con papel de
 /// interruptor dentro de su etiqueta, con título y descripción opcional.
 /// </summary>
 public class Interruptor : ComponentBase

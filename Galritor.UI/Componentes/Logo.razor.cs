@@ -11,7 +11,7 @@ namespace Galritor.UI.Componentes;
 /// logo-v2.jsx. <see cref="Variante"/> elige el
 /// símbolo (sin palabra, para icono, favicon y tamaños pequeños) o la marca
 /// completa; <see cref="Clase"/> solo da tamaño y posición, jamás colores o
-/// trazos (sección 6.7).
+/// trazos.
 /// </summary>
 public class Logo : ComponentBase
 {

@@ -50,7 +50,7 @@ public partial class AsistenteNuevoBuzon
     /// <summary>Se avisa a la página cuando el buzón queda guardado. No sale de aquí.</summary>
     [Parameter] public EventCallback<int> OnGuardado { get; set; }
 
-    /// <summary>Email → búsqueda en el directorio → precarga de los campos del buzón (spec 3.2-2).</summary>
+    /// <summary>Email → búsqueda en el directorio → precarga de los campos del buzón</summary>
     private async Task DeducirAsync()
     {
         _errorEmail = Galritor.Core.Correo.ValidadorEmail.Validar(_email) is { Valido: false } e

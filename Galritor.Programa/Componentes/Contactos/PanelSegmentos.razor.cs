@@ -9,7 +9,7 @@ using Galritor.UI.Componentes;
 
 namespace Galritor.Programa.Componentes.Contactos;
 
-/// <summary>Segmentos de contactos: lista, editor y borrado (decisión 143).</summary>
+/// <summary>Segmentos de contactos: lista, editor y borrado.</summary>
 public partial class PanelSegmentos : ComponentBase, IDisposable
 {
     public static readonly string[] CamposEstandar =
@@ -23,7 +23,7 @@ public partial class PanelSegmentos : ComponentBase, IDisposable
     [Inject] private ServicioContactos Contactos { get; set; } = null!;
 
     private List<ResumenSegmento>? _segmentos;
-    /// <summary>Cuántos contactos cumple cada segmento (decisión 145).</summary>
+    /// <summary>Cuántos contactos cumple cada segmento.</summary>
     private readonly Dictionary<int, int> _cuentas = [];
     private Edicion? _editor;
     private List<ResumenLista> _listas = [];
@@ -75,7 +75,7 @@ public partial class PanelSegmentos : ComponentBase, IDisposable
     private static FilaCondicion Nueva(TipoCondicion tipo)
         => new() { Tipo = tipo, Valor = ValorInicial(tipo), Campo = CamposEstandar[0], Operador = OperadorCampo.Contiene };
 
-    /// <summary>Cada opción nace con su valor polo, para no tener que tocarla (decisión 146).</summary>
+    /// <summary>Cada opción nace con su valor polo, para no tener que tocarla.</summary>
     private static string? ValorInicial(TipoCondicion tipo) => tipo switch
     {
         TipoCondicion.Estado => 0.ToString(System.Globalization.CultureInfo.InvariantCulture),
@@ -135,8 +135,7 @@ public partial class PanelSegmentos : ComponentBase, IDisposable
         });
     }
 
-    /// <summary>Cuenta los que cumplen; parar el escritor en mitad lo cancela al instante
-    /// (decisión 145).</summary>
+    /// <summary>Cuenta los que cumplen; parar el escritor en mitad lo cancela al instante.</summary>
     private async Task ContarAsync(CancellationToken ct)
     {
         try

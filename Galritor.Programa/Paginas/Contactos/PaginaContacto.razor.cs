@@ -14,7 +14,7 @@ using Galritor.UI.Componentes;
 namespace Galritor.Programa.Paginas.Contactos;
 
 /// <summary>
-///     La ficha de <c>/contactos/5</c> y el alta de <c>/contactos/nuevo</c> (048): los datos con su
+///     La ficha de <c>/contactos/5</c> y el alta de <c>/contactos/nuevo</c>: los datos con su
 ///     estado (la baja con su fecha y su motivo, y reactivar al dado de baja), las campañas de la
 ///     cuenta con su interruptor, y el historial de los envíos que le ha valido (de donde se ve qué
 ///     hizo con cada uno). Y, al final, se le puede <b>borrar por RGPD</b>.
@@ -286,7 +286,7 @@ public partial class PaginaContacto : ComponentBase
         catch (LimiteDelPlanException e) { _errorGuardar = TextosCore.Interfaz("Plan.Limite." + e.Que, e.Limite); }
     }
 
-    // -------------------------------------------------------------------- borrado RGPD (048)
+    // -------------------------------------------------------------------- borrado RGPD
 
     private void Borrado((InformeBorrado Informe, string Texto, string Pdf) resultado)
     {
