@@ -274,8 +274,8 @@ public sealed class ComprobacionesRemitente(IConsultasDns dns, TimeProvider relo
         datos["ptr"] = ptr[0];
 
         // Ida y vuelta: el PTR no vale si el nombre no te lleva a la IP.
-        var de = await dns.DireccionesAsync(ptr[0], ct);
-        var concuerda = de.Any(d => d.Equals(ip));
+        var direccionesPtr = await dns.DireccionesAsync(ptr[0], ct);
+        var concuerda = direccionesPtr.Any(d => d.Equals(ip));
         return concuerda
             ? new(TipoComprobacion.Ptr, ResultadoComprobacion.Cumple, [], datos, null, ptr[0], null)
             : new(TipoComprobacion.Ptr, ResultadoComprobacion.Aviso, ["ptr.no-coincide"], datos, null, ptr[0], null);

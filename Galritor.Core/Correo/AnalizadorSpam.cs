@@ -146,9 +146,9 @@ public static partial class AnalizadorSpam
         }
         else
         {
-            var mayus = asunto.Count(char.IsLetter);
+            var letras = asunto.Count(char.IsLetter);
             var mayusculas = asunto.Count(char.IsUpper);
-            if (mayus > 10 && mayusculas > mayus * 0.6)
+            if (letras > 10 && mayusculas > letras * 0.6)
                 Anadir(inf, Gravedad.Alta, 1.5m, "ASUNTO_MAYUSCULAS");
 
             if (SignosRepetidos().IsMatch(asunto))

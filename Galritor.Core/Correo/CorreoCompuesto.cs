@@ -3,7 +3,7 @@ using MimeKit;
 namespace Galritor.Core.Correo;
 
 /// <summary>
-/// Resultado de <see cref="ComponedorDeCorreo.Componer"/>: el mensaje MIME ya
+/// Resultado de <see cref="CompositorMensaje.Componer"/>: el mensaje MIME ya
 /// armado, con su MessageId, el asunto, el html y el texto finales, la URL de baja
 /// y los avisos que generó el componer.
 /// </summary>

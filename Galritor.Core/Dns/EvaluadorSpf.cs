@@ -109,18 +109,18 @@ public sealed class EvaluadorSpf
 					{
 						return ResultadoSpf.PermError;
 					}
-					bool exacto = false;
+					bool coincide = false;
 					IReadOnlyList<string> mxs = await _dns.MxAsync(valor ?? dominio, ct);
-					foreach (string punto in mxs.Take(MaximoConsultas))
+					foreach (string hostMx in mxs.Take(MaximoConsultas))
 					{
-						IReadOnlyList<IPAddress> direcciones = await _dns.DireccionesAsync(punto, ct);
+						IReadOnlyList<IPAddress> direcciones = await _dns.DireccionesAsync(hostMx, ct);
 						if (direcciones.Any(d => EnRed(ip, d.ToString(), prefijo)))
 						{
-							exacto = true;
+							coincide = true;
 							break;
 						}
 					}
-					if (exacto)
+					if (coincide)
 					{
 						return calificador switch
 						{

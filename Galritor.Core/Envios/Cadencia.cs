@@ -14,17 +14,17 @@ public static class Cadencia
 
     public static int EsperaHastaElSiguiente(Remitente remitente, int limiteDeHoy, int enviadosHoy, int segundosHastaElCierre, double aleatorio)
     {
-        var minimoPorGaran = Math.Max(1, remitente.IntervaloMinSeg);
-        var porAncho = remitente.LimiteHorario > 0 ? 3600.0 / remitente.LimiteHorario : minimoPorGaran;
+        var intervaloMinimo = Math.Max(1, remitente.IntervaloMinSeg);
+        var porLimiteHorario = remitente.LimiteHorario > 0 ? 3600.0 / remitente.LimiteHorario : intervaloMinimo;
         // El espaciado que reparte lo que queda de la cuota del día hasta el cierre de la franja.
-        double porCuotaDelDia = minimoPorGaran;
-        var porLaQueQueda = limiteDeHoy - enviadosHoy;
-        if (porLaQueQueda > 0 && segundosHastaElCierre > 0)
+        double porCuotaDelDia = intervaloMinimo;
+        var quedanHoy = limiteDeHoy - enviadosHoy;
+        if (quedanHoy > 0 && segundosHastaElCierre > 0)
         {
-            porCuotaDelDia = (double)segundosHastaElCierre / porLaQueQueda;
+            porCuotaDelDia = (double)segundosHastaElCierre / quedanHoy;
         }
-        var espera = Math.Max(minimoPorGaran, Math.Max(porAncho, porCuotaDelDia));
+        var espera = Math.Max(intervaloMinimo, Math.Max(porLimiteHorario, porCuotaDelDia));
         var espaciada = espera * (0.85 + Math.Clamp(aleatorio, 0, 1) * 0.30);
-        return (int)Math.Clamp(Math.Round(espaciada), minimoPorGaran, EsperaMaxima);
+        return (int)Math.Clamp(Math.Round(espaciada), intervaloMinimo, EsperaMaxima);
     }
 }

@@ -238,8 +238,8 @@ public sealed partial class MotorEnvio(IDbContextFactory<ContextoLocal> fabrica,
         // El siguiente correo del buzón sale tras un retardo aleatorio que calcula Cadencia según su tope de hoy,
         // lo ya enviado y lo que queda de ventana. Cada buzón lleva el suyo.
         var enviadosHoy = Consumo(consumo, remitente.Id).Hoy + (resultado == ResultadoEntrega.Enviado ? 1 : 0);
-        var porHora = await horario.SegundosHastaElCierreAsync(local, ct);
-        var esperaHasta = Cadencia.EsperaHastaElSiguiente(remitente, remitente.LimiteDeHoy(hoy), enviadosHoy, porHora, Aleatorio());
+        var segundosHastaElCierre = await horario.SegundosHastaElCierreAsync(local, ct);
+        var esperaHasta = Cadencia.EsperaHastaElSiguiente(remitente, remitente.LimiteDeHoy(hoy), enviadosHoy, segundosHastaElCierre, Aleatorio());
         _siguientePorBuzon[remitente.Id] = ahora.AddSeconds(esperaHasta);
 
         return new ResultadoPasada(SegundosHasta(elegibles, ahora), MotivoEspera.PorCadencia, null, envio.Id, resultado);
@@ -326,21 +326,21 @@ public sealed partial class MotorEnvio(IDbContextFactory<ContextoLocal> fabrica,
         var json = JsonSerializer.Serialize(remitentes);
         var dia = HorarioCampana.Numero(local.DayOfWeek);
         var hora = local.Hour;
-        var inicioUtc = ahora.Ticks;                 // tics del DateTime canónico (UTC, Kind=Unspecified)
+        var ahoraTicks = ahora.Ticks;                 // tics del DateTime canónico (UTC, Kind=Unspecified)
         var haceUnaHora = ahora.AddHours(-1).Ticks;
-        var minutosDia = (ahora - local.TimeOfDay).Ticks;   // medianoche local del día actual, en tics UTC
+        var inicioDia = (ahora - local.TimeOfDay).Ticks;   // medianoche local del día actual, en tics UTC
 
         return await bd.Envios.FromSqlInterpolated($@"SELECT E.* FROM Envios E
 JOIN Contactos C ON C.Id = E.IdContacto
 JOIN Mensajes M ON M.Id = E.IdMensaje
 JOIN Campanas Ca ON Ca.Id = E.IdCampana
 LEFT JOIN (SELECT IdCampana, COUNT(*) AS N FROM Envios
-            WHERE Estado = 1 AND FechaEnvio >= {minutosDia} GROUP BY IdCampana) Hoy ON Hoy.IdCampana = E.IdCampana
+            WHERE Estado = 1 AND FechaEnvio >= {inicioDia} GROUP BY IdCampana) Hoy ON Hoy.IdCampana = E.IdCampana
 WHERE E.Estado = 0
   AND E.IdRemitente IN (SELECT value FROM json_each({json}))
   AND C.Estado = 0
   AND Ca.Activa = 1 AND Ca.PausadaPorFreno IS NULL
-  AND M.Activo = 1 AND (M.FechaHasta IS NULL OR M.FechaHasta >= {inicioUtc})
+  AND M.Activo = 1 AND (M.FechaHasta IS NULL OR M.FechaHasta >= {ahoraTicks})
   AND EXISTS (SELECT 1 FROM HorariosCampana H
               WHERE H.IdCampana = Ca.Id AND H.DiaSemana = {dia} AND H.Envia = 1
                 AND {hora} >= IFNULL(H.HoraInicio, {general.Inicio})

@@ -50,15 +50,15 @@ public sealed class Importador(
                 .ToDictionary(g => g.Key, g => g.First().Item2);
             var titulos = Enumerable.Range(0, t.Columnas)
                 .Select(i => Normalizar(t.Celda(0, i))).ToList();
-            bool alias_ = titulos.Any(PrimerosNombres.Contains);
-            bool hayApellidos = titulos.Any(x => Galritor.Core.Importacion.Importador.Alias.TryGetValue(x, out var a_) && a_ == "Apellidos");
+            bool hayPrimerNombre = titulos.Any(PrimerosNombres.Contains);
+            bool hayApellidos = titulos.Any(x => Alias.TryGetValue(x, out var campoAlias) && campoAlias == "Apellidos");
             for (int i = 0; i < titulos.Count; i++)
             {
                 var titulo = titulos[i];
                 if (titulo.Length == 0) continue;
                 string? campo = null;
                 if (PrimerosNombres.Contains(titulo)) campo = "Nombre";
-                else if (Galritor.Core.Importacion.Importador.Alias.TryGetValue(titulo, out var a)) campo = a == "Nombre" && alias_ ? (hayApellidos ? null : "Apellidos") : a;
+                else if (Alias.TryGetValue(titulo, out var a)) campo = a == "Nombre" && hayPrimerNombre ? (hayApellidos ? null : "Apellidos") : a;
                 else if (personalizados.TryGetValue(titulo, out var clave)) campo = CampoImportacion.Personalizado(clave);
                 else if (ContieneEmail(titulo)) campo = "Email";
                 if (campo != null && !map.ContainsValue(campo)) map[i] = campo;
@@ -415,11 +415,11 @@ public sealed class Importador(
     private Task<int> AnadirAListaAsync(
         int idLista, IEnumerable<int> ids, DateTime ahora, CancellationToken ct)
     {
-        var ks = JsonSerializer.Serialize(ids);
-        long ts = ahora.Ticks;
+        var lista = JsonSerializer.Serialize(ids);
+        long ticks = ahora.Ticks;
         return bd.Database.ExecuteSqlInterpolatedAsync($"""
             INSERT INTO ContactosListas (IdContacto, IdLista, FechaAlta)
-            SELECT value, {idLista}, {ts} FROM json_each({ks})
+            SELECT value, {idLista}, {ticks} FROM json_each({lista})
              WHERE NOT EXISTS (SELECT 1 FROM ContactosListas CL WHERE CL.IdContacto = value AND CL.IdLista = {idLista});
             """, ct);
     }

@@ -226,14 +226,14 @@ namespace Galritor.Core.Respuestas
 
             // La actuación depende de la secuencia de la que salió el envío: puede dar de
             // baja al destinatario en esa secuencia o en todas sus suscripciones activas.
-            var campana = await bd.Campanas.AsNoTracking()
+            var salida = await bd.Campanas.AsNoTracking()
                                   .Where(c => c.Id == envio.IdCampana)
                                   .Select(c => c.AlResponder)
                                   .FirstAsync(ct);
 
             var gestor = new GestorContactos(bd, reloj, plan);
             string motivo = TextosCore.Interfaz("Respuestas.Motivo");
-            switch (campana)
+            switch (salida)
             {
                 case SalidaAlResponder.DeEstaCampana:
                     await gestor.DessuscribirAsync(envio.IdCampana, [envio.IdContacto], motivo, ct);
@@ -255,7 +255,7 @@ namespace Galritor.Core.Respuestas
                 .FirstOrDefaultAsync(ct);
 
             return new RespuestaDetectada(envio.IdContacto, envio.Email, nombre,
-                envio.Id, envio.IdCampana, m.Asunto, fecha, campana);
+                envio.Id, envio.IdCampana, m.Asunto, fecha, salida);
         }
 
         /// <summary>

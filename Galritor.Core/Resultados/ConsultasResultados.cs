@@ -99,7 +99,7 @@ public sealed class ConsultasResultados(ContextoLocal bd, TimeProvider reloj, Se
             .OrderBy(x => x.IdCampana).ThenBy(x => x.Orden).ThenBy(x => x.Variante).ToList();
     }
 
-    private sealed record FilaHora(long Hora, int Enviados2, int Aperturas, int AperturasHumanas, int Clics,
+    private sealed record FilaHora(long Hora, int Enviados, int Aperturas, int AperturasHumanas, int Clics,
         int Bajas, int Rebotes, int Respuestas);
 
     /// <summary>Métricas por día local: la base agrupa por hora UTC y el proceso reparte cada hora en el día
@@ -112,7 +112,7 @@ public sealed class ConsultasResultados(ContextoLocal bd, TimeProvider reloj, Se
         var campana = f.IdCampana ?? 0;
 
         var filas = await bd.Database.SqlQuery<FilaHora>($"""
-            SELECT FechaEnvio / {36_000_000_000L} AS Hora, COUNT(*) AS Enviados2,
+            SELECT FechaEnvio / {36_000_000_000L} AS Hora, COUNT(*) AS Enviados,
                    SUM(NumAperturas > 0) AS Aperturas, SUM(NumAperturasHumanas > 0) AS AperturasHumanas, SUM(NumClics > 0) AS Clics,
                    SUM(FechaBaja IS NOT NULL) AS Bajas, SUM(Rebotado) AS Rebotes, SUM(FechaRespuesta IS NOT NULL) AS Respuestas
               FROM Envios
@@ -124,7 +124,7 @@ public sealed class ConsultasResultados(ContextoLocal bd, TimeProvider reloj, Se
         return filas.GroupBy(x => DateOnly.FromDateTime(
                 TimeZoneInfo.ConvertTimeFromUtc(new DateTime(x.Hora * 36_000_000_000L, DateTimeKind.Utc), zona)))
             .Select(g => new FilaDia(g.Key, new(
-                g.Sum(x => x.Enviados2), g.Sum(x => x.Aperturas), g.Sum(x => x.AperturasHumanas), g.Sum(x => x.Clics),
+                g.Sum(x => x.Enviados), g.Sum(x => x.Aperturas), g.Sum(x => x.AperturasHumanas), g.Sum(x => x.Clics),
                 g.Sum(x => x.Bajas), g.Sum(x => x.Rebotes), g.Sum(x => x.Respuestas))))
             .OrderBy(x => x.Dia).ToList();
     }

@@ -271,11 +271,11 @@ public sealed class SincronizadorGalritor(
 			.Select(v => new { v.Huella, v.Fecha }).ToListAsync(ct);
 
 		// El correo pasa a huella: a la plataforma no le llega una sola dirección.
-		var lotes = porSubir.Select(s => new HuellaSupresion(Huellas.De(s.EmailNorm), TipoSupresion.Correo, s.Fecha))
+		var huellas = porSubir.Select(s => new HuellaSupresion(Huellas.De(s.EmailNorm), TipoSupresion.Correo, s.Fecha))
 			.Concat(vetados.Select(v => new HuellaSupresion(v.Huella, TipoSupresion.Vetado, v.Fecha)))
 			.ToList();
 
-		foreach (var lote in lotes.Chunk(SupresionesPorLote))
+		foreach (var lote in huellas.Chunk(SupresionesPorLote))
 			await api.EnviarAsync(HttpMethod.Put, "/v1/supresiones", new SubirSupresiones(lote), ct);
 
 		// Lo mandado se marca por el correo y no por la tabla entera: mientras duraba la subida pudieron
@@ -287,7 +287,7 @@ public sealed class SincronizadorGalritor(
 		await bd.Vetados.Where(v => vetadas.Contains(v.Huella))
 			.ExecuteUpdateAsync(x => x.SetProperty(v => v.Subido, true), ct);
 
-		informe.SupresionesSubidas += lotes.Count;
+		informe.SupresionesSubidas += huellas.Count;
 	}
 
 	/// <summary>
