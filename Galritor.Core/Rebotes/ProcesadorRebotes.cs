@@ -246,7 +246,7 @@ public sealed class ProcesadorRebotes
         else if (rebote.Tipo == TipoRebote.DominioSinCorreo)
         {
             informe.NoAccionables++;
-            rebote.Resultado = ResultadoRebote.DominioMuertoDominioNoMuerto;
+            rebote.Resultado = ResultadoRebote.DominioSinConfirmar;
         }
         else if (blando)
         {

@@ -17,7 +17,7 @@ public enum TipoRebote
 public enum ResultadoRebote
 {
     SinContacto,
-    DominioMuertoDominioNoMuerto,
+    DominioSinConfirmar,
     SeTrataria,
     YaAnotado,
     MarcadoTrasVarios,
