@@ -74,7 +74,7 @@ public sealed class ComprobacionesRemitente(IConsultasDns dns, TimeProvider relo
         List<string> hallazgos = [];
         var consultas = await ContarConsultasAsync(dominio, 0, ct);
         datos["consultas"] = consultas.ToString(CultureInfo.InvariantCulture);
-        if (consultas > 10) hallazgos.Add("spf.demasiadas-consultas");
+        if (consultas > EvaluadorSpf.MaximoConsultas) hallazgos.Add("spf.demasiadas-consultas");
 
         // `all` va el último en el código; un mecanismo detrás de él se ignora.
         var pedazos = registro.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -110,7 +110,7 @@ public sealed class ComprobacionesRemitente(IConsultasDns dns, TimeProvider relo
     /// <summary>Consultas DNS que un SPF dispararía, contando los `include` y `redirect` anidados.</summary>
     public async Task<int> ContarConsultasAsync(string dominio, int nivel, CancellationToken ct = default)
     {
-        if (nivel > 10) return 11; // bucle descubierto
+        if (nivel > EvaluadorSpf.MaximoConsultas) return EvaluadorSpf.MaximoConsultas + 1; // bucle descubierto
         var spf = (await dns.TxtAsync(dominio, ct)).FirstOrDefault(EsSpf);
         if (spf is null) return 0;
 

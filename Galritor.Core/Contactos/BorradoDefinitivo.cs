@@ -128,8 +128,7 @@ public sealed class BorradoDefinitivo
     public async Task<bool> LevantarVetoAsync(string email, CancellationToken ct = default)
     {
         var huella = Huellas.De(email);
-        var n = await bd.Vetados.Where(v => v.Huella == huella).ExecuteDeleteAsync(ct);
-        return n > 0;
+        return await bd.Vetados.Where(v => v.Huella == huella).ExecuteDeleteAsync(ct) > 0;
     }
 
     /// <summary>

@@ -139,7 +139,7 @@ public sealed class GestorContactos(ContextoLocal bd, TimeProvider reloj, IPlanA
         resultado.IdContacto = c.Id;
         resultado.YaEstaba = c.Estado != EstadoContacto.Activo;
 
-        resultado.EnviosCancelados = await bd.Envios.CountAsync(e => e.IdContacto == c.Id && e.Estado == 0, ct);
+        resultado.EnviosCancelados = await bd.Envios.CountAsync(e => e.IdContacto == c.Id && e.Estado == EstadoEnvio.Pendiente, ct);
 
         var ahora = Ahora;
         var codigo = (byte)estado;

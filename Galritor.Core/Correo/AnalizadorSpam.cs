@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.RegularExpressions;
+using Galritor.Core.Campanas;
 using Galritor.Textos;
 
 namespace Galritor.Core.Correo;
@@ -23,7 +24,7 @@ public sealed class InformeSpam
     public Veredicto Veredicto => Puntuacion switch
     {
         < 2 => Veredicto.Bien,
-        < 5 => Veredicto.Revisar,
+        < GestorCampanas.PuntuacionSpamAlta => Veredicto.Revisar,
         _ => Veredicto.RiesgoAlto,
     };
 }

@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using Galritor.Contratos.Api;
 
 namespace Galritor.Core.Correo;
 
@@ -97,7 +98,7 @@ public static partial class ValidadorEmail
     {
         string correo = (email ?? "").Trim();
         if (correo.Length == 0) return new(ProblemaEmail.Vacio);
-        if (correo.Length > 254) return new(ProblemaEmail.Demasiado_largo);
+        if (correo.Length > LimitesAltas.LargoEmail) return new(ProblemaEmail.Demasiado_largo);
         if (correo.Count(c => c == '@') != 1) return new(ProblemaEmail.Sin_arroba);
         if (!Formato().IsMatch(correo)) return new(ProblemaEmail.Formato_invalido);
         if (correo.Contains("..")) return new(ProblemaEmail.Punto_doble);

@@ -127,8 +127,8 @@ public sealed class InformeDiario : IInformeDiario
         var d = new DatosInforme
         {
             Dia = DateOnly.FromDateTime(hoy),
-            EnviadosHoy = await envios.CountAsync(e => (int)e.Estado == (int)EstadoEnvio.Enviado && e.FechaEnvio >= hoyUtc && e.FechaEnvio < mananaUtc, ct),
-            EnviadosAyer = await envios.CountAsync(e => (int)e.Estado == (int)EstadoEnvio.Enviado && e.FechaEnvio >= ayerUtc && e.FechaEnvio < hoyUtc, ct),
+            EnviadosHoy = await envios.CountAsync(e => e.Estado == EstadoEnvio.Enviado && e.FechaEnvio >= hoyUtc && e.FechaEnvio < mananaUtc, ct),
+            EnviadosAyer = await envios.CountAsync(e => e.Estado == EstadoEnvio.Enviado && e.FechaEnvio >= ayerUtc && e.FechaEnvio < hoyUtc, ct),
 
             // La primera apertura y el primer clic de cada envío, no cada vista.
             AbiertosHoy = await envios.CountAsync(e => e.PrimeraApertura >= hoyUtc && e.PrimeraApertura < mananaUtc, ct),
@@ -136,18 +136,18 @@ public sealed class InformeDiario : IInformeDiario
 
             BajasHoy = await envios.CountAsync(e => e.FechaBaja >= hoyUtc && e.FechaBaja < mananaUtc, ct),
             RebotesHoy = await envios.CountAsync(e => e.Rebotado && e.FechaEnvio >= hoyUtc && e.FechaEnvio < mananaUtc, ct),
-            ErroresHoy = await envios.CountAsync(e => ((int)e.Estado == (int)EstadoEnvio.ErrorPermanente || (int)e.Estado == (int)EstadoEnvio.ErrorTemporal)
+            ErroresHoy = await envios.CountAsync(e => (e.Estado == EstadoEnvio.ErrorPermanente || e.Estado == EstadoEnvio.ErrorTemporal)
                 && e.ProximoIntento >= hoyUtc, ct),
-            EnCola = await envios.CountAsync(e => (int)e.Estado == (int)EstadoEnvio.Pendiente, ct),
+            EnCola = await envios.CountAsync(e => e.Estado == EstadoEnvio.Pendiente, ct),
 
-            ContactosActivos = await bd.Contactos.CountAsync(c => (int)c.Estado == (int)EstadoContacto.Activo, ct),
+            ContactosActivos = await bd.Contactos.CountAsync(c => c.Estado == EstadoContacto.Activo, ct),
             Vetados = await bd.Vetados.CountAsync(ct),
             FrenosSinRevisar = await bd.AvisosFreno.CountAsync(a => !a.Resuelto, ct),
         };
 
         // Por campaña, lo enviado del día, y la ficha de las bajas y las devoluciones.
         d.PorCampana.AddRange((await envios
-            .Where(e => (int)e.Estado == (int)EstadoEnvio.Enviado && e.FechaEnvio >= hoyUtc && e.FechaEnvio < mananaUtc)
+            .Where(e => e.Estado == EstadoEnvio.Enviado && e.FechaEnvio >= hoyUtc && e.FechaEnvio < mananaUtc)
             .Join(bd.Campanas, e => e.IdCampana, c => c.Id, (e, c) => new { c.Nombre, Abierto = e.PrimeraApertura != null })
             .GroupBy(x => x.Nombre)
             .Select(g => new { Campana = g.Key, Enviados = g.Count(), Abiertos = g.Count(x => x.Abierto) })
@@ -156,7 +156,7 @@ public sealed class InformeDiario : IInformeDiario
             .Select(x => (x.Campana, x.Enviados, x.Abiertos)));
 
         d.Devueltos.AddRange((await bd.Contactos.AsNoTracking()
-            .Where(c => ((int)c.Estado == (int)EstadoContacto.BajaVoluntaria || (int)c.Estado == (int)EstadoContacto.RebotadoDuro)
+            .Where(c => (c.Estado == EstadoContacto.BajaVoluntaria || c.Estado == EstadoContacto.RebotadoDuro)
                 && c.Baja >= hoyUtc && c.Baja < mananaUtc)
             .OrderByDescending(c => c.Baja)
             .Take(MaximoDevueltos)

@@ -170,7 +170,7 @@ public sealed class Planificador
                         && s.Contacto.Estado == EstadoContacto.Activo
                         && !supresiones.Contains(s.Contacto.EmailNorm))
             .OrderBy(s => s.Contacto.Nombre);
-        var filas = await suscriptores
+        return await suscriptores
             .Select(s => new DestinatarioPrevisto(
                 s.IdContacto,
                 s.Contacto.Nombre,
@@ -182,8 +182,6 @@ public sealed class Planificador
                                      && e.Estado == EstadoEnvio.Enviado)
                     .Max(e => e.FechaEnvio)))
             .Take(maximo).ToListAsync(ct);
-
-        return filas;
     }
 
     /// <summary>

@@ -169,7 +169,7 @@ public static partial class InterpretadorRebotes
     /// </summary>
     private static string MessageIdOriginal(MultipartReport informe)
     {
-        foreach (var parte in (Multipart)informe)
+        foreach (var parte in informe)
         {
             if (parte is MessagePart { Message.MessageId: { Length: > 0 } id }) return id;
 

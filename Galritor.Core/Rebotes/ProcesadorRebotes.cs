@@ -174,7 +174,7 @@ public sealed class ProcesadorRebotes
             var dominios = pendientesDns.Select(r => InterpretadorRebotes.DominioDe(r.Email))
                 .Distinct().ToList();
             Avisar("Rebotes.Progreso.Dns", dominios.Count);
-            await _dominios.ComprobarVariosAsync(dominios, null, 8, ct);
+            await _dominios.ComprobarVariosAsync(dominios, null, ComprobadorDominio.ALaVez, ct);
             foreach (var rebote in pendientesDns)
                 await TratarAsync(gestor, rebote, op, informe, yaTratados, aTratar, ct);
             Avisar("Rebotes.Progreso.DominiosMuertos", informe.DominiosMuertos, dominios.Count);

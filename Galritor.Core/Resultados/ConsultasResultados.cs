@@ -112,17 +112,17 @@ public sealed class ConsultasResultados(ContextoLocal bd, TimeProvider reloj, Se
         var campana = f.IdCampana ?? 0;
 
         var filas = await bd.Database.SqlQuery<FilaHora>($"""
-            SELECT FechaEnvio / {36_000_000_000L} AS Hora, COUNT(*) AS Enviados,
+            SELECT FechaEnvio / {TimeSpan.TicksPerHour} AS Hora, COUNT(*) AS Enviados,
                    SUM(NumAperturas > 0) AS Aperturas, SUM(NumAperturasHumanas > 0) AS AperturasHumanas, SUM(NumClics > 0) AS Clics,
                    SUM(FechaBaja IS NOT NULL) AS Bajas, SUM(Rebotado) AS Rebotes, SUM(FechaRespuesta IS NOT NULL) AS Respuestas
               FROM Envios
              WHERE Estado = 1 AND FechaEnvio >= {desde} AND FechaEnvio < {hasta} AND ({campana} = 0 OR IdCampana = {campana})
-             GROUP BY FechaEnvio / {36_000_000_000L}
+             GROUP BY FechaEnvio / {TimeSpan.TicksPerHour}
             """).ToListAsync(ct);
 
         var zona = reloj.LocalTimeZone;
         return filas.GroupBy(x => DateOnly.FromDateTime(
-                TimeZoneInfo.ConvertTimeFromUtc(new DateTime(x.Hora * 36_000_000_000L, DateTimeKind.Utc), zona)))
+                TimeZoneInfo.ConvertTimeFromUtc(new DateTime(x.Hora * TimeSpan.TicksPerHour, DateTimeKind.Utc), zona)))
             .Select(g => new FilaDia(g.Key, new(
                 g.Sum(x => x.Enviados), g.Sum(x => x.Aperturas), g.Sum(x => x.AperturasHumanas), g.Sum(x => x.Clics),
                 g.Sum(x => x.Bajas), g.Sum(x => x.Rebotes), g.Sum(x => x.Respuestas))))
