@@ -565,7 +565,7 @@ public sealed class ServicioCampanas
     #endregion
 }
 
-#if false // Repiten los de ServiciosCampanas.cs, que son los que leen las páginas.
+#if false // Repiten los de ServicioCampanas.Tipos.cs, que son los que leen las páginas.
 #region Fichas
 
 public sealed record ResumenCampana(
