@@ -570,7 +570,7 @@ public class PaginaResultados : ComponentBase
             builder.CloseComponent();
         } },
         new(T["Resultados.Col.Dispositivo"], TipoColumna.Texto,
-            f => f.Dispositivo is { } d && T["Resultados.Dispositivo." + d] is { ResourceNotFound: false } lejos ? lejos.Value : null),
+            f => f.Dispositivo is { } d && T["Resultados.Dispositivo." + d] is { ResourceNotFound: false } texto ? texto.Value : null),
     ];
 
     private List<Columna<FilaClic>> ColClics => [

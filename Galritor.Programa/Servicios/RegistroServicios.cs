@@ -71,13 +71,13 @@ public static class RegistroServicios
 
         s.AddSingleton(sp =>
         {
-            var windows = sp.GetRequiredService<IEscritorio>();
+            var escritorio = sp.GetRequiredService<IEscritorio>();
             return new InformacionPrograma(
-                windows.Version,
-                windows.Windows,
+                escritorio.Version,
+                escritorio.Windows,
                 TextosCore.IdiomaInterfaz,
                 PaisDeWindows(),
-                HuellaPc.Calcular(windows.IdMaquina));
+                HuellaPc.Calcular(escritorio.IdMaquina));
         });
 
         s.AddSingleton(sp => new GestorLicencia(
@@ -146,11 +146,11 @@ public static class RegistroServicios
     /// <summary>Prepara lo que el programa necesita antes de abrir la pantalla.</summary>
     public static async Task PrepararProgramaAsync(this IServiceProvider sp, CancellationToken ct = default)
     {
-        var windows = sp.GetRequiredService<IEscritorio>();
-        Directory.CreateDirectory(windows.CarpetaDatos);
+        var escritorio = sp.GetRequiredService<IEscritorio>();
+        Directory.CreateDirectory(escritorio.CarpetaDatos);
 
         // Antes de abrir la base: si hay una copia pendiente de restaurar, se aplica ahora.
-        ServicioCopias.AplicarRestauracionPendiente(windows.CarpetaDatos);
+        ServicioCopias.AplicarRestauracionPendiente(escritorio.CarpetaDatos);
 
         await using (var bd = await sp.GetRequiredService<IDbContextFactory<ContextoLocal>>().CreateDbContextAsync(ct))
         {

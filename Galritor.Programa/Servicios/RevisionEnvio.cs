@@ -17,7 +17,7 @@ namespace Galritor.Programa.Servicios;
 /// Cada punto dice si es <b>imprescindible</b>. Los imprescindibles que no están cumplidos impiden el envío; los
 /// demás salen marcados igual para que el dueño sepa que están, pero no paran el envío.
 /// <para>
-/// Esta clase <b>solo mira</b>. No manda nada, no llama ni a Servicios.Envio ni a Server ni al Updater: la revisión
+/// Esta clase <b>solo mira</b>. No manda nada, no llama ni a ServicioEnvio ni a la API ni al actualizador: la revisión
 /// no puede tener efectos.
 /// </para>
 /// </remarks>

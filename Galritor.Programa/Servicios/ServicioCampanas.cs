@@ -60,10 +60,10 @@ public sealed class ServicioCampanas
             .ToDictionaryAsync(x => x.Campana, x => x.Total, ct);
 
         var gestor = new GestorCampanas(bd, _reloj, _plan);
-        var envios = new List<ResumenCampana>();
+        var resumenes = new List<ResumenCampana>();
         foreach (var c in campanas)
         {
-            envios.Add(new ResumenCampana(
+            resumenes.Add(new ResumenCampana(
                 c.Id, c.Nombre, EstadoDe(c),
                 c.Remitente?.NombreDe,
                 c.Mensajes.Count,
@@ -73,7 +73,7 @@ public sealed class ServicioCampanas
                 porCampana.GetValueOrDefault(c.Id, Metricas.Cero)));
         }
 
-        return [.. envios.OrderBy(c => c.Estado == EstadoCampana.Archivada)
+        return [.. resumenes.OrderBy(c => c.Estado == EstadoCampana.Archivada)
                          .ThenBy(c => c.Estado == EstadoCampana.Parada)
                          .ThenBy(c => c.Nombre, StringComparer.CurrentCultureIgnoreCase)];
     }
@@ -109,7 +109,7 @@ public sealed class ServicioCampanas
                                        .Select(m => Resumir(m, campana, cola, porMensaje))
                                        .ToList();
 
-        var borrados = await bd.Suscripciones.CountAsync(s => s.IdCampana == id && !s.Activa, ct);
+        var sacados = await bd.Suscripciones.CountAsync(s => s.IdCampana == id && !s.Activa, ct);
 
         var estado = EstadoDe(campana);
         var personas = await new GestorCampanas(bd, _reloj, _plan).PersonasAsync(id, ct);
@@ -117,7 +117,7 @@ public sealed class ServicioCampanas
         var enCola = cola.Values.Sum();
         var total = await consultas.TotalAsync(filtro, ct);
 
-        return new FichaCampana(campana, estado, personas, enCola, borrados, total, mensajes);
+        return new FichaCampana(campana, estado, personas, enCola, sacados, total, mensajes);
     }
 
     /// <summary>

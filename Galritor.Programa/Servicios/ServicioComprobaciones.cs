@@ -126,10 +126,10 @@ public sealed class ServicioComprobaciones(IDbContextFactory<ContextoLocal> fabr
         var desde = reloj.GetUtcNow().UtcDateTime.AddDays(-30);
         await using var bd = await fabrica.CreateDbContextAsync(ct);
         var enviados = await bd.Envios.CountAsync(e => e.IdRemitente == r.Id && e.Estado == EstadoEnvio.Enviado && e.FechaEnvio >= desde, ct);
-        var suspendidos = await bd.Contactos.CountAsync(c => c.Estado == EstadoContacto.Queja && c.Baja >= desde
+        var conQueja = await bd.Contactos.CountAsync(c => c.Estado == EstadoContacto.Queja && c.Baja >= desde
             && bd.Envios.Any(e => e.IdContacto == c.Id && e.IdRemitente == r.Id), ct);
         var quejas = enviados == 0 ? ResultadoComprobacion.Desconocido
-            : (double)suspendidos / enviados < 0.003 ? ResultadoComprobacion.Cumple : ResultadoComprobacion.Critico;
+            : (double)conQueja / enviados < 0.003 ? ResultadoComprobacion.Cumple : ResultadoComprobacion.Critico;
 
         return
         [

@@ -191,16 +191,15 @@ public sealed partial class ServicioContactos(IDbContextFactory<ContextoLocal> f
     public async Task<int> GuardarAsync(Contacto datos, IReadOnlyCollection<int> listas,
         IReadOnlyCollection<int> etiquetas, CancellationToken ct = default)
     {
-        var conset = new { datos, listas, etiquetas };
         var norm = ValidadorEmail.Normalizar(datos.Email);
         await using var bd = await fabrica.CreateDbContextAsync(ct);
 
-        var repetido = await bd.Contactos.Where(c => c.EmailNorm == norm && c.Id != conset.datos.Id)
+        var repetido = await bd.Contactos.Where(c => c.EmailNorm == norm && c.Id != datos.Id)
             .Select(c => (int?)c.Id).FirstOrDefaultAsync(ct);
         if (repetido is { } dueno) throw new EmailRepetidoException(dueno);
 
         var contacto = datos.Id != 0
-            ? await bd.Contactos.FirstAsync(x => x.Id == conset.datos.Id, ct)
+            ? await bd.Contactos.FirstAsync(x => x.Id == datos.Id, ct)
             : new Contacto();
 
         // Un contacto rebotado al que se le cambia el email vuelve a estar activo, y eso exige hueco en el plan.
@@ -212,36 +211,36 @@ public sealed partial class ServicioContactos(IDbContextFactory<ContextoLocal> f
             contacto.MotivoBaja = null;
         }
 
-        contacto.Email = conset.datos.Email;
-        contacto.Nombre = Limpio(conset.datos.Nombre);
-        contacto.Apellidos = Limpio(conset.datos.Apellidos);
-        contacto.Empresa = Limpio(conset.datos.Empresa);
-        contacto.Cargo = Limpio(conset.datos.Cargo);
-        contacto.Telefono = Limpio(conset.datos.Telefono);
-        contacto.Ciudad = Limpio(conset.datos.Ciudad);
-        contacto.Pais = Limpio(conset.datos.Pais);
-        contacto.Web = Limpio(conset.datos.Web);
-        contacto.Idioma = Limpio(conset.datos.Idioma);
-        contacto.Observaciones = Limpio(conset.datos.Observaciones);
-        contacto.OrigenDato = Limpio(conset.datos.OrigenDato);
-        contacto.BaseLegal = Limpio(conset.datos.BaseLegal);
-        contacto.FechaConsentimiento = conset.datos.FechaConsentimiento;
+        contacto.Email = datos.Email;
+        contacto.Nombre = Limpio(datos.Nombre);
+        contacto.Apellidos = Limpio(datos.Apellidos);
+        contacto.Empresa = Limpio(datos.Empresa);
+        contacto.Cargo = Limpio(datos.Cargo);
+        contacto.Telefono = Limpio(datos.Telefono);
+        contacto.Ciudad = Limpio(datos.Ciudad);
+        contacto.Pais = Limpio(datos.Pais);
+        contacto.Web = Limpio(datos.Web);
+        contacto.Idioma = Limpio(datos.Idioma);
+        contacto.Observaciones = Limpio(datos.Observaciones);
+        contacto.OrigenDato = Limpio(datos.OrigenDato);
+        contacto.BaseLegal = Limpio(datos.BaseLegal);
+        contacto.FechaConsentimiento = datos.FechaConsentimiento;
         // Los valores vacíos se descartan; las claves no distinguen mayúsculas.
-        contacto.Personalizados = new Dictionary<string, string>(conset.datos.Personalizados.Where(kv => !string.IsNullOrWhiteSpace(kv.Value))
+        contacto.Personalizados = new Dictionary<string, string>(datos.Personalizados.Where(kv => !string.IsNullOrWhiteSpace(kv.Value))
             .ToDictionary(kv => kv.Key, kv => kv.Value.Trim()), StringComparer.OrdinalIgnoreCase);
 
         // Un contacto nuevo nace activo.
-        if (conset.datos.Id == 0) contacto.Estado = E.Activo;
+        if (datos.Id == 0) contacto.Estado = E.Activo;
 
         await using var tx = await bd.Database.BeginTransactionAsync(ct);
         var id = await new GestorContactos(bd, reloj, plan).GuardarAsync(contacto, ct);
 
         // Las pertenencias a listas y etiquetas se reescriben enteras, dentro de la misma transacción.
-        await bd.ContactosListas.Where(x => x.IdContacto == id && !conset.listas.Contains(x.IdLista)).ExecuteDeleteAsync(ct);
-        await bd.ContactosEtiquetas.Where(x => x.IdContacto == id && !conset.etiquetas.Contains(x.IdEtiqueta)).ExecuteDeleteAsync(ct);
+        await bd.ContactosListas.Where(x => x.IdContacto == id && !listas.Contains(x.IdLista)).ExecuteDeleteAsync(ct);
+        await bd.ContactosEtiquetas.Where(x => x.IdContacto == id && !etiquetas.Contains(x.IdEtiqueta)).ExecuteDeleteAsync(ct);
         var gestor = new GestorContactos(bd, reloj, plan);
-        foreach (var lista in conset.listas) await gestor.AnadirAListaAsync(lista, [id], ct);
-        foreach (var etiqueta in conset.etiquetas) await gestor.EtiquetarAsync(etiqueta, [id], ct);
+        foreach (var lista in listas) await gestor.AnadirAListaAsync(lista, [id], ct);
+        foreach (var etiqueta in etiquetas) await gestor.EtiquetarAsync(etiqueta, [id], ct);
 
         await tx.CommitAsync(ct);
         return id;

@@ -94,8 +94,8 @@ public sealed class ServicioCorreos
     {
         Remitente? remitente = e.Campana.Remitente;
         if (remitente is null) return (false, null);
-        await using (ContextoLocal ajustes = await _fabrica.CreateDbContextAsync(ct))
-            await new Ajustes(ajustes).GuardarAsync("EmailPruebas", destino.Trim(), ct);
+        await using (ContextoLocal bd = await _fabrica.CreateDbContextAsync(ct))
+            await new Ajustes(bd).GuardarAsync("EmailPruebas", destino.Trim(), ct);
         VersionMensaje copia = new() { Idioma = v.Idioma, Asunto = v.Asunto, Preheader = v.Preheader, CuerpoHtml = Html(v, e.Ficha), CuerpoTexto = v.Texto };
         (bool ok, string error, _) = await _motor.EnviarPruebaAsync(copia, e.Campana.Nombre, remitente, destino.Trim(), ct);
         return (ok, error);

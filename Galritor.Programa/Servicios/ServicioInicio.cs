@@ -21,11 +21,11 @@ namespace Galritor.Programa.Servicios;
 /// </summary>
 public sealed class ServicioInicio
 {
-    private readonly IDbContextFactory<ContextoLocal> bdh;
-    private readonly TimeProvider bdi;
-    private readonly IPlanActual bdj;
-    private readonly RevisionEnvio bdk;
-    private readonly ServicioBuzones bdl;
+    private readonly IDbContextFactory<ContextoLocal> _fabrica;
+    private readonly TimeProvider _reloj;
+    private readonly IPlanActual _plan;
+    private readonly RevisionEnvio _revision;
+    private readonly ServicioBuzones _buzones;
 
     /// <summary>Ajuste interno donde se guardan los avisos operativos ya cerrados por el usuario.</summary>
     private const string AvisosCerrados = "Avisos.Cerrados";
@@ -35,11 +35,11 @@ public sealed class ServicioInicio
     /// </summary>
     public ServicioInicio(IDbContextFactory<ContextoLocal> fabrica, TimeProvider reloj, IPlanActual plan, RevisionEnvio revision, ServicioBuzones buzones)
     {
-        bdh = fabrica;
-        bdi = reloj;
-        bdj = plan;
-        bdk = revision;
-        bdl = buzones;
+        _fabrica = fabrica;
+        _reloj = reloj;
+        _plan = plan;
+        _revision = revision;
+        _buzones = buzones;
     }
 
     /// <summary>
@@ -48,10 +48,10 @@ public sealed class ServicioInicio
     /// <returns>El resumen del inicio, con las revisiones y los avisos vigentes.</returns>
     public async Task<ResumenInicio> LeerAsync(CancellationToken ct = default)
     {
-        using ContextoLocal bd = await bdh.CreateDbContextAsync(ct);
+        using ContextoLocal bd = await _fabrica.CreateDbContextAsync(ct);
         
-        DateTime ahora = bdi.GetUtcNow().UtcDateTime;
-        DateTime hoy = System.TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(bdi.GetLocalNow().Date, DateTimeKind.Unspecified), bdi.LocalTimeZone);
+        DateTime ahora = _reloj.GetUtcNow().UtcDateTime;
+        DateTime hoy = System.TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(_reloj.GetLocalNow().Date, DateTimeKind.Unspecified), _reloj.LocalTimeZone);
 
         int programados = await bd.Envios.CountAsync(e => e.Estado == EstadoEnvio.Pendiente, ct);
         int hechos = await bd.Envios.CountAsync(e => e.Estado == EstadoEnvio.Enviado && e.FechaEnvio >= hoy, ct);
@@ -59,13 +59,13 @@ public sealed class ServicioInicio
         int clicados = await bd.Clics.Where(c => c.Fecha >= hoy).Select(c => c.IdEnvio).Distinct().CountAsync(ct);
         int bajas = await bd.Bajas.CountAsync(b => b.Fecha >= hoy, ct);
 
-        // Contactos con un rebote en las últimas 24 horas, para la tarjeta "Rebotes suaves".
-        int rebotesSuaves = await bd.Contactos.CountAsync(c => c.UltimoRebote >= ahora.AddHours(-24), ct);
+        // Contactos con un rebote en las últimas 24 horas, para la tarjeta «Devueltos».
+        int devueltos = await bd.Contactos.CountAsync(c => c.UltimoRebote >= ahora.AddHours(-24), ct);
 
-        CifrasHoy cifras = new(programados, hechos, abiertos, clicados, bajas,rebotesSuaves);
+        CifrasHoy cifras = new(programados, hechos, abiertos, clicados, bajas, devueltos);
 
         // Estado de cada remitente y su consumo del día.
-        List<ResumenBuzon> buzones = await bdl.ListarAsync(ct);
+        List<ResumenBuzon> buzones = await _buzones.ListarAsync(ct);
         List<EstadoBuzon> estados = [.. buzones.Select(b => new EstadoBuzon(
             b.Remitente.Id,
             b.Remitente.Nombre,
@@ -88,17 +88,13 @@ public sealed class ServicioInicio
                 (r, c) => new RespuestaReciente(c.Id, c.Email, Contacto.NombreYApellidos(c.Nombre, c.Apellidos), r.Asunto, r.Fecha))
             .ToListAsync(ct);
 
-        CifrasHoy cifras_hoy = cifras;
-        IReadOnlyList<PuntoRevision> revisiones = await bdk.RevisarAsync(ct);
-        IReadOnlyList<EstadoBuzon> buzones_estados = estados;
-        AvisoFreno? aviso_freno = freno;
-        IReadOnlyList<RespuestaReciente> respuestas_recientes = respuestas;
+        IReadOnlyList<PuntoRevision> revisiones = await _revision.RevisarAsync(ct);
 
         // Los avisos publicados que valgan ahora (han arrancado y no han caducado), sin los que
         // el usuario ya haya cerrado.
         List<AvisoGalritor> avisos = await AvisosAsync(bd, ahora, ct);
 
-        return new ResumenInicio(cifras_hoy, revisiones, buzones_estados, aviso_freno, respuestas_recientes, avisos);
+        return new ResumenInicio(cifras, revisiones, estados, freno, respuestas, avisos);
     }
 
     /// <summary>Lo publicado en <c>Avisos.Galritor</c>, menos lo ya cerrado.</summary>
@@ -138,7 +134,7 @@ public sealed class ServicioInicio
     /// <param name="ct">Cancelación.</param>
     public async Task CerrarAvisoAsync(int id, CancellationToken ct = default)
     {
-        using ContextoLocal bd = await bdh.CreateDbContextAsync(ct);
+        using ContextoLocal bd = await _fabrica.CreateDbContextAsync(ct);
         Ajustes ajustes = new(bd);
         List<string> ids = [.. (await ajustes.TextoAsync(AvisosCerrados, ct)).Split(',', StringSplitOptions.RemoveEmptyEntries)];
         ids.Add(id.ToString(CultureInfo.InvariantCulture));
@@ -148,7 +144,7 @@ public sealed class ServicioInicio
     /// <summary>Da por resuelto un aviso de freno de seguridad (el usuario ya lo ha leído).</summary>
     public async Task ResolverFrenoAsync(long id, CancellationToken ct = default)
     {
-        using ContextoLocal bd = await bdh.CreateDbContextAsync(ct);
+        using ContextoLocal bd = await _fabrica.CreateDbContextAsync(ct);
         await bd.AvisosFreno.Where(a => a.Id == id)
             .ExecuteUpdateAsync(a => a.SetProperty(x => x.Resuelto, true), ct);
     }
@@ -156,7 +152,7 @@ public sealed class ServicioInicio
     /// <summary>Las pausas de envío por dominio de destino, de la más reciente a la más antigua.</summary>
     public async Task<List<ProveedorPausado>> ProveedoresPausadosAsync(CancellationToken ct = default)
     {
-        using ContextoLocal bd = await bdh.CreateDbContextAsync(ct);
+        using ContextoLocal bd = await _fabrica.CreateDbContextAsync(ct);
         return await bd.ProveedoresPausados.AsNoTracking().OrderByDescending(p => p.Desde).ToListAsync(ct);
     }
 
@@ -165,8 +161,8 @@ public sealed class ServicioInicio
     /// </summary>
     public async Task ReanudarProveedorAsync(string dominio, CancellationToken ct = default)
     {
-        using ContextoLocal bd = await bdh.CreateDbContextAsync(ct);
-        await new FrenoSeguridad(bd, bdi).ReanudarProveedorAsync(dominio, ct);
+        using ContextoLocal bd = await _fabrica.CreateDbContextAsync(ct);
+        await new FrenoSeguridad(bd, _reloj).ReanudarProveedorAsync(dominio, ct);
     }
 
     /// <summary>
@@ -174,8 +170,8 @@ public sealed class ServicioInicio
     /// </summary>
     public async Task<int> PrepararColaAsync(CancellationToken ct = default)
     {
-        using ContextoLocal bd = await bdh.CreateDbContextAsync(ct);
-        return await new Planificador(bd, bdi, new Ajustes(bd), bdj).PlanificarAsync(5000, ct);
+        using ContextoLocal bd = await _fabrica.CreateDbContextAsync(ct);
+        return await new Planificador(bd, _reloj, new Ajustes(bd), _plan).PlanificarAsync(5000, ct);
     }
 
     /// <summary>
@@ -183,8 +179,8 @@ public sealed class ServicioInicio
     /// </summary>
     public async Task<int> VaciarColaAsync(CancellationToken ct = default)
     {
-        using ContextoLocal bd = await bdh.CreateDbContextAsync(ct);
-        return await new Planificador(bd, bdi, new Ajustes(bd), bdj).VaciarPendientesAsync(ct);
+        using ContextoLocal bd = await _fabrica.CreateDbContextAsync(ct);
+        return await new Planificador(bd, _reloj, new Ajustes(bd), _plan).VaciarPendientesAsync(ct);
     }
 
     /// <summary>
@@ -192,7 +188,7 @@ public sealed class ServicioInicio
     /// </summary>
     public async Task MarcarIncorrectaAsync(string email, string motivo, CancellationToken ct = default)
     {
-        using ContextoLocal bd = await bdh.CreateDbContextAsync(ct);
-        await new GestorContactos(bd, bdi, bdj).MarcarEmailIncorrectoAsync(email, motivo, null, EstadoContacto.EmailInvalido, ct);
+        using ContextoLocal bd = await _fabrica.CreateDbContextAsync(ct);
+        await new GestorContactos(bd, _reloj, _plan).MarcarEmailIncorrectoAsync(email, motivo, null, EstadoContacto.EmailInvalido, ct);
     }
 }

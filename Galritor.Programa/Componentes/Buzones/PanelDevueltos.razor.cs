@@ -3,13 +3,13 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 
+using Galritor.Core;
 using Galritor.Core.Rebotes;
 using Galritor.Datos;
 using Galritor.Datos.Modelo;
 using Galritor.Textos;
 using Galritor.UI.Componentes;
 using Galritor.Programa.Servicios;
-using Sz = Galritor.Core.TextosCore;
 
 namespace Galritor.Programa.Componentes.Buzones;
 
@@ -149,7 +149,7 @@ public class PanelDevueltos : ComponentBase
             {
                 __builder.OpenComponent<Aviso>(66);
                 __builder.AddComponentParameter(67, "Tono", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Tono.Cuidado));
-                __builder.AddAttribute(68, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => { __builder2.AddContent(69, Sz.Interfaz("Rebote.Aviso." + aviso)); }));
+                __builder.AddAttribute(68, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => { __builder2.AddContent(69, TextosCore.Interfaz("Rebote.Aviso." + aviso)); }));
                 __builder.CloseComponent();
             }
 
@@ -202,12 +202,12 @@ public class PanelDevueltos : ComponentBase
                     __builder.CloseElement();
                     __builder.AddMarkupContent(96, "\n                                    ");
                     __builder.OpenElement(97, "td");
-                    __builder.AddContent(98, Sz.Interfaz("Rebote.Tipo." + rebote.Tipo));
+                    __builder.AddContent(98, TextosCore.Interfaz("Rebote.Tipo." + rebote.Tipo));
                     __builder.CloseElement();
                     __builder.AddMarkupContent(99, "\n                                    ");
                     __builder.OpenElement(100, "td");
                     __builder.AddAttribute(101, "class", "sz-nota");
-                    __builder.AddContent(102, rebote.Resultado is { } resultado ? Sz.Interfaz("Rebote.Resultado." + resultado) : "—");
+                    __builder.AddContent(102, rebote.Resultado is { } resultado ? TextosCore.Interfaz("Rebote.Resultado." + resultado) : "—");
                     __builder.CloseElement();
                     __builder.CloseElement();
                 }

@@ -250,7 +250,7 @@ public class PanelContactos : ComponentBase, IDisposable
                 h.OpenElement(0, "input");
                 h.AddAttribute(1, "type", "checkbox");
                 h.AddAttribute(2, "checked", _todos);
-                h.AddAttribute(3, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, ElegirTodosAsync));
+                h.AddAttribute(3, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, ElegirTodos));
                 h.AddAttribute(4, "aria-label", T["Contactos.ElegirTodos"].Value);
                 h.CloseElement();
             }));
@@ -521,7 +521,7 @@ public class PanelContactos : ComponentBase, IDisposable
     }
 
     /// <summary>La casilla de la cabecera: elige todas las filas del filtro, también las que aún no se han cargado.</summary>
-    private void ElegirTodosAsync(ChangeEventArgs e)
+    private void ElegirTodos(ChangeEventArgs e)
     {
         _todos = e.Value is true;
         _elegidos.Clear();

@@ -146,15 +146,13 @@ public class PaginaQuienEnvia : ComponentBase
                 __builder.AddMarkupContent(62, "\r\n                    ");
                 __builder.OpenElement(63, "ul");
                 __builder.AddAttribute(64, "class", "esc-buzon__avisos");
-                int d;
-                if (buzon.Consumo.DiaCalentamiento is int d_)
+                if (buzon.Consumo.DiaCalentamiento is int dia)
                 {
-                    d = d_;
                     __builder.OpenElement(65, "li");
                     __builder.OpenComponent<Galritor.UI.Componentes.Icono>(66);
                     __builder.AddComponentParameter(67, "Nombre", "sun");
                     __builder.CloseComponent();
-                    __builder.AddContent(68, (string)(T["Buzones.Calentando", d]));
+                    __builder.AddContent(68, (string)(T["Buzones.Calentando", dia]));
                     __builder.CloseElement();
                 }
                 if (r.Seguridad == SeguridadConexion.Ninguna)

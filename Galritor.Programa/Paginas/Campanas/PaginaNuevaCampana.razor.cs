@@ -131,9 +131,9 @@ public class PaginaNuevaCampana : ComponentBase
             builder.CloseElement();
         }
 
-        foreach (var f in Galeria.Plantillas)
+        foreach (var plantilla in Galeria.Plantillas)
         {
-            var origen = new OrigenCampana(f.Id, null, null);
+            var origen = new OrigenCampana(plantilla.Id, null, null);
             builder.OpenElement(46, "label");
             builder.AddAttribute(47, "class", Opcion(origen));
             builder.OpenElement(48, "input");
@@ -145,19 +145,19 @@ public class PaginaNuevaCampana : ComponentBase
             builder.AddMarkupContent(53, "\r\n                ");
             builder.OpenElement(54, "span");
             builder.OpenElement(55, "b");
-            builder.AddContent(56, T["NuevaCampana.UnCorreo", f.Nombre(_idioma)].Value);
+            builder.AddContent(56, T["NuevaCampana.UnCorreo", plantilla.Nombre(_idioma)].Value);
             builder.CloseElement();
             builder.OpenElement(57, "span");
             builder.AddAttribute(58, "class", "sz-nota");
-            builder.AddContent(59, f.Descripcion(_idioma));
+            builder.AddContent(59, plantilla.Descripcion(_idioma));
             builder.CloseElement();
             builder.CloseElement();
             builder.CloseElement();
         }
 
-        foreach (var i in _propias)
+        foreach (var propia in _propias)
         {
-            var origen = new OrigenCampana(null, null, i.Id);
+            var origen = new OrigenCampana(null, null, propia.Id);
             builder.OpenElement(60, "label");
             builder.AddAttribute(61, "class", Opcion(origen));
             builder.OpenElement(62, "input");
@@ -169,7 +169,7 @@ public class PaginaNuevaCampana : ComponentBase
             builder.AddMarkupContent(67, "\r\n                ");
             builder.OpenElement(68, "span");
             builder.OpenElement(69, "b");
-            builder.AddContent(70, T["NuevaCampana.UnCorreo", i.Nombre].Value);
+            builder.AddContent(70, T["NuevaCampana.UnCorreo", propia.Nombre].Value);
             builder.CloseElement();
             builder.OpenElement(71, "span");
             builder.AddAttribute(72, "class", "sz-nota");
@@ -228,11 +228,11 @@ public class PaginaNuevaCampana : ComponentBase
                     await CambiarIdiomaAsync();
                 }), _idioma));
                 campo.SetUpdatesAttributeName("value");
-                foreach (var c in Idiomas.Todos)
+                foreach (var idioma in Idiomas.Todos)
                 {
                     campo.OpenElement(104, "option");
-                    campo.AddAttribute(105, "value", c);
-                    campo.AddContent(106, Idiomas.Autonimo(c));
+                    campo.AddAttribute(105, "value", idioma);
+                    campo.AddContent(106, Idiomas.Autonimo(idioma));
                     campo.CloseElement();
                 }
                 campo.CloseElement();
@@ -255,13 +255,13 @@ public class PaginaNuevaCampana : ComponentBase
                 campo.AddAttribute(118, "value", "0");
                 campo.AddContent(119, T["Campana.Buzon.Ninguno"].Value);
                 campo.CloseElement();
-                foreach (var d in _buzones)
+                foreach (var buzon in _buzones)
                 {
                     campo.OpenElement(120, "option");
-                    campo.AddAttribute(121, "value", d.Id);
-                    campo.AddContent(122, d.NombreDe);
+                    campo.AddAttribute(121, "value", buzon.Id);
+                    campo.AddContent(122, buzon.NombreDe);
                     campo.AddMarkupContent(123, " · ");
-                    campo.AddContent(124, d.EmailDe);
+                    campo.AddContent(124, buzon.EmailDe);
                     campo.CloseElement();
                 }
                 campo.CloseElement();
