@@ -17,7 +17,7 @@ namespace Galritor.Escritorio;
 /// </summary>
 public static class PreparadorImagenes
 {
-    private const int TamanoMaximo = 1024 * 1024;
+    private const int TamanoMaximo = LimitesImagenes.BytesMaximos;
 
     private static readonly int[] Calidades = [85, 75, 65, 55];
 
@@ -70,9 +70,9 @@ public static class PreparadorImagenes
             }
 
             BitmapSource imagen = Girada(marco, Orientacion(marco));
-            if (imagen.PixelWidth > 1040)
+            if (imagen.PixelWidth > LimitesImagenes.AnchoCorreo)
             {
-                var escala = 1040d / imagen.PixelWidth;
+                var escala = (double)LimitesImagenes.AnchoCorreo / imagen.PixelWidth;
                 imagen = new TransformedBitmap(imagen, new ScaleTransform(escala, escala));
             }
             imagen.Freeze();

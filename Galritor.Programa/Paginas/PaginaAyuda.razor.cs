@@ -79,7 +79,7 @@ public class PaginaAyuda : ComponentBase
 
     private void ContenidoDiagnostico(RenderTreeBuilder b)
     {
-        Incluye(b, 0, "circle-check", T["Ayuda.Diagnostico.Incluye", 2000.ToString("N0", CultureInfo.CurrentCulture)].Value);
+        Incluye(b, 0, "circle-check", T["Ayuda.Diagnostico.Incluye", ServicioDiagnostico.LineasRegistro.ToString("N0", CultureInfo.CurrentCulture)].Value);
         Incluye(b, 1, "shield-check", T["Ayuda.Diagnostico.NoIncluye"].Value);
 
         b.OpenComponent<Campo>(2);

@@ -22,7 +22,7 @@ public class PaginaResultados : ComponentBase
     private static readonly string[] Nombres = ["campanas", "correos", "dias", "proveedores", "aperturas", "clics", "a-quien-llamar"];
 
     /// <summary>Las filas que, como mucho, trae una tabla de aperturas o de clics.</summary>
-    private const int MaximoFilas = 500;
+    private const int MaximoFilas = ServicioResultados.MaximoFilas;
 
     private PeriodoResultados _periodo = PeriodoResultados.Mes;
     private int _campana;
@@ -293,7 +293,7 @@ public class PaginaResultados : ComponentBase
         builder.AddContent(1, Panel(T["Resultados.Pestana.Correos"].Value, "Correos",
             Tabla(ColCorreos, _porCorreo, T["Resultados.Correos.Titulo"].Value, vacio)));
         builder.AddContent(2, Panel(T["Resultados.Pestana.Dias"].Value, "Dias", PanelDias));
-        builder.AddContent(3, Panel(ConPro(T["Resultados.Pestana.Proveedores"].Value), "Proveedores", PanelProveedores, 20));
+        builder.AddContent(3, Panel(ConPro(T["Resultados.Pestana.Proveedores"].Value), "Proveedores", PanelProveedores, ConsultasResultados.MinimoPorProveedor));
         builder.AddContent(4, Panel(ConPro(T["Resultados.Pestana.Aperturas"].Value), "Aperturas", PanelAperturas));
         builder.AddContent(5, Panel(ConPro(T["Resultados.Pestana.Clics"].Value), "Clics", PanelClics));
         builder.AddContent(6, Panel(ConPro(T["Resultados.Pestana.AQuienLlamar"].Value), "AQuienLlamar", PanelAQuienLlamar));
@@ -355,7 +355,7 @@ public class PaginaResultados : ComponentBase
         }
 
         builder.AddContent(1, Tabla(ColProveedores, _porProveedor,
-            T["Resultados.Proveedores.Titulo"].Value, T["Resultados.Proveedores.Vacio", 20].Value));
+            T["Resultados.Proveedores.Titulo"].Value, T["Resultados.Proveedores.Vacio", ConsultasResultados.MinimoPorProveedor].Value));
     }
 
     private void PanelAperturas(RenderTreeBuilder builder)

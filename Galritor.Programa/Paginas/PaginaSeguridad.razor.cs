@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 using Galritor.Contratos.Api;
 using Galritor.Core;
+using Galritor.Core.Reputacion;
 using Galritor.Datos.Modelo;
 using Galritor.Programa.Servicios;
 using Galritor.UI.Componentes;
@@ -64,15 +65,15 @@ namespace Galritor.Programa.Paginas
     {
       yield return new Mecanismo(
         "Devueltos", "octagon-x", false,
-        [Pct(0.03m), 200]);
+        [Pct(FrenoSeguridad.TopeRebotes), FrenoSeguridad.VentanaCampana]);
 
       yield return new Mecanismo(
         "Bajas", "user-minus", false,
-        [Pct(0.01m), 200]);
+        [Pct(FrenoSeguridad.TopeBajas), FrenoSeguridad.VentanaCampana]);
 
-      yield return new Mecanismo("Proveedor", "pause", false, [50, 7, 48]);
+      yield return new Mecanismo("Proveedor", "pause", false, [FrenoSeguridad.EnviosProveedor, FrenoSeguridad.DiasProveedor, FrenoSeguridad.HorasParaAbrirse]);
 
-      yield return new Mecanismo("Buzon", "shield-x", false, [3]);
+      yield return new Mecanismo("Buzon", "shield-x", false, [FrenoSeguridad.RechazosBuzon]);
 
       yield return new Mecanismo("Inactivos", "clock", true, [_inactivosEnvios, _inactivosDias]);
 

@@ -27,7 +27,7 @@ public sealed class ServicioImagenes(ClienteApi api, IEscritorio escritorio) {
     }
 
     public async Task<ImagenSubida> SubirAsync(byte[] original, string nombre, CancellationToken ct = default) {
-        if (original.Length > 15 * 1024 * 1024) {
+        if (original.Length > LimitesImagenes.BytesOriginalMaximos) {
             throw new ErrorImagenException("Grande", 15);
         }
         ImagenPreparada preparada = await escritorio.PrepararImagenAsync(original)

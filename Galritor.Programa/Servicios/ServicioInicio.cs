@@ -171,7 +171,7 @@ public sealed class ServicioInicio
     public async Task<int> PrepararColaAsync(CancellationToken ct = default)
     {
         using ContextoLocal bd = await _fabrica.CreateDbContextAsync(ct);
-        return await new Planificador(bd, _reloj, new Ajustes(bd), _plan).PlanificarAsync(5000, ct);
+        return await new Planificador(bd, _reloj, new Ajustes(bd), _plan).PlanificarAsync(Planificador.MaximoPorPasada, ct);
     }
 
     /// <summary>

@@ -18,7 +18,7 @@ namespace Galritor.Anfitrion;
 /// </summary>
 public static class PreparadorImagenes
 {
-    private const int TamanoMaximo = 1024 * 1024;
+    private const int TamanoMaximo = LimitesImagenes.BytesMaximos;
 
     private static readonly int[] Calidades = [85, 75, 65, 55];
 
@@ -40,8 +40,8 @@ public static class PreparadorImagenes
             }
 
             imagen.Mutate(x => x.AutoOrient());
-            if (imagen.Width > 1040)
-                imagen.Mutate(x => x.Resize(1040, 0));
+            if (imagen.Width > LimitesImagenes.AnchoCorreo)
+                imagen.Mutate(x => x.Resize(LimitesImagenes.AnchoCorreo, 0));
             var datos = imagen.Metadata;
             datos.ExifProfile = null;
             datos.IptcProfile = null;

@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Localization;
+using Galritor.Core.Campanas;
 using Galritor.Core.Plantillas;
 using Galritor.Core.Seguridad;
 using Galritor.Datos.Modelo;
@@ -47,7 +48,7 @@ namespace Galritor.Programa.Componentes.Campanas
         public static Tono TonoSpam(decimal p) => p switch
         {
             < 2m => Tono.Bien,
-            < 5m => Tono.Cuidado,
+            < GestorCampanas.PuntuacionSpamAlta => Tono.Cuidado,
             _ => Tono.Peligro,
         };
 
@@ -332,7 +333,7 @@ namespace Galritor.Programa.Componentes.Campanas
                 _avisos.Add(T["Correos.Activar.SinAsunto"]);
             }
 
-            if (m.Spam >= 5m)
+            if (m.Spam >= GestorCampanas.PuntuacionSpamAlta)
             {
                 _avisos.Add(T["Correos.Activar.Spam"]);
             }

@@ -367,7 +367,7 @@ public class DialogoImagen : ComponentBase
             byte[] datos;
             try
             {
-                await using Stream flujo = e.File.OpenReadStream(15 * 1024L * 1024L);
+                await using Stream flujo = e.File.OpenReadStream(LimitesImagenes.BytesOriginalMaximos);
                 using MemoryStream copia = new();
                 await flujo.CopyToAsync(copia);
                 datos = copia.ToArray();
