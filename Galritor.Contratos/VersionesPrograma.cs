@@ -18,10 +18,10 @@ public static class VersionesPrograma
         (Version mayorMenorParche, string? preliminar) = Analizar(a);
         (Version mayorMenorParche2, string? preliminar2) = Analizar(b);
 
-        int queDigito = mayorMenorParche.CompareTo(mayorMenorParche2);
+        int porNumero = mayorMenorParche.CompareTo(mayorMenorParche2);
 
-        if (queDigito != 0)
-            return queDigito;
+        if (porNumero != 0)
+            return porNumero;
 
         // 1.1.0-beta va antes que 1.1.0.
         if (preliminar is null || preliminar2 is null)

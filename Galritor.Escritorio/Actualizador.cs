@@ -8,7 +8,7 @@ namespace Galritor.Escritorio;
 /// <summary>La puesta al día de la ventanita, hecha con Velopack.</summary>
 public sealed class ActualizadorVelopack : IActualizador
 {
-    private readonly OpcionesPrograma ac;
+    private readonly OpcionesPrograma _opciones;
 
     /// <summary>El gestor y lo que viene, de un aviso al siguiente.</summary>
     private UpdateManager? _gestor;
@@ -16,9 +16,9 @@ public sealed class ActualizadorVelopack : IActualizador
 
     public ActualizadorVelopack(OpcionesPrograma opciones)
     {
-        ac = opciones;
+        _opciones = opciones;
         // Con "dotnet run" no hay instalación y el botón se oculta.
-        Instalado = Gestor(ac, "estable").IsInstalled;
+        Instalado = Gestor(_opciones, "estable").IsInstalled;
     }
 
     /// <summary>Lo que cierra el programa una vez encargada la actualización.</summary>
@@ -35,7 +35,7 @@ public sealed class ActualizadorVelopack : IActualizador
 
     public async Task<string?> BuscarAsync(string canal, CancellationToken ct = default)
     {
-        _gestor = Gestor(ac, canal);
+        _gestor = Gestor(_opciones, canal);
         _nueva = await _gestor.CheckForUpdatesAsync();
         return _nueva?.TargetFullRelease.Version.ToString(); // null: esta ya es la última.
     }

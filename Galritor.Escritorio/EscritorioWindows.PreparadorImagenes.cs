@@ -118,8 +118,8 @@ public static class PreparadorImagenes
     {
         try
         {
-            var lista = marco.Metadata as BitmapMetadata;
-            if (lista?.GetQuery("System.Photo.Orientation") is ushort q
+            var metadatos = marco.Metadata as BitmapMetadata;
+            if (metadatos?.GetQuery("System.Photo.Orientation") is ushort q
                 && q is >= 1 and <= 8) return q;
 
             return 1;
