@@ -5,24 +5,24 @@ using MimeKit;
 namespace Galritor.Core.Rebotes;
 
 /// <summary>
-/// Reconocimiento de informes de entrega, que es un DSN (RFC 3464) cuando el servidor<!-- -->
+/// Reconocimiento de informes de entrega, que es un DSN (RFC 3464) cuando el servidor
 /// lo ha hecho bien y prosa con un código SMTP cuando no.
 /// </summary>
 /// <remarks>
 /// <para>
-/// Va primero por la parte del DSN y, si no la hay, por el texto del mensaje, que es<!-- -->
+/// Va primero por la parte del DSN y, si no la hay, por el texto del mensaje, que es
 /// lo único que traen los informes sin estructura.
 /// </para>
 /// <para>
-/// La clasificación mira antes el texto que el código, porque un mismo código genérico<!-- -->
-/// describe casos distintos: «does not exist» es un inexistente, «over quota» un buzón<!-- -->
+/// La clasificación mira antes el texto que el código, porque un mismo código genérico
+/// describe casos distintos: «does not exist» es un inexistente, «over quota» un buzón
 /// lleno y «access denied» un rechazo.
 /// </para>
 /// </remarks>
 public static partial class InterpretadorRebotes
 {
     /// <param name="fueEnviadaA">
-    /// Confirma que una dirección sí recibió mensajes nuestros: entre las direcciones del<!-- -->
+    /// Confirma que una dirección sí recibió mensajes nuestros: entre las direcciones del
     /// texto de un informe sin estructura solo se toma una que la cumpla.
     /// </param>
     /// <param name="dominiosPropios">
@@ -86,7 +86,7 @@ public static partial class InterpretadorRebotes
 
             rebote.MessageIdOriginal = MessageIdOriginal(informe);
 
-            // En un informe con DSN de verdad ya está todo: caer al genérico aquí es<!-- -->
+            // En un informe con DSN de verdad ya está todo: caer al genérico aquí es
             // cambiar un dato preciso por una suposición.
             if (rebote.Email.Length > 0) return rebote;
         }
@@ -124,7 +124,7 @@ public static partial class InterpretadorRebotes
     }
 
     /// <summary>
-    /// Busca el motivo del rechazo en el <i>cuerpo de texto</i> del informe, cuando el DSN<!-- -->
+    /// Busca el motivo del rechazo en el <i>cuerpo de texto</i> del informe, cuando el DSN
     /// no trae <c>Diagnostic-Code</c>.
     /// </summary>
     private static string MotivoEnElCuerpo(string cuerpo)
@@ -140,7 +140,7 @@ public static partial class InterpretadorRebotes
     }
 
     /// <summary>
-    /// Los problemas de configuración reconocibles en el diagnóstico, como identificador<!-- -->
+    /// Los problemas de configuración reconocibles en el diagnóstico, como identificador
     /// y sin el texto.
     /// </summary>
     public static IEnumerable<AvisoRebote> AvisosDeConfiguracion(Rebote rebote)
@@ -163,8 +163,8 @@ public static partial class InterpretadorRebotes
     }
 
     /// <summary>
-    /// El Message-Id del envío original, tomado del adjunto <c>message/rfc822</c> o de<!-- -->
-    /// las cabeceras <c>text/rfc822-headers</c> del informe. Sin él el rebote no se ata<!-- -->
+    /// El Message-Id del envío original, tomado del adjunto <c>message/rfc822</c> o de
+    /// las cabeceras <c>text/rfc822-headers</c> del informe. Sin él el rebote no se ata
     /// a su envío.
     /// </summary>
     private static string MessageIdOriginal(MultipartReport informe)

@@ -5,7 +5,7 @@ namespace Galritor.Core.Rebotes;
 /// </summary>
 /// <remarks>
 /// <para>
-/// <see cref="Uid"/> es donde el servidor dejó ese mensaje: sin él la siguiente pasada<!-- -->
+/// <see cref="Uid"/> es donde el servidor dejó ese mensaje: sin él la siguiente pasada
 /// no sabría qué ha leído la anterior.
 /// </para>
 /// <para>

@@ -6,8 +6,8 @@ using Galritor.Datos.Modelo;
 namespace Galritor.Core.Reputacion;
 
 /// <summary>
-/// Pasadas de baja automática por inactividad. Van por SQL directo: tocan de golpe a<!-- -->
-/// decenas de miles de filas, y materializarlas para actualizarlas de una en una sería<!-- -->
+/// Pasadas de baja automática por inactividad. Van por SQL directo: tocan de golpe a
+/// decenas de miles de filas, y materializarlas para actualizarlas de una en una sería
 /// inviable.
 /// </summary>
 public sealed class LimpiezaInactivos
@@ -24,8 +24,8 @@ public sealed class LimpiezaInactivos
     }
 
     /// <summary>
-    /// La pasada diaria: quien ha abierto dentro del plazo vuelve a recibir, y quien<!-- -->
-    /// acumula envíos medidos sin abrir, pulsar ni responder pasa a baja por inactividad.<!-- -->
+    /// La pasada diaria: quien ha abierto dentro del plazo vuelve a recibir, y quien
+    /// acumula envíos medidos sin abrir, pulsar ni responder pasa a baja por inactividad.
     /// Con cualquiera de los dos ajustes a 0 no hace nada.
     /// </summary>
     public async Task<int> AplicarAsync(CancellationToken ct = default)
@@ -56,7 +56,7 @@ public sealed class LimpiezaInactivos
     }
 
     /// <summary>
-    /// Reactiva los indicados. Solo toca los que siguen de baja automática: la decisión<!-- -->
+    /// Reactiva los indicados. Solo toca los que siguen de baja automática: la decisión
     /// de quien recibe el aviso llega tarde si en medio se han dado de baja a mano.
     /// </summary>
     public Task<int> ReactivarAsync(IReadOnlyCollection<int> ids, CancellationToken ct = default)
