@@ -122,8 +122,7 @@ public sealed class AvisosEscritorio
     /// </summary>
     private async Task LicenciaAsync(Galritor.Core.Ajustes ajustes, CancellationToken ct)
     {
-        DateTimeOffset hoyD = _reloj.GetLocalNow();
-        string hoy = DateOnly.FromDateTime(hoyD.DateTime).ToString("O", CultureInfo.InvariantCulture);
+        string hoy = DateOnly.FromDateTime(_reloj.GetLocalNow().DateTime).ToString("O", CultureInfo.InvariantCulture);
 
         // Lo que está <b>pasando ahora</b>, no lo último que contestó el servidor:
         // dejar de recibirlo también cuenta — si no el aviso no llega cuando más falta hace, que es el

@@ -63,8 +63,7 @@ public partial class AsistenteNuevoBuzon
             _sugerencia = await Asistente.DeducirAsync(_email);
             await using var db = await Fabrica.CreateDbContextAsync();
             var ficha = await db.FichaEmpresa.AsNoTracking().FirstOrDefaultAsync();
-            var fechaLocal = Reloj.GetLocalNow();
-            var hoy = DateOnly.FromDateTime(fechaLocal.DateTime);
+            var hoy = DateOnly.FromDateTime(Reloj.GetLocalNow().DateTime);
             _modelo = new Remitente
             {
                 Nombre = _email.Trim(),

@@ -38,8 +38,8 @@ public class PanelDevueltos : ComponentBase
         {
             // Fuera de Pro no se ofrece: aviso y ya, sin botón.
             __builder.OpenComponent<AvisoPro>(0);
-            __builder.AddComponentParameter(1, "Titulo", (object?)(string)((IStringLocalizer)T)["Ajustes.Devueltos.SoloPro.Titulo"]);
-            __builder.AddAttribute(2, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => { __builder2.AddContent(3, ((IStringLocalizer)T)["Ajustes.Devueltos.SoloPro"]); }));
+            __builder.AddComponentParameter(1, "Titulo", T["Ajustes.Devueltos.SoloPro.Titulo"].Value);
+            __builder.AddAttribute(2, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => { __builder2.AddContent(3, T["Ajustes.Devueltos.SoloPro"]); }));
             __builder.CloseComponent();
             return;
         }
@@ -48,8 +48,8 @@ public class PanelDevueltos : ComponentBase
         {
             __builder.OpenComponent<EstadoVacio>(4);
             __builder.AddComponentParameter(5, "Icono", "inbox");
-            __builder.AddComponentParameter(6, "Titulo", (object?)(string)((IStringLocalizer)T)["Devueltos.SinBuzon.Titulo"]);
-            __builder.AddComponentParameter(7, "Texto", (object?)(string)((IStringLocalizer)T)["Devueltos.SinBuzon.Texto"]);
+            __builder.AddComponentParameter(6, "Titulo", T["Devueltos.SinBuzon.Titulo"].Value);
+            __builder.AddComponentParameter(7, "Texto", T["Devueltos.SinBuzon.Texto"].Value);
             __builder.CloseComponent();
             return;
         }
@@ -59,7 +59,7 @@ public class PanelDevueltos : ComponentBase
 
         __builder.OpenElement(10, "p");
         __builder.AddAttribute(11, "class", "sz-nota");
-        __builder.AddContent(12, ((IStringLocalizer)T)["Devueltos.Explicacion"]);
+        __builder.AddContent(12, T["Devueltos.Explicacion"]);
         __builder.CloseElement();
 
         __builder.AddMarkupContent(13, "\n        ");
@@ -75,15 +75,15 @@ public class PanelDevueltos : ComponentBase
         __builder.SetUpdatesAttributeName("checked");
         __builder.CloseElement();
         __builder.AddContent(22, " ");
-        __builder.AddContent(23, ((IStringLocalizer)T)["Devueltos.SoloMirar"]);
+        __builder.AddContent(23, T["Devueltos.SoloMirar"]);
         __builder.CloseElement();
 
         __builder.AddMarkupContent(24, "\n            ");
         __builder.OpenComponent<Boton>(25);
         __builder.AddComponentParameter(26, "Icono", "inbox");
-        __builder.AddComponentParameter(27, "OnClick", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object?)this, (Func<Task>)RevisarAsync)));
-        __builder.AddComponentParameter(28, "Deshabilitado", (object?)(_revisando));
-        __builder.AddAttribute(29, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => { __builder2.AddContent(30, _revisando ? ((IStringLocalizer)T)["Devueltos.Revisando"] : ((IStringLocalizer)T)["Devueltos.Revisar"]); }));
+        __builder.AddComponentParameter(27, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, RevisarAsync));
+        __builder.AddComponentParameter(28, "Deshabilitado", _revisando);
+        __builder.AddAttribute(29, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => { __builder2.AddContent(30, _revisando ? T["Devueltos.Revisando"] : T["Devueltos.Revisar"]); }));
         __builder.CloseComponent();
         __builder.CloseElement();
 
@@ -101,8 +101,8 @@ public class PanelDevueltos : ComponentBase
             if (informe.Simulacion)
             {
                 __builder.OpenComponent<Aviso>(35);
-                __builder.AddComponentParameter(36, "Tono", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Tono.Cuidado));
-                __builder.AddAttribute(37, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => { __builder2.AddContent(38, ((IStringLocalizer)T)["Devueltos.Simulacion"]); }));
+                __builder.AddComponentParameter(36, "Tono", Tono.Cuidado);
+                __builder.AddAttribute(37, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => { __builder2.AddContent(38, T["Devueltos.Simulacion"]); }));
                 __builder.CloseComponent();
             }
 
@@ -110,37 +110,37 @@ public class PanelDevueltos : ComponentBase
             __builder.AddAttribute(40, "class", "sz-marcadores");
 
             __builder.OpenComponent<Marcador>(41);
-            __builder.AddComponentParameter(42, "Etiqueta", (object?)(string)((IStringLocalizer)T)["Devueltos.Revisados"]);
-            __builder.AddComponentParameter(43, "Valor", (object?)(N(informe.MensajesRevisados)));
+            __builder.AddComponentParameter(42, "Etiqueta", T["Devueltos.Revisados"].Value);
+            __builder.AddComponentParameter(43, "Valor", N(informe.MensajesRevisados));
             __builder.AddComponentParameter(44, "Icono", "inbox");
             __builder.CloseComponent();
 
             __builder.AddMarkupContent(45, "\n                ");
             __builder.OpenComponent<Marcador>(46);
-            __builder.AddComponentParameter(47, "Etiqueta", (object?)(string)((IStringLocalizer)T)["Devueltos.Avisos"]);
-            __builder.AddComponentParameter(48, "Valor", (object?)(N(informe.RebotesDetectados)));
+            __builder.AddComponentParameter(47, "Etiqueta", T["Devueltos.Avisos"].Value);
+            __builder.AddComponentParameter(48, "Valor", N(informe.RebotesDetectados));
             __builder.AddComponentParameter(49, "Icono", "triangle-alert");
             __builder.CloseComponent();
 
             __builder.AddMarkupContent(50, "\n                ");
             __builder.OpenComponent<Marcador>(51);
-            __builder.AddComponentParameter(52, "Etiqueta", (object?)(string)((IStringLocalizer)T)["Devueltos.Bajas"]);
-            __builder.AddComponentParameter(53, "Valor", (object?)(N(informe.ContactosMarcados)));
+            __builder.AddComponentParameter(52, "Etiqueta", T["Devueltos.Bajas"].Value);
+            __builder.AddComponentParameter(53, "Valor", N(informe.ContactosMarcados));
             __builder.AddComponentParameter(54, "Icono", "user-minus");
             __builder.AddComponentParameter(55, "Tono", informe.ContactosMarcados > 0 ? TonoMarcador.Destacado : TonoMarcador.Neutro);
             __builder.CloseComponent();
 
             __builder.AddMarkupContent(56, "\n                ");
             __builder.OpenComponent<Marcador>(57);
-            __builder.AddComponentParameter(58, "Etiqueta", (object?)(string)((IStringLocalizer)T)["Devueltos.Blandos"]);
-            __builder.AddComponentParameter(59, "Valor", (object?)(N(informe.RebotesBlandos)));
+            __builder.AddComponentParameter(58, "Etiqueta", T["Devueltos.Blandos"].Value);
+            __builder.AddComponentParameter(59, "Valor", N(informe.RebotesBlandos));
             __builder.AddComponentParameter(60, "Icono", "clock");
             __builder.CloseComponent();
 
             __builder.AddMarkupContent(61, "\n                ");
             __builder.OpenComponent<Marcador>(62);
-            __builder.AddComponentParameter(63, "Etiqueta", (object?)(string)((IStringLocalizer)T)["Devueltos.Cancelados"]);
-            __builder.AddComponentParameter(64, "Valor", (object?)(N(informe.EnviosCancelados)));
+            __builder.AddComponentParameter(63, "Etiqueta", T["Devueltos.Cancelados"].Value);
+            __builder.AddComponentParameter(64, "Valor", N(informe.EnviosCancelados));
             __builder.AddComponentParameter(65, "Icono", "pause");
             __builder.CloseComponent();
             __builder.CloseElement();
@@ -148,7 +148,7 @@ public class PanelDevueltos : ComponentBase
             foreach (var aviso in informe.AvisosConfiguracion)
             {
                 __builder.OpenComponent<Aviso>(66);
-                __builder.AddComponentParameter(67, "Tono", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Tono.Cuidado));
+                __builder.AddComponentParameter(67, "Tono", Tono.Cuidado);
                 __builder.AddAttribute(68, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => { __builder2.AddContent(69, TextosCore.Interfaz("Rebote.Aviso." + aviso)); }));
                 __builder.CloseComponent();
             }
@@ -156,8 +156,8 @@ public class PanelDevueltos : ComponentBase
             foreach (var (buzon, error) in informe.Bloqueos)
             {
                 __builder.OpenComponent<Aviso>(70);
-                __builder.AddComponentParameter(71, "Tono", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Tono.Peligro));
-                __builder.AddComponentParameter(72, "Titulo", (object?)(string)((IStringLocalizer)T)["Devueltos.Bloqueo", buzon]);
+                __builder.AddComponentParameter(71, "Tono", Tono.Peligro);
+                __builder.AddComponentParameter(72, "Titulo", T["Devueltos.Bloqueo", buzon].Value);
                 __builder.AddAttribute(73, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => { __builder2.AddContent(74, error); }));
                 __builder.CloseComponent();
             }
@@ -165,7 +165,7 @@ public class PanelDevueltos : ComponentBase
             foreach (var error in informe.Errores)
             {
                 __builder.OpenComponent<Aviso>(75);
-                __builder.AddComponentParameter(76, "Tono", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Tono.Peligro));
+                __builder.AddComponentParameter(76, "Tono", Tono.Peligro);
                 __builder.AddAttribute(77, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => { __builder2.AddContent(78, error); }));
                 __builder.CloseComponent();
             }
@@ -180,13 +180,13 @@ public class PanelDevueltos : ComponentBase
                 __builder.OpenElement(83, "thead");
                 __builder.OpenElement(84, "tr");
                 __builder.OpenElement(85, "th");
-                __builder.AddContent(86, ((IStringLocalizer)T)["Devueltos.Direccion"]);
+                __builder.AddContent(86, T["Devueltos.Direccion"]);
                 __builder.CloseElement();
                 __builder.OpenElement(87, "th");
-                __builder.AddContent(88, ((IStringLocalizer)T)["Devueltos.Que"]);
+                __builder.AddContent(88, T["Devueltos.Que"]);
                 __builder.CloseElement();
                 __builder.OpenElement(89, "th");
-                __builder.AddContent(90, ((IStringLocalizer)T)["Devueltos.Hecho"]);
+                __builder.AddContent(90, T["Devueltos.Hecho"]);
                 __builder.CloseElement();
                 __builder.CloseElement();
                 __builder.CloseElement();
@@ -232,8 +232,7 @@ public class PanelDevueltos : ComponentBase
         {
             await using var bd = await Fabrica.CreateDbContextAsync();
             var opciones = await OpcionesRebotes.CargarAsync(new Galritor.Core.Ajustes(bd), _soloMirar);
-            var informe = await Rebotes.ProcesarAsync(Remitente, opciones);
-            _informe = informe;
+            _informe = await Rebotes.ProcesarAsync(Remitente, opciones);
         }
         finally
         {

@@ -28,7 +28,7 @@ public class ResultadoPrueba : ComponentBase
         if (Smtp is not null)
         {
             __builder.OpenComponent<Tarjeta>(0);
-            __builder.AddComponentParameter(1, "Titulo", (object?)(string)T["Buzon.Prueba.Salida"]);
+            __builder.AddComponentParameter(1, "Titulo", T["Buzon.Prueba.Salida"].Value);
             __builder.AddComponentParameter(2, "Icono", "send");
             __builder.AddAttribute(3, "ChildContent", (RenderFragment)((__builder2) =>
             {
@@ -79,8 +79,8 @@ public class ResultadoPrueba : ComponentBase
                 }
 
                 __builder2.OpenComponent<Aviso>(27);
-                __builder2.AddComponentParameter(28, "Tono", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Tono.Peligro));
-                __builder2.AddComponentParameter(29, "Titulo", (object?)(string)T["Buzon.Fallo." + Smtp.Fallo + ".Titulo"]);
+                __builder2.AddComponentParameter(28, "Tono", Tono.Peligro);
+                __builder2.AddComponentParameter(29, "Titulo", T["Buzon.Fallo." + Smtp.Fallo + ".Titulo"].Value);
                 __builder2.AddAttribute(30, "ChildContent", (RenderFragment)((__builder3) =>
                 {
                     __builder3.OpenElement(31, "p");
@@ -110,7 +110,7 @@ public class ResultadoPrueba : ComponentBase
         if (Imap is not null)
         {
             __builder.OpenComponent<Tarjeta>(38);
-            __builder.AddComponentParameter(39, "Titulo", (object?)(string)T["Buzon.Prueba.Imap"]);
+            __builder.AddComponentParameter(39, "Titulo", T["Buzon.Prueba.Imap"].Value);
             __builder.AddComponentParameter(40, "Icono", "inbox");
             __builder.AddAttribute(41, "ChildContent", (RenderFragment)((__builder2) =>
             {
@@ -123,15 +123,15 @@ public class ResultadoPrueba : ComponentBase
                     __builder2.AddComponentParameter(46, "Nombre", "circle-check");
                     __builder2.AddComponentParameter(47, "Clase", "esc-si");
                     __builder2.CloseComponent();
-                    __builder2.AddContent(48, Plurales.Plural(T, "Buzon.Prueba.ImapBien", (long)Imap.Mensajes));
+                    __builder2.AddContent(48, Plurales.Plural(T, "Buzon.Prueba.ImapBien", Imap.Mensajes));
                     __builder2.CloseElement();
                     __builder2.CloseElement();
                     return;
                 }
 
                 __builder2.OpenComponent<Aviso>(49);
-                __builder2.AddComponentParameter(50, "Tono", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Tono.Cuidado));
-                __builder2.AddComponentParameter(51, "Titulo", (object?)(string)T["Buzon.Prueba.ImapMal"]);
+                __builder2.AddComponentParameter(50, "Tono", Tono.Cuidado);
+                __builder2.AddComponentParameter(51, "Titulo", T["Buzon.Prueba.ImapMal"].Value);
                 __builder2.AddAttribute(52, "ChildContent", (RenderFragment)((__builder3) =>
                 {
                     __builder3.OpenElement(53, "p");

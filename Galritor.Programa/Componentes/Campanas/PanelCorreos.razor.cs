@@ -80,7 +80,6 @@ namespace Galritor.Programa.Componentes.Campanas
 
                 foreach (var (correo, i) in Ficha.Mensajes.Select((m, i) => (m, i)))
                 {
-                    ResumenCorreo mensaje = correo;
                     string enlace = $"campanas/{Ficha.Campana.Id}/correos/{correo.Id}";
 
                     builder.OpenElement(14, "li");
@@ -158,7 +157,7 @@ namespace Galritor.Programa.Componentes.Campanas
                     builder.AddComponentParameter(52, "Id", $"correo-activo-{correo.Id}");
                     builder.AddComponentParameter(53, "Titulo", T["Correos.Listo"].Value);
                     builder.AddComponentParameter(54, "Valor", correo.Activo);
-                    builder.AddComponentParameter(55, "ValorChanged", EventCallback.Factory.Create<bool>(this, v => CambiarActivo(mensaje, v)));
+                    builder.AddComponentParameter(55, "ValorChanged", EventCallback.Factory.Create<bool>(this, v => CambiarActivo(correo, v)));
                     builder.CloseComponent();
                     builder.AddMarkupContent(56, "\n");
 
@@ -181,7 +180,7 @@ namespace Galritor.Programa.Componentes.Campanas
                     builder.AddComponentParameter(71, "SoloIcono", true);
                     builder.AddComponentParameter(72, "EtiquetaAccesible", T["Correos.Bajar", i + 1].Value);
                     builder.AddComponentParameter(73, "Deshabilitado", i == Ficha.Mensajes.Count - 1);
-                    builder.AddComponentParameter(74, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => MoverAsync(mensaje, 1)));
+                    builder.AddComponentParameter(74, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => MoverAsync(correo, 1)));
                     builder.CloseComponent();
                     builder.AddMarkupContent(75, "\n");
 
@@ -192,7 +191,7 @@ namespace Galritor.Programa.Componentes.Campanas
                     builder.AddComponentParameter(80, "SoloIcono", true);
                     builder.AddComponentParameter(81, "EtiquetaAccesible", T["Correos.Subir", i + 1].Value);
                     builder.AddComponentParameter(82, "Deshabilitado", i == 0);
-                    builder.AddComponentParameter(83, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => MoverAsync(mensaje, -1)));
+                    builder.AddComponentParameter(83, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => MoverAsync(correo, -1)));
                     builder.CloseComponent();
                     builder.AddMarkupContent(84, "\n");
 
@@ -202,7 +201,7 @@ namespace Galritor.Programa.Componentes.Campanas
                     builder.AddComponentParameter(88, "Icono", "copy");
                     builder.AddComponentParameter(89, "SoloIcono", true);
                     builder.AddComponentParameter(90, "EtiquetaAccesible", T["Correos.Copiar", i + 1].Value);
-                    builder.AddComponentParameter(91, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => CopiarAsync(mensaje)));
+                    builder.AddComponentParameter(91, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => CopiarAsync(correo)));
                     builder.CloseComponent();
                     builder.AddMarkupContent(92, "\n");
 
@@ -212,7 +211,7 @@ namespace Galritor.Programa.Componentes.Campanas
                     builder.AddComponentParameter(96, "Icono", "trash-2");
                     builder.AddComponentParameter(97, "SoloIcono", true);
                     builder.AddComponentParameter(98, "EtiquetaAccesible", T["Correos.Eliminar", i + 1].Value);
-                    builder.AddComponentParameter(99, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => EliminarAsync(mensaje, false)));
+                    builder.AddComponentParameter(99, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => EliminarAsync(correo, false)));
                     builder.CloseComponent();
 
                     builder.CloseElement();

@@ -55,10 +55,9 @@ public class DialogoBorradoRgpd : ComponentBase
         _borrando = true;
         try
         {
-            (InformeBorrado Borrado, string Solicitante, string Idioma) resultado = await Contactos.BorrarAsync(
+            await OnBorrado.InvokeAsync(await Contactos.BorrarAsync(
                 IdContacto, _solicitante, _palabra, _idioma,
-                string.IsNullOrWhiteSpace(_motivo) ? null : _motivo.Trim(), Preferencias.Idioma);
-            await OnBorrado.InvokeAsync(resultado);
+                string.IsNullOrWhiteSpace(_motivo) ? null : _motivo.Trim(), Preferencias.Idioma));
         }
         catch (ConfirmacionIncorrectaException)
         {

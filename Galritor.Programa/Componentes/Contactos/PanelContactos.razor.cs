@@ -458,7 +458,7 @@ public class PanelContactos : ComponentBase, IDisposable
     private FiltroContactos Filtro() => new()
     {
         Texto = _texto,
-        Estado = int.TryParse(_estado, out var estado) ? (EstadoContacto)(byte)estado : null,
+        Estado = int.TryParse(_estado, out var estado) ? (EstadoContacto)estado : null,
         SoloBajasYMalas = _estado == "malas",
         IdLista = _lista > 0 ? _lista : null,
         IdEtiqueta = _etiqueta > 0 ? _etiqueta : null,

@@ -25,17 +25,16 @@ public class PaginaNuevoBuzon : ComponentBase
         __builder.OpenElement(0, "div");
         __builder.AddAttribute(1, "class", "esc-pagina esc-pagina--estrecha");
         __builder.OpenComponent<Galritor.UI.Componentes.CabeceraPagina>(2);
-        __builder.AddComponentParameter(3, "Titulo", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(((string)(T["Buzon.Nuevo.Titulo"]))));
-        __builder.AddComponentParameter(4, "Subtitulo", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(((string)(T["Buzon.Nuevo.Subtitulo"]))));
-        __builder.AddComponentParameter(5, "AyudaUrl", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Opciones.Academy(Preferencias.Idioma, "buzon")));
+        __builder.AddComponentParameter(3, "Titulo", T["Buzon.Nuevo.Titulo"].Value);
+        __builder.AddComponentParameter(4, "Subtitulo", T["Buzon.Nuevo.Subtitulo"].Value);
+        __builder.AddComponentParameter(5, "AyudaUrl", Opciones.Academy(Preferencias.Idioma, "buzon"));
         __builder.CloseComponent();
         __builder.AddMarkupContent(6, "\r\n    ");
         __builder.OpenComponent<AsistenteNuevoBuzon>(7);
-        __builder.AddComponentParameter(8, "OnGuardado", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<int>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<int>(this, (System.Action<int>)((int id) =>
+        __builder.AddComponentParameter(8, "OnGuardado", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<int>(this, id =>
         {
             Navegacion.NavigateTo($"quien-envia/{id}/comprobaciones", false, false);
-            return;
-        }))));
+        }));
         __builder.CloseComponent();
         __builder.CloseElement();
     }

@@ -39,9 +39,9 @@ public class PaginaQuienEnvia : ComponentBase
         __builder.OpenElement(0, "div");
         __builder.AddAttribute(1, "class", "esc-pagina");
         __builder.OpenComponent<Galritor.UI.Componentes.CabeceraPagina>(2);
-        __builder.AddComponentParameter(3, "Titulo", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(((string)(C["Seccion.QuienEnvia"]))));
-        __builder.AddComponentParameter(4, "Subtitulo", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(((string)(T["Buzones.Subtitulo"]))));
-        __builder.AddComponentParameter(5, "AyudaUrl", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Opciones.Academy(Preferencias.Idioma, "buzon")));
+        __builder.AddComponentParameter(3, "Titulo", C["Seccion.QuienEnvia"].Value);
+        __builder.AddComponentParameter(4, "Subtitulo", T["Buzones.Subtitulo"].Value);
+        __builder.AddComponentParameter(5, "AyudaUrl", Opciones.Academy(Preferencias.Idioma, "buzon"));
         __builder.AddAttribute(6, "Acciones", (Microsoft.AspNetCore.Components.RenderFragment)((RenderTreeBuilder __builder2) =>
         {
             if (_buzones?.Count > 0)
@@ -51,7 +51,7 @@ public class PaginaQuienEnvia : ComponentBase
                 __builder2.AddComponentParameter(9, "Icono", "plus");
                 __builder2.AddAttribute(10, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((RenderTreeBuilder __builder3) =>
                 {
-                    __builder3.AddContent(11, (string)(T["Buzones.Anadir"]));
+                    __builder3.AddContent(11, T["Buzones.Anadir"]);
                 }
                 ));
                 __builder2.CloseComponent();
@@ -63,7 +63,7 @@ public class PaginaQuienEnvia : ComponentBase
         {
             __builder.OpenElement(12, "p");
             __builder.AddAttribute(13, "class", "sz-nota");
-            __builder.AddContent(14, (string)(C["Aviso.Cargando"]));
+            __builder.AddContent(14, C["Aviso.Cargando"]);
             __builder.CloseElement();
         }
         else if (_buzones.Count == 0)
@@ -71,17 +71,17 @@ public class PaginaQuienEnvia : ComponentBase
             // El vacío es el camino esperado la primera vez, no un fallo.
             __builder.OpenComponent<Galritor.UI.Componentes.EstadoVacio>(15);
             __builder.AddComponentParameter(16, "Icono", "mail");
-            __builder.AddComponentParameter(17, "Titulo", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(((string)(T["Buzones.Vacio.Titulo"]))));
-            __builder.AddComponentParameter(18, "Texto", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(((string)(T["Buzones.Vacio.Texto"]))));
+            __builder.AddComponentParameter(17, "Titulo", T["Buzones.Vacio.Titulo"].Value);
+            __builder.AddComponentParameter(18, "Texto", T["Buzones.Vacio.Texto"].Value);
             __builder.AddAttribute(19, "Acciones", (Microsoft.AspNetCore.Components.RenderFragment)((RenderTreeBuilder __builder2) =>
             {
                 __builder2.OpenComponent<Boton>(20);
                 __builder2.AddComponentParameter(21, "Href", "quien-envia/nuevo");
                 __builder2.AddComponentParameter(22, "Icono", "plus");
-                __builder2.AddComponentParameter(23, "Variante", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Galritor.UI.Componentes.VarianteBoton>(Galritor.UI.Componentes.VarianteBoton.Primario));
+                __builder2.AddComponentParameter(23, "Variante", Galritor.UI.Componentes.VarianteBoton.Primario);
                 __builder2.AddAttribute(24, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((RenderTreeBuilder __builder3) =>
                 {
-                    __builder3.AddContent(25, (string)(T["Buzones.Anadir"]));
+                    __builder3.AddContent(25, T["Buzones.Anadir"]);
                 }
                 ));
                 __builder2.CloseComponent();
@@ -120,10 +120,10 @@ public class PaginaQuienEnvia : ComponentBase
                 __builder.CloseElement();
                 __builder.AddMarkupContent(45, "\r\n                        ");
                 __builder.OpenComponent<Galritor.UI.Componentes.Pastilla>(46);
-                __builder.AddComponentParameter(47, "Tono", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Galritor.UI.Componentes.Tono>(TonoEstado(r)));
+                __builder.AddComponentParameter(47, "Tono", TonoEstado(r));
                 __builder.AddAttribute(48, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((RenderTreeBuilder __builder2) =>
                 {
-                    __builder2.AddContent(49, (string)(T[$"Buzones.Estado.{Estado(r)}"]));
+                    __builder2.AddContent(49, T[$"Buzones.Estado.{Estado(r)}"]);
                 }
                 ));
                 __builder.CloseComponent();
@@ -133,14 +133,14 @@ public class PaginaQuienEnvia : ComponentBase
                 __builder.AddAttribute(52, "class", "esc-buzon__hoy");
                 __builder.OpenElement(53, "span");
                 __builder.AddAttribute(54, "class", "sz-nota");
-                __builder.AddContent(55, (string)(T["Buzones.Hoy", buzon.Consumo.Hoy, buzon.Consumo.CupoHoy]));
+                __builder.AddContent(55, T["Buzones.Hoy", buzon.Consumo.Hoy, buzon.Consumo.CupoHoy]);
                 __builder.CloseElement();
                 __builder.AddMarkupContent(56, "\r\n                        ");
                 __builder.OpenElement(57, "meter");
                 __builder.AddAttribute(58, "min", "0");
-                __builder.AddAttribute(59, "max", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(Math.Max(1, buzon.Consumo.CupoHoy)));
-                __builder.AddAttribute(60, "value", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(buzon.Consumo.Hoy));
-                __builder.AddAttribute(61, "aria-label", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>((string)(T["Buzones.Hoy", buzon.Consumo.Hoy, buzon.Consumo.CupoHoy])));
+                __builder.AddAttribute(59, "max", Math.Max(1, buzon.Consumo.CupoHoy));
+                __builder.AddAttribute(60, "value", buzon.Consumo.Hoy);
+                __builder.AddAttribute(61, "aria-label", T["Buzones.Hoy", buzon.Consumo.Hoy, buzon.Consumo.CupoHoy]);
                 __builder.CloseElement();
                 __builder.CloseElement();
                 __builder.AddMarkupContent(62, "\r\n                    ");
@@ -152,7 +152,7 @@ public class PaginaQuienEnvia : ComponentBase
                     __builder.OpenComponent<Galritor.UI.Componentes.Icono>(66);
                     __builder.AddComponentParameter(67, "Nombre", "sun");
                     __builder.CloseComponent();
-                    __builder.AddContent(68, (string)(T["Buzones.Calentando", dia]));
+                    __builder.AddContent(68, T["Buzones.Calentando", dia]);
                     __builder.CloseElement();
                 }
                 if (r.Seguridad == SeguridadConexion.Ninguna)
@@ -162,7 +162,7 @@ public class PaginaQuienEnvia : ComponentBase
                     __builder.OpenComponent<Galritor.UI.Componentes.Icono>(71);
                     __builder.AddComponentParameter(72, "Nombre", "triangle-alert");
                     __builder.CloseComponent();
-                    __builder.AddContent(73, (string)(T["Buzones.SinCifrar"]));
+                    __builder.AddContent(73, T["Buzones.SinCifrar"]);
                     __builder.CloseElement();
                 }
                 if (!r.TieneBuzonConfigurado && r.Autenticacion != AutenticacionBuzon.Microsoft365)
@@ -171,18 +171,17 @@ public class PaginaQuienEnvia : ComponentBase
                     __builder.OpenComponent<Galritor.UI.Componentes.Icono>(75);
                     __builder.AddComponentParameter(76, "Nombre", "inbox");
                     __builder.CloseComponent();
-                    __builder.AddContent(77, (string)(T["Buzones.SinRebotes"]));
+                    __builder.AddContent(77, T["Buzones.SinRebotes"]);
                     __builder.CloseElement();
                 }
-                InformeRemitente? informe;
-                if ((informe = buzon.Comprobaciones) != null)
+                if (buzon.Comprobaciones is { } informe)
                 {
                     __builder.OpenElement(78, "li");
                     __builder.AddAttribute(79, "class", informe.General == ResultadoComprobacion.Critico ? "esc-peligro" : informe.General == ResultadoComprobacion.Aviso ? "esc-cuidado" : null);
                     __builder.OpenComponent<Galritor.UI.Componentes.Icono>(80);
                     __builder.AddComponentParameter(81, "Nombre", "shield-check");
                     __builder.CloseComponent();
-                    __builder.AddContent(82, (string)(T[$"Buzones.Comprobado.{informe.General}"]));
+                    __builder.AddContent(82, T[$"Buzones.Comprobado.{informe.General}"]);
                     __builder.CloseElement();
                 }
                 else
@@ -191,7 +190,7 @@ public class PaginaQuienEnvia : ComponentBase
                     __builder.OpenComponent<Galritor.UI.Componentes.Icono>(84);
                     __builder.AddComponentParameter(85, "Nombre", "shield-check");
                     __builder.CloseComponent();
-                    __builder.AddContent(86, (string)(T["Buzones.SinComprobar"]));
+                    __builder.AddContent(86, T["Buzones.SinComprobar"]);
                     __builder.CloseElement();
                 }
                 if (buzon.Campanas > 0)
@@ -207,13 +206,13 @@ public class PaginaQuienEnvia : ComponentBase
                 __builder.CloseElement();
             }
             __builder.CloseElement();
-            if (!Licencia.EsPro && _buzones.Count((ResumenBuzon b) => b.Remitente.Activo) >= 1)
+            if (!Licencia.EsPro && _buzones.Count(b => b.Remitente.Activo) >= 1)
             {
                 __builder.OpenComponent<Galritor.Programa.Componentes.AvisoPro>(91);
-                __builder.AddComponentParameter(92, "Titulo", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(((string)(T["Buzones.Limite.Titulo"]))));
+                __builder.AddComponentParameter(92, "Titulo", T["Buzones.Limite.Titulo"].Value);
                 __builder.AddAttribute(93, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((RenderTreeBuilder __builder2) =>
                 {
-                    __builder2.AddContent(94, (string)(T["Buzones.Limite.Texto"]));
+                    __builder2.AddContent(94, T["Buzones.Limite.Texto"]);
                 }
                 ));
                 __builder.CloseComponent();

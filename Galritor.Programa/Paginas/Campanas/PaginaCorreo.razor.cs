@@ -55,7 +55,7 @@ public partial class PaginaCorreo
     FiltroSeguimiento _filtro = FiltroSeguimiento.Todos;
 
     Task<TablaExportable> SeguimientoExportableAsync() =>
-        Task.FromResult(Columnas.Exportable($"{T["Correo.Titulo", _edicion?.Posicion ?? 0, _edicion?.Total ?? 0]}",
+        Task.FromResult(Columnas.Exportable(T["Correo.Titulo", _edicion?.Posicion ?? 0, _edicion?.Total ?? 0].Value,
             new List<Columna<FilaSeguimiento>>
             {
                 new(T["Contacto.Campo.Email"], default, f => f.Email),
@@ -234,9 +234,7 @@ public partial class PaginaCorreo
 
     IReadOnlyList<string> HallazgosTexto()
     {
-        var avisos = new List<string>();
-        avisos.AddRange((_informe?.Hallazgos ?? new()).Select(h => h.Descripcion(Preferencias.Idioma)));
-        return avisos;
+        return [.. (_informe?.Hallazgos ?? new()).Select(h => h.Descripcion(Preferencias.Idioma))];
     }
 
     void AplicarCorreo((Core.Plantillas.CorreoIa Correo, string? Idioma) r)

@@ -122,9 +122,9 @@ public partial class PaginaContacto : ComponentBase
         constructor.AddComponentParameter(211, "Modelo", _modelo);
         constructor.AddComponentParameter(212, "Listas", _listas);
         constructor.AddComponentParameter(213, "Etiquetas", _etiquetas);
-        constructor.AddComponentParameter(214, "Campos", (IReadOnlyList<CampoPersonalizado>)_campos);
-        constructor.AddComponentParameter(215, "TodasLasListas", (IReadOnlyList<ResumenLista>)_todasListas);
-        constructor.AddComponentParameter(216, "TodasLasEtiquetas", (IReadOnlyList<ResumenEtiqueta>)_todasEtiquetas);
+        constructor.AddComponentParameter(214, "Campos", _campos);
+        constructor.AddComponentParameter(215, "TodasLasListas", _todasListas);
+        constructor.AddComponentParameter(216, "TodasLasEtiquetas", _todasEtiquetas);
         constructor.AddComponentParameter(217, "ErrorEmail", _errorEmail);
         constructor.AddAttribute(218, "AccionErrorEmail", (RenderFragment)AccionErrorEmail);
         constructor.CloseComponent();
