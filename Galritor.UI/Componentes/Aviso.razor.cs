@@ -58,7 +58,7 @@ public class Aviso : ComponentBase
             builder.OpenElement(13, "button");
             builder.AddAttribute(14, "type", "button");
             builder.AddAttribute(15, "class", "sz-aviso__cerrar");
-            builder.AddAttribute(16, "aria-label", (string)T["Accion.CerrarAviso"]);
+            builder.AddAttribute(16, "aria-label", T["Accion.CerrarAviso"]);
             builder.AddAttribute(17, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OnCerrar));
             builder.OpenComponent<Icono>(18);
             builder.AddComponentParameter(19, "Nombre", "x");

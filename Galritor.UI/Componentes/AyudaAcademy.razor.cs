@@ -24,7 +24,7 @@ public class AyudaAcademy : ComponentBase
         builder.OpenComponent<Icono>(5);
         builder.AddComponentParameter(6, "Nombre", "circle-help");
         builder.CloseComponent();
-        builder.AddContent(7, Texto ?? (string)T["Ayuda.ComoSeHace"]);
+        builder.AddContent(7, Texto ?? T["Ayuda.ComoSeHace"].Value);
         builder.CloseElement();
     }
 }

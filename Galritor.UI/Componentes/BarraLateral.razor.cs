@@ -21,7 +21,7 @@ public class BarraLateral : ComponentBase
     {
         builder.OpenElement(0, "nav");
         builder.AddAttribute(1, "class", "sz-lateral");
-        builder.AddAttribute(2, "aria-label", (string)T["Navegacion.Principal"]);
+        builder.AddAttribute(2, "aria-label", T["Navegacion.Principal"]);
 
         builder.OpenComponent<Logo>(3);
         builder.CloseComponent();

@@ -60,8 +60,7 @@ public class Interruptor : ComponentBase
 
     private Task Cambiar(ChangeEventArgs e)
     {
-        var crudo = e.Value;
-        Valor = (crudo is bool b && b)
+        Valor = (e.Value is bool b && b)
             || string.Equals(e.Value?.ToString(), "true", StringComparison.OrdinalIgnoreCase);
         return ValorChanged.InvokeAsync(Valor);
     }

@@ -27,7 +27,7 @@ public class Pasos : ComponentBase
     {
         __builder.OpenElement(0, "ol");
         __builder.AddAttribute(1, "class", "sz-pasos");
-        __builder.AddAttribute(2, "aria-label", (string)T["Pasos.Paso", Actual + 1, Etiquetas.Count]);
+        __builder.AddAttribute(2, "aria-label", T["Pasos.Paso", Actual + 1, Etiquetas.Count]);
         for (int i = 0; i < Etiquetas.Count; i++)
         {
             __builder.OpenElement(3, "li");

@@ -40,7 +40,7 @@ public class SaltarAlContenido : ComponentBase
         __builder.AddAttribute(2, "href", Destino);
         __builder.AddAttribute(3, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SaltarAsync));
         __builder.AddEventPreventDefaultAttribute(4, "onclick", true);
-        __builder.AddContent(5, (string)T["Navegacion.SaltarAlContenido"]);
+        __builder.AddContent(5, T["Navegacion.SaltarAlContenido"]);
         __builder.CloseElement();
     }
 }

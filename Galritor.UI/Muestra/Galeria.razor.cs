@@ -86,7 +86,7 @@ public class Galeria : ComponentBase
             b.AddComponentParameter(11, "Variante", VarianteBoton.Normal);
             b.AddComponentParameter(12, "Icono", "search");
             b.AddComponentParameter(13, "SoloIcono", true);
-            b.AddComponentParameter(14, "EtiquetaAccesible", (string)T["Accion.Buscar"]);
+            b.AddComponentParameter(14, "EtiquetaAccesible", T["Accion.Buscar"].Value);
             b.CloseComponent();
             b.CloseElement();
         });
