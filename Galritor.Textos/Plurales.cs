@@ -32,6 +32,6 @@ public static class Plurales
         var apartado = EsSingular(cantidad, cultura) ? SufijoUno : SufijoOtros;
         var parametros = new object[] { Formato.Numero(cantidad, Idiomas.Cultura(cultura.TwoLetterISOLanguageName)) }.Concat(mas).ToArray();
 
-        return (string)localizador[clave + apartado, parametros]!;
+        return localizador[clave + apartado, parametros].Value;
     }
 }
