@@ -30,9 +30,7 @@ public static class TokensSeguimiento
         if (!EsPrefijoValido(prefijoInstalacion))
             throw new ArgumentException("El prefijo de la instalación son 6 caracteres base32 en minúsculas.", nameof(prefijoInstalacion));
 
-        string aleatorio = Base64Url(RandomNumberGenerator.GetBytes(12));
-
-        return prefijoInstalacion + aleatorio;
+        return prefijoInstalacion + Base64Url(RandomNumberGenerator.GetBytes(12));
     }
 
     /// <summary>Un prefijo nuevo: 5 bits de <see cref="RandomNumberGenerator"/> por símbolo.</summary>
