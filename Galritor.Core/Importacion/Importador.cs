@@ -203,10 +203,7 @@ public sealed class Importador(
         var existentes = await bd.Contactos.AsNoTracking()
             .Select(c => new { c.EmailNorm, c.Id })
             .ToDictionaryAsync(c => c.EmailNorm, c => c.Id, StringComparer.Ordinal, ct);
-        var suprimidos = (await bd.Supresiones.AsNoTracking().Select(s => s.EmailNorm).ToListAsync(ct))
-            .ToHashSet(StringComparer.Ordinal);
-        var vetados = (await bd.Vetados.AsNoTracking().Select(v => v.Huella).ToListAsync(ct))
-            .ToHashSet(StringComparer.Ordinal);
+        var (suprimidos, vetados) = await DescartesAsync(ct);
 
         var enArchivo = new HashSet<string>(StringComparer.Ordinal);
         int linea = op.PrimeraLineaTitulos ? 1 : 0;
@@ -317,10 +314,7 @@ public sealed class Importador(
         var aCrear = new List<FilaImportacion>();
         var yaEstan = (await bd.Contactos.AsNoTracking().Select(c => c.EmailNorm).ToListAsync(ct))
             .ToHashSet(StringComparer.Ordinal);
-        var suprimidos = (await bd.Supresiones.AsNoTracking().Select(s => s.EmailNorm).ToListAsync(ct))
-            .ToHashSet(StringComparer.Ordinal);
-        var vetados = (await bd.Vetados.AsNoTracking().Select(v => v.Huella).ToListAsync(ct))
-            .ToHashSet(StringComparer.Ordinal);
+        var (suprimidos, vetados) = await DescartesAsync(ct);
         foreach (var f in a.Filas)
         {
             if (f.Clase == ClaseFila.Errata && op.CorregirErratas)
@@ -410,6 +404,11 @@ public sealed class Importador(
         await bd.SaveChangesAsync(ct);
         return lista.Id;
     }
+
+    /// Los correos dados de baja y las huellas vetadas: lo que no entra aunque venga en el archivo.
+    private async Task<(HashSet<string> Suprimidos, HashSet<string> Vetados)> DescartesAsync(CancellationToken ct) =>
+        ((await bd.Supresiones.AsNoTracking().Select(s => s.EmailNorm).ToListAsync(ct)).ToHashSet(StringComparer.Ordinal),
+         (await bd.Vetados.AsNoTracking().Select(v => v.Huella).ToListAsync(ct)).ToHashSet(StringComparer.Ordinal));
 
     /// Añade a la lista, en una sola sentencia, los contactos que aún no están en ella.
     private Task<int> AnadirAListaAsync(
