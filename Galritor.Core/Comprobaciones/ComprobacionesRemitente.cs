@@ -59,7 +59,7 @@ public sealed class ComprobacionesRemitente(IConsultasDns dns, TimeProvider relo
     public async Task<ResultadoRemitente> SpfAsync(string dominio, Datos.Modelo.Remitente r,
         ProveedorCorreo? proveedor, CancellationToken ct = default)
     {
-        var registros = (await dns.TxtAsync(dominio, ct)).Where(EsSpf).ToList();
+        var registros = (await dns.TxtAsync(dominio, ct) ?? []).Where(EsSpf).ToList();
         Dictionary<string, string> datos = new() { ["dominio"] = dominio };
         if (proveedor?.IncludeSpf is { } inc) datos["include"] = inc;
 
@@ -111,7 +111,7 @@ public sealed class ComprobacionesRemitente(IConsultasDns dns, TimeProvider relo
     public async Task<int> ContarConsultasAsync(string dominio, int nivel, CancellationToken ct = default)
     {
         if (nivel > EvaluadorSpf.MaximoConsultas) return EvaluadorSpf.MaximoConsultas + 1; // bucle descubierto
-        var spf = (await dns.TxtAsync(dominio, ct)).FirstOrDefault(EsSpf);
+        var spf = (await dns.TxtAsync(dominio, ct) ?? []).FirstOrDefault(EsSpf);
         if (spf is null) return 0;
 
         var consultas = 0;
@@ -172,7 +172,7 @@ public sealed class ComprobacionesRemitente(IConsultasDns dns, TimeProvider relo
         foreach (var selector in probar)
         {
             var nombre = selector + "._domainkey." + dominio;
-            var registro = (await dns.TxtAsync(nombre, ct)).FirstOrDefault(t => t.Contains("p=", StringComparison.OrdinalIgnoreCase));
+            var registro = (await dns.TxtAsync(nombre, ct) ?? []).FirstOrDefault(t => t.Contains("p=", StringComparison.OrdinalIgnoreCase));
             if (registro is null) continue;
 
             Dictionary<string, string> datos = new() { ["selector"] = selector, ["dominio"] = dominio };
@@ -217,7 +217,7 @@ public sealed class ComprobacionesRemitente(IConsultasDns dns, TimeProvider relo
         string? registro = null, nombre = "_dmarc." + dominio;
         foreach (var d in new[] { dominio, organizativo }.Distinct())
         {
-            registro = (await dns.TxtAsync("_dmarc." + d, ct)).FirstOrDefault(t => t.StartsWith("v=DMARC1", StringComparison.OrdinalIgnoreCase));
+            registro = (await dns.TxtAsync("_dmarc." + d, ct) ?? []).FirstOrDefault(t => t.StartsWith("v=DMARC1", StringComparison.OrdinalIgnoreCase));
             if (registro is not null) { nombre = "_dmarc." + d; break; }
         }
 
@@ -284,7 +284,7 @@ public sealed class ComprobacionesRemitente(IConsultasDns dns, TimeProvider relo
     /// <summary>MTA-STS y BIMI: sólo aportan, nadie obliga a tenerlos.</summary>
     private async Task<ResultadoRemitente> InformativoAsync(TipoComprobacion tipo, string nombre, string prefijo, CancellationToken ct)
     {
-        var registro = (await dns.TxtAsync(nombre, ct)).FirstOrDefault(t => t.StartsWith(prefijo, StringComparison.OrdinalIgnoreCase));
+        var registro = (await dns.TxtAsync(nombre, ct) ?? []).FirstOrDefault(t => t.StartsWith(prefijo, StringComparison.OrdinalIgnoreCase));
         return registro is null
             ? new(tipo, ResultadoComprobacion.Desconocido, [tipo.ToString().ToLowerInvariant() + ".no-existe"],
                 Datos(("nombre", nombre)), nombre, null, null)

@@ -54,11 +54,17 @@ public sealed class ConsultasDnsClient : IConsultasDns
 		return centinela ? EstadoDnsbl.Error : EstadoDnsbl.Listado;
 	}
 
-	public async Task<IReadOnlyList<string>> TxtAsync(string nombre, CancellationToken ct)
+	public async Task<IReadOnlyList<string>?> TxtAsync(string nombre, CancellationToken ct)
 	{
 		try
 		{
 			IDnsQueryResponse r = await _dns.QueryAsync(nombre, QueryType.TXT, cancellationToken: ct);
+
+			// NXDOMAIN es que no hay registros; otro código de error (SERVFAIL, REFUSED...) es que no se sabe.
+			if (r.HasError && r.Header.ResponseCode != DnsHeaderResponseCode.NotExistentDomain)
+			{
+				return null;
+			}
 
 			var cadenas = new List<string>();
 			cadenas.AddRange(r.Answers.TxtRecords().Select(t => string.Concat(t.Text)));
@@ -66,7 +72,8 @@ public sealed class ConsultasDnsClient : IConsultasDns
 		}
 		catch (Exception e) when (e is DnsResponseException or SocketException)
 		{
-			return [];
+			// Sin respuesta no se sabe si hay registros: no se devuelve como una lista vacía.
+			return null;
 		}
 	}
 

@@ -31,7 +31,13 @@ public sealed class EvaluadorSpf
 			return ResultadoSpf.PermError;
 		}
 
-		IReadOnlyList<string> txt = await _dns.TxtAsync(dominio, ct);
+		IReadOnlyList<string>? txt = await _dns.TxtAsync(dominio, ct);
+		if (txt == null)
+		{
+			// Sin respuesta del DNS no se sabe si hay SPF: es un error temporal, no la falta de registro.
+			return ResultadoSpf.TempError;
+		}
+
 		List<string> registros = txt.Where(t => t.StartsWith("v=spf1", StringComparison.OrdinalIgnoreCase) &&
 			(t.Length == 6 || t[6] == ' ')).ToList();
 		if (registros.Count == 0)

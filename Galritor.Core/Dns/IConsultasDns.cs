@@ -6,7 +6,8 @@ public interface IConsultasDns
 {
 	Task<(EstadoDnsbl, string)> DnsblAsync(string nombre, CancellationToken ct);
 
-	Task<IReadOnlyList<string>> TxtAsync(string nombre, CancellationToken ct);
+	/// <summary>TXT del nombre; null si la consulta no obtuvo respuesta, que no es lo mismo que no tener ninguno.</summary>
+	Task<IReadOnlyList<string>?> TxtAsync(string nombre, CancellationToken ct);
 
 	Task<IReadOnlyList<IPAddress>> DireccionesAsync(string nombre, CancellationToken ct);
 

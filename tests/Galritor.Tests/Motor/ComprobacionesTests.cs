@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using Galritor.Contratos.Api;
 using Galritor.Core.Comprobaciones;
 using Galritor.Core.Correo;
@@ -38,6 +39,24 @@ public sealed class ComprobacionesTests
         Assert.Equal(ResultadoSpf.Pass, await spf.EvaluarAsync(IPAddress.Parse("192.0.2.10"), "galritor.test"));
         Assert.Equal(ResultadoSpf.Fail, await spf.EvaluarAsync(IPAddress.Parse("203.0.113.5"), "galritor.test"));
         Assert.Equal(ResultadoSpf.PermError, await spf.EvaluarAsync(IPAddress.Parse("192.0.2.10"), "lejos.test"));
+
+        // Un DNS que contesta con un fallo (SERVFAIL), o al que el socket no llega, no dice que no haya SPF: es un error temporal.
+        using var servfail = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var consulta = await servfail.ReceiveAsync();
+                var respuesta = consulta.Buffer;
+                respuesta[2] |= 0x80;   // QR: es una respuesta
+                respuesta[3] = 0x82;    // RA y RCODE 2
+                await servfail.SendAsync(respuesta, consulta.RemoteEndPoint);
+            }
+        });
+        Assert.Equal(ResultadoSpf.TempError, await new EvaluadorSpf(new ConsultasDnsClient([(IPEndPoint)servfail.Client.LocalEndPoint!]))
+            .EvaluarAsync(IPAddress.Parse("192.0.2.10"), "galritor.test"));
+        Assert.Equal(ResultadoSpf.TempError, await new EvaluadorSpf(new ConsultasDnsClient([new IPEndPoint(IPAddress.Loopback, 0)]))
+            .EvaluarAsync(IPAddress.Parse("192.0.2.10"), "galritor.test"));
         var bien = await comprobaciones.SpfAsync("galritor.test", remitente, null);
         var lejos = await comprobaciones.SpfAsync("lejos.test", remitente, null);
         Assert.Equal((ResultadoComprobacion.Cumple, 0), (bien.Resultado, bien.Hallazgos.Count));
